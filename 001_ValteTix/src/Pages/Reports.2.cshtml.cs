@@ -1,0 +1,56 @@
+using System;
+using ValteTix.Models;
+using Microsoft.AspNetCore.Mvc;
+using Microsoft.AspNetCore.Mvc.RazorPages;
+
+namespace ValteTix.Pages;
+
+internal sealed partial class Pages_Reports : Page
+{
+    /// <summary>
+    /// One row per listed invoice. Open is stored alongside Gross and Paid rather than derived
+    /// here, so it holds whatever value the row was built with. TenantId and EmployeeId may be null
+    /// while EmployeeName is always present.
+    /// </summary>
+    private sealed record InvoiceReportRow(
+        Guid Id,
+        Guid? TenantId,
+        Guid? EmployeeId,
+        DateOnly Date,
+        DateOnly DueDate,
+        string Number,
+        string CustomerName,
+        string EmployeeName,
+        string Categories,
+        string Status,
+        decimal Gross,
+        decimal Paid,
+        decimal Open);
+
+    /// <summary>
+    /// Each month carries both a full and a short label.
+    /// </summary>
+    private sealed record MonthReportRow(
+        string Label,
+        string ShortLabel,
+        decimal Revenue,
+        decimal Paid);
+
+    private sealed record EmployeeReportRow(
+        string Name,
+        int Count,
+        decimal Revenue);
+
+    private sealed record CategoryReportRow(
+        string Name,
+        int Count,
+        decimal Revenue);
+
+    /// <summary>
+    /// Login time is kept in whole minutes, summed per user.
+    /// </summary>
+    private sealed record LoginWorkRow(
+        string Name,
+        int SessionCount,
+        int TotalMinutes);
+}
