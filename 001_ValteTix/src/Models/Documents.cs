@@ -3,7 +3,7 @@ namespace ValteTix.Models;
 /// <summary>
 /// An offer, order, delivery note, invoice or other business document with its positions.
 /// </summary>
-public sealed class Document
+public sealed partial class Document
 {
     public Guid Id { get; set; } = Guid.NewGuid();
     public Guid? TenantId { get; set; }
@@ -14,6 +14,9 @@ public sealed class Document
     public string Status { get; set; } = "";
     public DateOnly Date { get; set; } = DateOnly.FromDateTime(DateTime.Today);
     public DateOnly DueDate { get; set; } = DateOnly.FromDateTime(DateTime.Today);
+    public DateTime CreatedAt { get; set; } = DateTime.Now;
+    /// <summary>Reminder level of an invoice: 1 after the payment reminder, 2 after dunning 1, 3 after dunning 2.</summary>
+    public int MahnStufe { get; set; }
     public Guid? SourceDocumentId { get; set; }
     public Guid? CopiedFromDocumentId { get; set; }
     public string CopiedFromDocumentNumber { get; set; } = "";
@@ -33,7 +36,7 @@ public sealed class Document
 /// <summary>
 /// A position of a document. The totals follow from quantity, net unit price and VAT rate.
 /// </summary>
-public sealed class DocumentItem
+public sealed partial class DocumentItem
 {
     public Guid Id { get; set; } = Guid.NewGuid();
     public Guid? ArticleId { get; set; }
@@ -52,13 +55,13 @@ public sealed class DocumentItem
     public decimal GrossTotal => NetTotal + VatTotal;
 }
 
-public sealed class PaymentTerms
+public sealed partial class PaymentTerms
 {
     public string Text { get; set; } = "";
     public int DueDays { get; set; } = 14;
 }
 
-public sealed class DocumentArchiveEntry
+public sealed partial class DocumentArchiveEntry
 {
     public Guid Id { get; set; } = Guid.NewGuid();
     public DateTime CreatedAt { get; set; } = DateTime.Now;
@@ -67,7 +70,7 @@ public sealed class DocumentArchiveEntry
     public string Note { get; set; } = "";
 }
 
-public sealed class DocumentActionLog
+public sealed partial class DocumentActionLog
 {
     public Guid Id { get; set; } = Guid.NewGuid();
     public DateTime CreatedAt { get; set; }
@@ -77,7 +80,7 @@ public sealed class DocumentActionLog
     public string ReceiptPath { get; set; } = "";
 }
 
-public sealed class Payment
+public sealed partial class Payment
 {
     public Guid Id { get; set; } = Guid.NewGuid();
     public Guid DocumentId { get; set; }
@@ -91,7 +94,7 @@ public sealed class Payment
     public string ReceiptPath { get; set; } = "";
 }
 
-public sealed class CashBookEntry
+public sealed partial class CashBookEntry
 {
     public Guid Id { get; set; } = Guid.NewGuid();
     public Guid? TenantId { get; set; }
@@ -107,25 +110,25 @@ public sealed class CashBookEntry
     public bool IsArchived { get; set; }
 }
 
-public sealed class DocumentTemplate
+public sealed partial class DocumentTemplate
 {
     public Guid Id { get; set; } = Guid.NewGuid();
     public string Name { get; set; } = "";
 }
 
-public sealed class Project
+public sealed partial class Project
 {
     public Guid Id { get; set; } = Guid.NewGuid();
     public string Name { get; set; } = "";
 }
 
-public sealed class SavedReportQuery
+public sealed partial class SavedReportQuery
 {
     public Guid Id { get; set; } = Guid.NewGuid();
     public string Name { get; set; } = "";
 }
 
-public sealed class BatchRun
+public sealed partial class BatchRun
 {
     public Guid Id { get; set; } = Guid.NewGuid();
     public DateTime CreatedAt { get; set; } = DateTime.Now;

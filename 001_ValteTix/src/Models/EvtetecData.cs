@@ -4,7 +4,7 @@ namespace ValteTix.Models;
 /// The whole data set of the program. It is loaded and saved as one piece through the configured
 /// storage provider; every list is non-null after construction and after deserialising.
 /// </summary>
-public sealed class EvtetecData
+public sealed partial class EvtetecData
 {
     public Guid? ActiveTenantId { get; set; }
     public List<Tenant> Tenants { get; set; } = new();
@@ -27,7 +27,7 @@ public sealed class EvtetecData
     public StorageSettings Storage { get; set; } = new();
 }
 
-public sealed class CompanySettings
+public sealed partial class CompanySettings
 {
     public string Name { get; set; } = "";
     public string Street { get; set; } = "";
@@ -49,7 +49,7 @@ public sealed class CompanySettings
 /// SMTP settings read by EmailService. The password is only kept encrypted (see
 /// EvtetecStore.EncryptSecret) and never shown back.
 /// </summary>
-public sealed class MailSettings
+public sealed partial class MailSettings
 {
     public bool Enabled { get; set; }
     public string SmtpHost { get; set; } = "";
@@ -72,7 +72,7 @@ public sealed class MailSettings
     public int MaxLogEntries { get; set; } = 5000;
 }
 
-public sealed class MailLogEntry
+public sealed partial class MailLogEntry
 {
     public Guid Id { get; set; } = Guid.NewGuid();
     public DateTime CreatedAt { get; set; } = DateTime.Now;
@@ -86,7 +86,7 @@ public sealed class MailLogEntry
     public int DurationMs { get; set; }
 }
 
-public sealed class AuditLogEntry
+public sealed partial class AuditLogEntry
 {
     public Guid Id { get; set; } = Guid.NewGuid();
     public DateTime CreatedAt { get; set; } = DateTime.Now;

@@ -1,6 +1,6 @@
 namespace ValteTix.Models;
 
-public sealed class Tenant
+public sealed partial class Tenant
 {
     public Guid Id { get; set; } = Guid.NewGuid();
     public string Number { get; set; } = "";
@@ -18,7 +18,7 @@ public sealed class Tenant
     public bool SmallBusinessMode { get; set; }
 }
 
-public sealed class Employee
+public sealed partial class Employee
 {
     public Guid Id { get; set; } = Guid.NewGuid();
     public Guid? TenantId { get; set; }
@@ -27,7 +27,7 @@ public sealed class Employee
     public string Email { get; set; } = "";
 }
 
-public sealed class Customer
+public sealed partial class Customer
 {
     public Guid Id { get; set; } = Guid.NewGuid();
     public Guid? TenantId { get; set; }
@@ -47,14 +47,14 @@ public sealed class Customer
     public bool IsArchived { get; set; }
 }
 
-public sealed class Supplier
+public sealed partial class Supplier
 {
     public Guid Id { get; set; } = Guid.NewGuid();
     public Guid? TenantId { get; set; }
     public string Name { get; set; } = "";
 }
 
-public sealed class Article
+public sealed partial class Article
 {
     public Guid Id { get; set; } = Guid.NewGuid();
     public Guid? TenantId { get; set; }
@@ -77,7 +77,7 @@ public sealed class Article
 /// <summary>
 /// One component of an article set: the parent article contains Quantity of the component article.
 /// </summary>
-public sealed class ArticleComponent
+public sealed partial class ArticleComponent
 {
     public Guid Id { get; set; } = Guid.NewGuid();
     public Guid ParentArticleId { get; set; }

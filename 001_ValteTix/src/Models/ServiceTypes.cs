@@ -27,7 +27,7 @@ public sealed record SmtpSendOutcome(bool ReadReceiptRequested, bool DeliveryRec
 /// Where and how the data set is kept. The provider itself is chosen by the setting
 /// Storage:Provider; SqliteDatabasePath moves the SQLite file (relative to the data root).
 /// </summary>
-public sealed class StorageSettings
+public sealed partial class StorageSettings
 {
     public string SqliteDatabasePath { get; set; } = "";
 }

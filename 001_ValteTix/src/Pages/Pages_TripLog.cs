@@ -246,7 +246,7 @@ internal sealed partial class Pages_TripLog : Page
         var range = TripExportRange(from, to);
         var rows = FilterTripRows(data, tenantId, vehicleId, range.From, range.To, q);
         var html = BuildTripReportHtml(data, rows, range.From, range.To, q, vehicleId, "");
-        if (TryBuildTripPdf(html, out var bytes, out var failure))
+        if (TryBuildPdf(html, out var bytes, out var failure))
         {
             return File(bytes, "application/pdf", TripExportFileName("pdf", range.From, range.To));
         }
