@@ -16,6 +16,7 @@ builder.Services.AddSingleton<DatevExportService>();
 builder.Services.AddSingleton<GoBDExportService>();
 builder.Services.AddSingleton<EInvoiceExportService>();
 builder.Services.AddSingleton<AppUpdateService>();
+builder.Services.AddSingleton<LicenseService>();
 
 builder.Services.AddRazorPages();
 builder.Services.AddDistributedMemoryCache();

@@ -12,6 +12,8 @@ namespace ValteTix.Pages;
 
 public class LoginModel(IConfiguration configuration, EvtetecStore store) : PageModel
 {
+    private const string LoginSessionClaimType = "LoginSessionId";
+
     [BindProperty(SupportsGet = true)]
     public string? ReturnUrl { get; set; }
 
@@ -34,16 +36,18 @@ public class LoginModel(IConfiguration configuration, EvtetecStore store) : Page
         var name = user["UserName"]!;
         var displayName = user["DisplayName"] ?? name;
         var claims = new List<Claim> { new(ClaimTypes.Name, name), new(ClaimTypes.NameIdentifier, name) };
+        var data = store.Load();
+        var session = new LoginSession { LoginName = name, EmployeeName = displayName };
         if (Guid.TryParse(user["EmployeeId"], out var employeeId))
         {
             claims.Add(new Claim(EvtetecStore.EmployeeIdClaimType, employeeId.ToString()));
-            var data = store.Load();
+            session.EmployeeId = employeeId;
             if (data.Employees.All(x => x.Id != employeeId))
-            {
                 data.Employees.Add(new Employee { Id = employeeId, Name = displayName, UserName = name });
-                store.Save(data);
-            }
         }
+        data.LoginSessions.Add(session);
+        store.Save(data);
+        claims.Add(new Claim(LoginSessionClaimType, session.Id.ToString()));
         claims.AddRange(user.GetSection("Roles").GetChildren().Select(x => new Claim(ClaimTypes.Role, x.Value ?? "")));
 
         await HttpContext.SignInAsync(CookieAuthenticationDefaults.AuthenticationScheme,
@@ -53,6 +57,13 @@ public class LoginModel(IConfiguration configuration, EvtetecStore store) : Page
 
     public async Task<IActionResult> OnPostLogoutAsync()
     {
+        var data = store.Load();
+        var session = data.LoginSessions.FirstOrDefault(x => x.Id.ToString() == User.FindFirstValue(LoginSessionClaimType));
+        if (session is not null)
+        {
+            session.LogoutAt = DateTime.Now;
+            store.Save(data);
+        }
         await HttpContext.SignOutAsync(CookieAuthenticationDefaults.AuthenticationScheme);
         return RedirectToPage("/Login");
     }

@@ -5,14 +5,14 @@ using Microsoft.AspNetCore.Mvc.RazorPages;
 
 namespace ValteTix.Pages;
 
-internal sealed partial class Pages_Reports : Page
+public partial class ReportsModel : PageModel
 {
     /// <summary>
     /// One row per listed invoice. Open is stored alongside Gross and Paid rather than derived
     /// here, so it holds whatever value the row was built with. TenantId and EmployeeId may be null
     /// while EmployeeName is always present.
     /// </summary>
-    private sealed record InvoiceReportRow(
+    public sealed record InvoiceReportRow(
         Guid Id,
         Guid? TenantId,
         Guid? EmployeeId,
@@ -30,18 +30,18 @@ internal sealed partial class Pages_Reports : Page
     /// <summary>
     /// Each month carries both a full and a short label.
     /// </summary>
-    private sealed record MonthReportRow(
+    public sealed record MonthReportRow(
         string Label,
         string ShortLabel,
         decimal Revenue,
         decimal Paid);
 
-    private sealed record EmployeeReportRow(
+    public sealed record EmployeeReportRow(
         string Name,
         int Count,
         decimal Revenue);
 
-    private sealed record CategoryReportRow(
+    public sealed record CategoryReportRow(
         string Name,
         int Count,
         decimal Revenue);
@@ -49,7 +49,7 @@ internal sealed partial class Pages_Reports : Page
     /// <summary>
     /// Login time is kept in whole minutes, summed per user.
     /// </summary>
-    private sealed record LoginWorkRow(
+    public sealed record LoginWorkRow(
         string Name,
         int SessionCount,
         int TotalMinutes);

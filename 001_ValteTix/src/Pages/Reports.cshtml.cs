@@ -12,7 +12,7 @@ using Microsoft.AspNetCore.Mvc.RazorPages;
 
 namespace ValteTix.Pages;
 
-internal sealed partial class Pages_Reports : Page
+public partial class ReportsModel : PageModel
 {
     public IActionResult OnPostSaveQuery(
         [FromServices] EvtetecStore store,
