@@ -4,9 +4,10 @@ using Microsoft.AspNetCore.Mvc.RazorPages;
 using ValteTix.Models;
 using ValteTix.Services;
 using System.Linq;
+using User = ValteTix.Models.Employee;
 namespace ValteTix.Pages;
 [Authorize(Roles="Admin,Einstellungen")]
-public class OrganizationModel : PageModel {
+public partial class OrganizationModel : PageModel {
     public AppData data { get; set; } = default!;
     public User? CurrentUser => this.CurrentUser();
     public List<Tenant> Tenants { get; set; } = new();
@@ -14,6 +15,5 @@ public class OrganizationModel : PageModel {
     public List<MachineType> MachineTypes { get; set; } = new();
     public List<Location> Locations { get; set; } = new();
     public List<Machine> Machines { get; set; } = new();
-    public IActionResult OnGet() { data = this.DataLoad(); Seed(); return Page(); }
     private void Seed() { Tenants=data.Tenants.OrderBy(x=>x.Number).ToList(); LocationTypes=data.LocationTypes.OrderBy(x=>x.Name).ToList(); MachineTypes=data.MachineTypes.OrderBy(x=>x.Name).ToList(); Locations=data.Locations.OrderBy(x=>x.Name).ToList(); Machines=data.Machines.OrderBy(x=>x.Name).ToList(); }
 }

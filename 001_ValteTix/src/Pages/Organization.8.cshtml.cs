@@ -7,7 +7,7 @@ using System.Security.Claims;
 
 namespace ValteTix.Pages;
 
-internal sealed partial class Pages_Organization : Page
+public sealed partial class OrganizationModel : PageModel
 {
     public IActionResult OnPostApplyArticles(
         [FromServices] EvtetecStore store,
@@ -238,7 +238,7 @@ internal sealed partial class Pages_Organization : Page
         var run = store.RunDocumentBatch(source.Select(x => x.Id), "reminder", string.IsNullOrWhiteSpace(reminderType) ? "Zahlungserinnerung" : reminderType, "", employeeId);
         // The count comes from the run's items, which may differ from the number of documents
         // selected.
-        return RedirectToPage("/Organization", new { tab = "documents", documentQ, saved = run.Items.Count, runId = run.Id });
+        return RedirectToPage("/Organization", new { tab = "documents", documentQ, saved = run.Items.Count, batchId = run.Id });
     }
 
     private static void ApplyPriceChange(Article article, decimal percent, string target)
@@ -344,7 +344,7 @@ internal sealed partial class Pages_Organization : Page
     private static string NormalizeSort(string? value, string fallback, params string[] allowed)
         => allowed.Contains(value, StringComparer.OrdinalIgnoreCase) ? value! : fallback;
 
-    private static string SortIndicator(string activeColumn, string column, bool descending)
+    internal static string SortIndicator(string activeColumn, string column, bool descending)
         => activeColumn == column ? (descending ? "▼" : "▲") : "";
 
     private static IOrderedEnumerable<Article> SortArticles(IEnumerable<Article> articles, string sort, bool descending)

@@ -3,10 +3,14 @@ using Microsoft.AspNetCore.Mvc.RazorPages;
 
 namespace ValteTix.Pages;
 
-internal sealed partial class Pages_Organization : Page
+public sealed partial class OrganizationModel : PageModel
 {
     /// <summary>
     /// Pairs an overdue document with its customer and the amount still open.
     /// </summary>
-    private sealed record OverdueInvoiceRow(Document Document, Customer Customer, decimal OpenAmount);
+    public sealed record OverdueInvoiceRow(Document Document, Customer? Customer, decimal OpenAmount)
+    {
+        public DateOnly DueAt => Document.DueDate;
+        public int OverdueDays => DateOnly.FromDateTime(DateTime.Today).DayNumber - Document.DueDate.DayNumber;
+    }
 }

@@ -6,8 +6,10 @@ using Microsoft.AspNetCore.Mvc.RazorPages;
 
 namespace ValteTix.Pages;
 
-public sealed partial class OrganizationModel : PageModel
+public sealed partial class OrganizationModel(EvtetecStore store) : PageModel
 {
+    private EvtetecStore Store => store;
+
     /// <summary>
     /// Null until OnGet has loaded the store. The page reads all its rows from here.
     /// </summary>
@@ -16,11 +18,11 @@ public sealed partial class OrganizationModel : PageModel
     public List<Article> ArticleRows { get; private set; } = [];
     public List<string> ArticleCategoryValues { get; private set; } = [];
     public List<string> ArticleSupplierValues { get; private set; } = [];
-    public string ActiveTenantId { get; private set; } = "";
+    public Guid? ActiveTenantId { get; private set; }
     public string TenantName { get; private set; } = "";
     public bool CanRunBulkChanges { get; private set; }
     public string ActiveBulkArea { get; private set; } = "articles";
-    public string TenantFilter { get; private set; } = "";
+    public Guid? TenantFilter { get; private set; }
     public string Q { get; private set; } = "";
     public string CategoryFilter { get; private set; } = "";
     public string SupplierFilter { get; private set; } = "";
@@ -85,7 +87,7 @@ public sealed partial class OrganizationModel : PageModel
         var categories = ArticleCategories(Data.Articles).ToList();
         // An empty tenant filter lets every supplier through. Names are trimmed and blank ones
         // dropped. Names that differ only in case are kept once, in the form seen first.
-        var suppliers = Data.Suppliers.Where(supplier => TenantFilter.Length == 0 || supplier.TenantId == TenantFilter).Select(supplier => supplier.Name).Concat(Data.Articles.SelectMany(ArticleSupplierNames)).Select(name => name.Trim()).Where(name => name.Length > 0).Distinct(StringComparer.OrdinalIgnoreCase).OrderBy(name => name).ToList();
+        var suppliers = Data.Suppliers.Where(supplier => TenantFilter is null || supplier.TenantId == TenantFilter).Select(supplier => supplier.Name).Concat(Data.Articles.SelectMany(ArticleSupplierNames)).Select(name => name.Trim()).Where(name => name.Length > 0).Distinct(StringComparer.OrdinalIgnoreCase).OrderBy(name => name).ToList();
         ArticleCategoryValues = categories;
         ArticleSupplierValues = suppliers;
         // Sorting runs before the 500-row cap, so the cap keeps the first 500 rows in the chosen
@@ -129,5 +131,7 @@ public sealed partial class OrganizationModel : PageModel
         var batchIdText = Request.Query["batchId"].ToString();
         // A malformed or unknown batchId leaves ActiveBatchRun null.
         ActiveBatchRun = Guid.TryParse(batchIdText, out var parsedBatchId) ? Data.BatchRuns.FirstOrDefault(batch => batch.Id == parsedBatchId) : null;
+        data = Data;
+        Seed();
     }
 }
