@@ -7,12 +7,12 @@ using Microsoft.AspNetCore.Mvc.RazorPages;
 
 namespace ValteTix.Pages;
 
-internal sealed partial class Pages_Closings : Page
+public sealed partial class ClosingsModel : PageModel
 {
     /// <summary>
-    /// Totals combine invoices with the negative cancellation rows: invoices of 1000 gross and a
-    /// cancellation of -200 give GrossTotal 800. StornoNet, StornoVat and StornoGross hold the
-    /// cancellation sums as positive magnitudes.
+    /// Totals are those of the uncancelled invoices: a cancelled invoice is already left out of
+    /// them, so its cancellation row is not subtracted a second time. StornoNet, StornoVat and
+    /// StornoGross hold the cancellation sums as positive magnitudes.
     /// </summary>
     private static ClosingSummary BuildSummary(ClosingSnapshot snapshot)
     {
@@ -29,9 +29,9 @@ internal sealed partial class Pages_Closings : Page
             StornoNet = Math.Abs(snapshot.Cancellations.Sum(x => x.Net)),
             StornoVat = Math.Abs(snapshot.Cancellations.Sum(x => x.Vat)),
             StornoGross = Math.Abs(snapshot.Cancellations.Sum(x => x.Gross)),
-            NetTotal = snapshot.Invoices.Sum(x => x.Net) + snapshot.Cancellations.Sum(x => x.Net),
-            VatTotal = snapshot.Invoices.Sum(x => x.Vat) + snapshot.Cancellations.Sum(x => x.Vat),
-            GrossTotal = snapshot.Invoices.Sum(x => x.Gross) + snapshot.Cancellations.Sum(x => x.Gross),
+            NetTotal = snapshot.Invoices.Sum(x => x.Net),
+            VatTotal = snapshot.Invoices.Sum(x => x.Vat),
+            GrossTotal = snapshot.Invoices.Sum(x => x.Gross),
             PaymentTotal = snapshot.Payments.Sum(x => x.Amount),
             OpenTotal = snapshot.OpenItems.Sum(x => x.Open)
         };
@@ -46,9 +46,8 @@ internal sealed partial class Pages_Closings : Page
         var tenant = EvtetecStore.FindTenant(data, document.TenantId);
         var smallBusinessMode = tenant?.SmallBusinessMode ?? data.Company.SmallBusinessMode;
         var totals = EvtetecStore.CalculateTotals(document, smallBusinessMode);
-        // Cancellation rows get every amount negated and have paid and open forced to zero, so
-        // adding them to invoice sums lowers revenue. Example: a cancelled invoice of 119.00 gross
-        // becomes -119.00.
+        // Cancellation rows get every amount negated and have paid and open forced to zero.
+        // Example: a cancelled invoice of 119.00 gross becomes -119.00.
         var sign = cancellation ? -1M : 1M;
         var customer = data.Customers.FirstOrDefault(x => x.Id == document.CustomerId);
         var paid = EvtetecStore.PaidTotal(data, document.Id);
@@ -132,17 +131,16 @@ internal sealed partial class Pages_Closings : Page
                 .Where(x => x.Payment.Date >= from && x.Payment.Date <= to)
                 .Sum(x => x.Payment.Amount);
 
-            // Net, VAT and gross add the negated cancellation rows to the invoices, so
-            // cancellations reduce the month. Open counts only non-cancelled invoices, and
-            // InvoiceCount likewise leaves cancellations out.
+            // Net, VAT, gross, open and InvoiceCount count only non-cancelled invoices; the
+            // cancellations show in StornoGross.
             result.Add(new ClosingMonthRow
             {
                 Month = month,
                 Label = culture.DateTimeFormat.GetMonthName(month),
                 InvoiceCount = invoices.Count,
-                Net = invoices.Sum(x => x.Net) + cancellations.Sum(x => x.Net),
-                Vat = invoices.Sum(x => x.Vat) + cancellations.Sum(x => x.Vat),
-                Gross = invoices.Sum(x => x.Gross) + cancellations.Sum(x => x.Gross),
+                Net = invoices.Sum(x => x.Net),
+                Vat = invoices.Sum(x => x.Vat),
+                Gross = invoices.Sum(x => x.Gross),
                 Payments = payments,
                 Open = invoices.Sum(x => x.Open),
                 StornoGross = Math.Abs(cancellations.Sum(x => x.Gross))
@@ -279,7 +277,7 @@ internal sealed partial class Pages_Closings : Page
         try
         {
             // The finally block deletes the temp file whether the read succeeds or throws.
-            pdfBytes = File.ReadAllBytes(pdfPath);
+            pdfBytes = System.IO.File.ReadAllBytes(pdfPath);
             return true;
         }
         finally

@@ -64,7 +64,7 @@ namespace ValteTix.Pages
     #line default
     #line hidden
     #nullable disable
-    internal sealed partial class Pages_Closings : global::Microsoft.AspNetCore.Mvc.RazorPages.Page
+    public sealed partial class ClosingsModel : global::Microsoft.AspNetCore.Mvc.RazorPages.PageModel
     {
         #pragma warning disable 1998
         public IActionResult OnGetExportCsv([FromServices] EvtetecStore store, string type, int year, int? month, string date)
@@ -211,7 +211,7 @@ namespace ValteTix.Pages
                 CreatedAt = DateTime.Now,
                 Version = version,
                 Status = status,
-                CurrencySymbol = string.IsNullOrWhiteSpace(currency.Symbol) ? currency.Code : currency.Symbol,
+                CurrencySymbol = currency,
                 SmallBusinessMode = small,
                 SmallBusinessNote = tenant?.SmallBusinessNote ?? data.Company.SmallBusinessNote,
                 DeliveryHintCount = deliveryHints,
