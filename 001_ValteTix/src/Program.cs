@@ -10,6 +10,7 @@ builder.Services.AddSingleton(new JsonSerializerOptions(JsonSerializerDefaults.W
 builder.Services.AddSingleton<JsonDataStorageProvider>();
 builder.Services.AddSingleton<SqliteDataStorageProvider>();
 builder.Services.AddSingleton<EvtetecStore>();
+builder.Services.AddSingleton<EvtetecDataService>();
 builder.Services.AddSingleton<EmailService>();
 builder.Services.AddSingleton<AuditLogService>();
 builder.Services.AddSingleton<DatevExportService>();

@@ -145,11 +145,17 @@ public class ArticlesModel : PageModel
     public string SortDir(string key) => Sort == key && Dir != "desc" ? "desc" : string.Empty;
     public string SortIcon(string key) => Sort != key ? string.Empty : Dir == "desc" ? " ▼" : " ▲";
 
-    public async Task OnGetAsync(CancellationToken cancellationToken)
+    public async Task<IActionResult> OnGetAsync(CancellationToken cancellationToken)
     {
         if (!PageAccess.CanArticles(User))
         {
-            return;
+            return Forbid();
+        }
+
+        // "page" is also the route value of every Razor page, which the binder reads before the query.
+        if (int.TryParse(Request.Query["page"], out var requestedPage))
+        {
+            CurrentPage = requestedPage;
         }
 
         var data = await _data.GetArticlesAsync(cancellationToken);
@@ -205,7 +211,7 @@ public class ArticlesModel : PageModel
             .ToList();
 
 
-        CompanyName = data.CompanySettings.Name;
+        CompanyName = data.Company.Name;
         if (EditArticle is null)
         {
             DetailArticle = data.Articles.FirstOrDefault(x => x.Id == SelectedId) ?? Articles.FirstOrDefault();
@@ -213,12 +219,12 @@ public class ArticlesModel : PageModel
 
         if (DetailArticle is not null)
         {
-            DetailData = data with
-            {
-                StockMovements = data.StockMovements.Where(x => x.ArticleId == DetailArticle.Id).ToList(),
-                Components = data.Components.Where(x => x.ParentArticleId == DetailArticle.Id || x.ComponentArticleId == DetailArticle.Id).ToList()
-            };
+            DetailData = data.ShallowCopy();
+            DetailData.StockMovements = data.StockMovements.Where(x => x.ArticleId == DetailArticle.Id).ToList();
+            DetailData.ArticleComponents = data.ArticleComponents.Where(x => x.ParentArticleId == DetailArticle.Id || x.ComponentArticleId == DetailArticle.Id).ToList();
         }
+
+        return Page();
     }
 
     private bool MatchesSearch(Article article, string? query) =>
@@ -248,15 +254,16 @@ public class ArticlesModel : PageModel
         string PositionType,
         string Unit,
         string Category,
+        string WarengruppenId,
         string StockLocation,
         string Supplier,
         string MinimumStockText,
         int MinimumStock,
         string StockQuantityText,
         decimal StockQuantity,
-        decimal Net,
-        decimal Vat,
-        decimal Gross,
+        decimal? Net,
+        decimal? Vat,
+        decimal? Gross,
         string PriceMode,
         string DisplayUnit,
         string ConsumptionFactor,
@@ -266,7 +273,7 @@ public class ArticlesModel : PageModel
         bool IsParent,
         bool IsComponent,
         decimal WorkHoursPerUnit,
-        int? ParentArticleId,
+        Guid? ParentArticleId,
         int ComponentSortOrder,
         string StockUnit,
         int? StockSortOrder,
@@ -312,6 +319,7 @@ public class ArticlesModel : PageModel
             PositionType?.Trim() ?? string.Empty,
             Unit?.Trim() ?? string.Empty,
             Category?.Trim() ?? string.Empty,
+            WarengruppenId?.Trim() ?? string.Empty,
             StockLocation?.Trim() ?? string.Empty,
             Supplier?.Trim() ?? string.Empty,
             NormalizeStockNumber(MinimumStockText),
@@ -367,6 +375,42 @@ public class ArticlesModel : PageModel
         TempData["Message"] = result.Created ? "Artikel wurde angelegt." : "Artikel wurde gespeichert.";
         return Redirect(destination);
     }
+
+    public async Task<IActionResult> OnPostBookStockAsync(Guid id, string movementKind, string quantity, string movementSupplier, string note, CancellationToken cancellationToken)
+    {
+        if (!PageAccess.CanArticles(User))
+        {
+            return Forbid();
+        }
+
+        var result = decimal.TryParse(quantity?.Replace(" ", string.Empty), System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.GetCultureInfo("de-DE"), out var amount)
+            ? await _data.BookStockAsync(id, movementKind ?? string.Empty, amount, movementSupplier ?? string.Empty, note?.Trim() ?? string.Empty, GetUserName(), cancellationToken)
+            : new EvtetecDataResult(false, "Bitte eine gültige Menge angeben.");
+        TempData[result.Ok ? "Message" : "Error"] = result.Ok ? "Lagerbestand wurde gebucht." : result.Error;
+        return Redirect(EffectiveReturnUrl);
+    }
+
+    // The attachment's fields are posted under its property names (kind, companionOutput, sourcePath, ...).
+    public Task<IActionResult> OnPostSaveAttachmentAsync(Guid id, Attachment attachment, CancellationToken cancellationToken)
+        => AddAttachmentAsync(id, attachment, null, cancellationToken);
+
+    public Task<IActionResult> OnPostUploadAttachmentAsync(Guid id, IFormFile? file, Attachment attachment, CancellationToken cancellationToken)
+        => AddAttachmentAsync(id, attachment, file, cancellationToken);
+
+    private async Task<IActionResult> AddAttachmentAsync(Guid id, Attachment attachment, IFormFile? file, CancellationToken cancellationToken)
+    {
+        if (!PageAccess.CanArticles(User))
+        {
+            return Forbid();
+        }
+
+        await using var content = file?.OpenReadStream();
+        var result = await _data.AddArticleAttachmentAsync(id, attachment, file?.FileName, content, GetUserName(), cancellationToken);
+        TempData[result.Ok ? "Message" : "Error"] = result.Ok ? "Anhang wurde gespeichert." : result.Error;
+        return RedirectToPage("Articles", new { edit = id, returnUrl = ReturnUrl });
+    }
+
+    private string GetUserName() => User.Identity?.Name ?? string.Empty;
 
     private static int NormalizeArticleKind(string? positionType, string? name, string? sku, string? number, string? unit, string? category, string? tags, int? fallbackKind = null)
     {
