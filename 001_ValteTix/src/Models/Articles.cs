@@ -17,6 +17,7 @@ public sealed partial class Article
     public string StockLocation { get; set; } = "";
     public string StockUnit { get; set; } = "";
     /// <summary>Name of the default supplier.</summary>
+    /// <summary>Supplier name(s), several separated by ";".</summary>
     public string Supplier { get; set; } = "";
     public string WarengruppenId { get; set; } = "";
     public string MinimumStockText { get; set; } = "";

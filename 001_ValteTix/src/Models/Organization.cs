@@ -37,7 +37,6 @@ public sealed partial class PaymentTerms
 
 public sealed partial class Supplier
 {
-    public string Number { get; set; } = "";
     public string Contact { get; set; } = "";
     public string Street { get; set; } = "";
     public string Zip { get; set; } = "";
@@ -46,14 +45,6 @@ public sealed partial class Supplier
     public string Email { get; set; } = "";
     public string Phone { get; set; } = "";
     public string Notes { get; set; } = "";
-}
-
-public sealed partial class Article
-{
-    public string ExtraInfo { get; set; } = "";
-    public string Tags { get; set; } = "";
-    /// <summary>Supplier name(s), several separated by ";".</summary>
-    public string Supplier { get; set; } = "";
 }
 
 /// <summary>
