@@ -8,8 +8,76 @@ using System.Text.Json;
 
 namespace ValteTix.Pages;
 
-internal sealed partial class Pages_TripLog : Page
+public sealed partial class TripLogModel : PageModel
 {
+    private static readonly HttpClient ReverseGeocodingHttpClient = new() { Timeout = TimeSpan.FromSeconds(10) };
+    private EvtetecData data = new();
+    private Guid? selectedTripId;
+
+    public DateOnly startFrom { get; private set; }
+    public DateOnly endTo { get; private set; }
+    public Guid? filterVehicleId { get; private set; }
+    public string q { get; private set; } = "";
+    public Guid? tenantId { get; private set; }
+    public Guid? employeeId { get; private set; }
+    public List<Vehicle> Vehicles { get; private set; } = new();
+    public List<TripLogEntry> OpenTrips { get; private set; } = new();
+    public List<TripLogEntry> Trips { get; private set; } = new();
+    public TripLogEntry? FocusTrip { get; private set; }
+
+    public void OnGet([FromServices] EvtetecStore store, string? from, string? to, Guid? vehicleId, string? q, Guid? focusTripId)
+    {
+        data = store.Load();
+        tenantId = EvtetecStore.CurrentTenantId(data, Request);
+        employeeId = EvtetecStore.CurrentEmployeeId(data, Request);
+        (startFrom, endTo) = TripExportRange(from, to);
+        filterVehicleId = vehicleId;
+        this.q = q ?? "";
+        selectedTripId = focusTripId;
+        Vehicles = data.Vehicles.Where(IsActiveTenantVehicle).ToList();
+        OpenTrips = data.TripLog.Where(IsOpenTripOfEmployee).ToList();
+        Trips = FilterTripRows(data, tenantId, vehicleId, startFrom, endTo, q);
+        FocusTrip = selectedTripId.HasValue ? data.TripLog.FirstOrDefault(IsSelectedTrip) : null;
+    }
+
+    /// <summary>
+    /// Records without a tenant, and every record when no tenant is set, count as in scope;
+    /// inactive vehicles are always excluded.
+    /// </summary>
+    internal bool IsActiveTenantVehicle(Vehicle x) =>
+        !x.IsInactive && (!tenantId.HasValue || !x.TenantId.HasValue || x.TenantId == tenantId);
+
+    /// <summary>
+    /// Status is compared case-insensitively, so "abgeschlossen" also counts as closed. Any
+    /// status other than the two closed ones keeps the trip open.
+    /// </summary>
+    internal bool IsOpenTripOfEmployee(TripLogEntry x) =>
+        x.EmployeeId == employeeId &&
+        !x.Status.Equals("Abgeschlossen", StringComparison.OrdinalIgnoreCase) &&
+        !x.Status.Equals("Storniert", StringComparison.OrdinalIgnoreCase);
+
+    /// <summary>
+    /// Assumes a selected trip id is set; calling this without one throws.
+    /// </summary>
+    internal bool IsSelectedTrip(TripLogEntry x) => x.Id == selectedTripId!.Value;
+
+    /// <summary>
+    /// An unknown or null id gives an empty label, so such trips sort before named ones in
+    /// ascending order. The plate is put first only when it holds visible text.
+    /// </summary>
+    internal string VehicleLabel(Guid? id)
+    {
+        var vehicle = data.Vehicles.FirstOrDefault(x => x.Id == id);
+        if (vehicle is null)
+        {
+            return "";
+        }
+
+        return !string.IsNullOrWhiteSpace(vehicle.LicensePlate)
+            ? vehicle.LicensePlate + " · " + vehicle.Name
+            : vehicle.Name;
+    }
+
     public IActionResult OnPostSaveTrip(
         [FromServices] EvtetecStore store,
         Guid? id,
@@ -254,7 +322,7 @@ internal sealed partial class Pages_TripLog : Page
         return Content(BuildTripReportHtml(data, rows, range.From, range.To, q, vehicleId, failure), "text/html; charset=utf-8");
     }
 
-    public async Task<IActionResult> OnGetReverseGeocode([FromServices] EvtetecStore store, decimal? latitude, decimal? longitude)
+    public async Task<IActionResult> OnGetReverseGeocode([FromServices] EvtetecStore store, [FromServices] IConfiguration configuration, decimal? latitude, decimal? longitude)
     {
         if (!string.Equals(store.Load().AdvancedFeatures.TripLogReverseGeocodingProvider, "OpenStreetMap", StringComparison.OrdinalIgnoreCase))
         {
@@ -270,7 +338,7 @@ internal sealed partial class Pages_TripLog : Page
         {
             var lat = latitude.Value.ToString(System.Globalization.CultureInfo.InvariantCulture);
             var lon = longitude.Value.ToString(System.Globalization.CultureInfo.InvariantCulture);
-            var url = $"https://nominatim.openstreetmap.org/reverse?format=jsonv2&lat={Uri.EscapeDataString(lat)}&lon={Uri.EscapeDataString(lon)}&zoom=18&addressdetails=1&accept-language=de";
+            var url = $"{configuration["ReverseGeocoding:BaseUrl"]?.TrimEnd('/')}/reverse?format=jsonv2&lat={Uri.EscapeDataString(lat)}&lon={Uri.EscapeDataString(lon)}&zoom=18&addressdetails=1&accept-language=de";
             using var request = new HttpRequestMessage(HttpMethod.Get, url);
             request.Headers.UserAgent.ParseAdd("BRATARA-Auftrag4Works/1.0");
             request.Headers.Accept.ParseAdd("application/json");
@@ -292,6 +360,13 @@ internal sealed partial class Pages_TripLog : Page
             return new JsonResult(new { ok = false, message = "Adresssuche ist aktuell nicht erreichbar." });
         }
     }
+
+    /// <summary>
+    /// The first of the named properties that holds text, else "".
+    /// </summary>
+    private static string TripJsonPart(JsonElement element, params string[] names)
+        => names.Select(name => element.TryGetProperty(name, out var value) && value.ValueKind == JsonValueKind.String ? value.GetString() : null)
+            .FirstOrDefault(x => !string.IsNullOrWhiteSpace(x)) ?? "";
 
     private static string FormatNominatimAddress(JsonElement root)
     {
@@ -387,7 +462,7 @@ internal sealed partial class Pages_TripLog : Page
         var vehicle = data.Vehicles.FirstOrDefault(x => x.Id == trip.VehicleId);
         var customer = data.Customers.FirstOrDefault(x => x.Id == trip.CustomerId);
         var project = data.Projects.FirstOrDefault(x => x.Id == trip.ProjectId);
-        return $"{trip.Purpose} {trip.Status} {trip.TripType} {vehicle?.Name} {vehicle?.LicensePlate} {customer?.Name} {project?.Title} {trip.StartAddress} {trip.DestinationAddress} {trip.Notes}";
+        return $"{trip.Purpose} {trip.Status} {trip.TripType} {vehicle?.Name} {vehicle?.LicensePlate} {customer?.Name} {project?.Name} {trip.StartAddress} {trip.DestinationAddress} {trip.Notes}";
     }
 
     private static decimal? CalculatedDistance(TripLogEntry trip)

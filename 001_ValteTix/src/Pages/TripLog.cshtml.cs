@@ -6,8 +6,10 @@ using ValteTix.Services;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Mvc.RazorPages;
 namespace ValteTix.Pages;
-internal sealed partial class Pages_TripLog : Page
+public sealed partial class TripLogModel : PageModel
 {
+    private static readonly CultureInfo De = CultureInfo.GetCultureInfo("de-DE");
+
     private static string WorkEntryExportLabel(EvtetecData data, TripLogEntry trip)
     {
         // A work entry label needs both ids; the entry is looked up only inside the trip's own
@@ -54,7 +56,7 @@ internal sealed partial class Pages_TripLog : Page
                 Csv(vehicle?.LicensePlate ?? ""),
                 Csv(EvtetecStore.EmployeeName(data, trip.EmployeeId)),
                 Csv(data.Customers.FirstOrDefault(x => x.Id == trip.CustomerId)?.Name ?? ""),
-                Csv(data.Projects.FirstOrDefault(x => x.Id == trip.ProjectId)?.Title ?? ""),
+                Csv(data.Projects.FirstOrDefault(x => x.Id == trip.ProjectId)?.Name ?? ""),
                 Csv(WorkEntryExportLabel(data, trip)),
                 Csv(trip.Purpose),
                 Csv(trip.Status),
@@ -108,7 +110,7 @@ internal sealed partial class Pages_TripLog : Page
             var row = data.Vehicles.FirstOrDefault(x => x.Id == trip.VehicleId);
             var vehicleLabel = row == null ? "" : string.IsNullOrWhiteSpace(row.LicensePlate) ? row.Name : row.LicensePlate + " · " + row.Name;
             var customer = data.Customers.FirstOrDefault(x => x.Id == trip.CustomerId)?.Name ?? "";
-            var project = data.Projects.FirstOrDefault(x => x.Id == trip.ProjectId)?.Title ?? "";
+            var project = data.Projects.FirstOrDefault(x => x.Id == trip.ProjectId)?.Name ?? "";
             // Parts are HTML-encoded before being joined with "<br>", so only the separators stay
             // raw markup; empty parts are skipped to avoid blank lines.
             var customerProject = string.Join("<br>", new[] { H(customer), H(project), H(WorkEntryExportLabel(data, trip)) }.Where(x => !string.IsNullOrWhiteSpace(x)));

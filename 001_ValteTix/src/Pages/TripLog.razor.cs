@@ -7,32 +7,11 @@ internal sealed partial class Pages_TripLog : Microsoft.AspNetCore.Mvc.RazorPage
 {
     private sealed partial class ViewScope
     {
-        /// <summary>
-        /// Records without a tenant, and every record when no tenant is set, count as in scope;
-        /// inactive vehicles are always excluded.
-        /// </summary>
-        internal bool IsActiveTenantVehicle(Vehicle x) =>
-            !x.IsInactive && (!tenantId.HasValue || !x.TenantId.HasValue || x.TenantId == tenantId);
-
         internal bool IsTenantProject(ProjectCase x) =>
             !tenantId.HasValue || !x.TenantId.HasValue || x.TenantId == tenantId;
 
         internal bool IsTenantCustomer(Customer x) =>
             !tenantId.HasValue || !x.TenantId.HasValue || x.TenantId == tenantId;
-
-        /// <summary>
-        /// Status is compared case-insensitively, so "abgeschlossen" also counts as closed. Any
-        /// status other than the two closed ones keeps the trip open.
-        /// </summary>
-        internal bool IsOpenTripOfEmployee(TripLogEntry x) =>
-            x.EmployeeId == employeeId &&
-            !x.Status.Equals("Abgeschlossen", StringComparison.OrdinalIgnoreCase) &&
-            !x.Status.Equals("Storniert", StringComparison.OrdinalIgnoreCase);
-
-        /// <summary>
-        /// Assumes a selected trip id is set; calling this without one throws.
-        /// </summary>
-        internal bool IsSelectedTrip(TripLogEntry x) => x.Id == selectedTripId!.Value;
 
         internal bool IsTenantTrip(TripLogEntry x) =>
             !tenantId.HasValue || !x.TenantId.HasValue || x.TenantId == tenantId;
@@ -73,23 +52,6 @@ internal sealed partial class Pages_TripLog : Microsoft.AspNetCore.Mvc.RazorPage
             // The markup is written raw, so the entity stays encoded and shows as ">".
             jzc.WriteLiteral("Einstellungen &gt; Erweiterte Funktionen");
             return Task.CompletedTask;
-        }
-
-        /// <summary>
-        /// An unknown or null id gives an empty label, so such trips sort before named ones in
-        /// ascending order. The plate is put first only when it holds visible text.
-        /// </summary>
-        internal string VehicleLabel(Guid? id)
-        {
-            var vehicle = data.Vehicles.FirstOrDefault(x => x.Id == id);
-            if (vehicle is null)
-            {
-                return "";
-            }
-
-            return !string.IsNullOrWhiteSpace(vehicle.LicensePlate)
-                ? vehicle.LicensePlate + " · " + vehicle.Name
-                : vehicle.Name;
         }
 
         /// <summary>
