@@ -8,7 +8,7 @@ using Microsoft.AspNetCore.Mvc.RazorPages;
 namespace ValteTix.Pages;
 
 [Authorize]
-public partial class Documents : PageModel
+internal sealed partial class Pages_Documents : Page
 {
     private static bool IsSafeLocalReturn(string? value)
         => !string.IsNullOrWhiteSpace(value) && value.StartsWith('/') && !value.StartsWith("//");
@@ -45,7 +45,7 @@ public partial class Documents : PageModel
 
         var fileName = string.IsNullOrWhiteSpace(entry.FilePath)
             ? $"{kind}-Ablage"
-            : Path.GetFileName(entry.FilePath);
+            : System.IO.Path.GetFileName(entry.FilePath);
         var changedAt = !string.IsNullOrWhiteSpace(entry.FilePath) && System.IO.File.Exists(entry.FilePath)
             ? $" Datei geändert am {System.IO.File.GetLastWriteTime(entry.FilePath):dd.MM.yyyy HH:mm}."
             : "";
@@ -195,12 +195,11 @@ public partial class Documents : PageModel
         try
         {
             var entry = store.ArchiveDocumentHtml(documentId);
-            var doc = store.Load().Documents.Single(x => x.Id == documentId);
-            var message = $"HTML-Ablage aktualisiert: {Path.GetFileName(entry.FilePath)}";
+            var message = $"HTML-Ablage aktualisiert: {System.IO.Path.GetFileName(entry.FilePath)}";
             TempData["DocumentMessage"] = message;
             var redirectBack = IsSafeLocalReturn(returnUrl)
                 ? returnUrl
-                : Url.Page("/CustomerArchive", new { id = doc.CustomerId, file = Path.GetFileName(entry.FilePath) }) ?? $"/CustomerArchive/{doc.CustomerId}";
+                : SelectedReturnUrl(returnUrl, documentId);
             if (IsAjaxRequest())
             {
                 return new JsonResult(new
@@ -216,7 +215,7 @@ public partial class Documents : PageModel
                 return Redirect(returnUrl!);
             }
 
-            return RedirectToPage("/CustomerArchive", new { id = doc.CustomerId, file = Path.GetFileName(entry.FilePath) });
+            return Redirect(SelectedReturnUrl(returnUrl, documentId));
         }
         catch (Exception exception)
         {
@@ -242,12 +241,11 @@ public partial class Documents : PageModel
         try
         {
             var entry = store.ArchiveDocumentPdf(documentId);
-            var doc = store.Load().Documents.Single(x => x.Id == documentId);
-            var message = $"PDF-Ablage aktualisiert: {Path.GetFileName(entry.FilePath)}";
+            var message = $"PDF-Ablage aktualisiert: {System.IO.Path.GetFileName(entry.FilePath)}";
             TempData["DocumentMessage"] = message;
             var redirectBack = IsSafeLocalReturn(returnUrl)
                 ? returnUrl
-                : Url.Page("/CustomerArchive", new { id = doc.CustomerId, file = Path.GetFileName(entry.FilePath) }) ?? $"/CustomerArchive/{doc.CustomerId}";
+                : SelectedReturnUrl(returnUrl, documentId);
             if (IsAjaxRequest())
             {
                 return new JsonResult(new
@@ -263,7 +261,7 @@ public partial class Documents : PageModel
                 return Redirect(returnUrl!);
             }
 
-            return RedirectToPage("/CustomerArchive", new { id = doc.CustomerId, file = Path.GetFileName(entry.FilePath) });
+            return Redirect(SelectedReturnUrl(returnUrl, documentId));
         }
         catch (Exception exception)
         {
@@ -302,6 +300,8 @@ public partial class Documents : PageModel
         bool requestReadReceipt,
         bool requestDeliveryReceipt)
     {
+        var scope = new DocumentActionScope { page = this, returnUrl = returnUrl, documentId = documentId };
+        IActionResult EmailSendResultResponse(bool success, string message) => scope.Respond(success, message);
         var data = store.Load();
         var document = data.Documents.FirstOrDefault(x => x.Id == documentId);
         var customer = document is null ? null : data.Customers.FirstOrDefault(x => x.Id == document.CustomerId);
@@ -335,7 +335,7 @@ public partial class Documents : PageModel
                 requestDeliveryReceipt,
                 new List<EmailAttachment>
                 {
-                    new(Path.GetFileName(attachment.FilePath), "application/pdf", System.IO.File.ReadAllBytes(attachment.FilePath))
+                    new(System.IO.Path.GetFileName(attachment.FilePath), "application/pdf", System.IO.File.ReadAllBytes(attachment.FilePath))
                 }));
             if (result.Success)
             {

@@ -13,10 +13,10 @@ namespace ValteTix.Pages
 
     internal sealed partial class Pages_Documents : global::Microsoft.AspNetCore.Mvc.RazorPages.Page
     {
-        private sealed partial class FilterScope
+        private sealed partial class DocumentsViewState
         {
             #pragma warning disable 1998
-            public async Task RenderFilterFieldsAsync()
+            public async Task FilterFormContent()
             {
                 page.WriteLiteral("\n                        <input type=\"hidden\" name=\"statusView\"");
                 page.BeginWriteAttribute("value", " value=\"", 49190, "\"", 49209, 1);
