@@ -65,4 +65,58 @@ public class DocumentsTests
         Assert.Contains("Ursprung: Angebot AN-1", page);
         Assert.Contains("Per E-Mail gesendet", page);
     }
+
+    [Fact]
+    public async Task Archive_stores_the_document_as_pdf_and_as_html()
+    {
+        using var app = new TestApp();
+        var invoice = app.Seed(data => ServiceTests.SeedInvoice(data)).Documents[0];
+        var client = await app.SignedInClient();
+
+        await Post(client, "ArchivePdf", invoice.Id);
+        await Post(client, "Archive", invoice.Id);
+
+        var entries = Find(app, "Rechnung").ArchiveEntries;
+        Assert.StartsWith("%PDF-", File.ReadAllText(Assert.Single(entries, x => x.Kind == "PDF").FilePath));
+        Assert.Contains("RE-1001", File.ReadAllText(Assert.Single(entries, x => x.Kind == "HTML").FilePath));
+    }
+
+    [Fact]
+    public async Task Mail_client_handoff_redirects_to_a_mailto_link_and_finalizes_the_invoice()
+    {
+        using var app = new TestApp();
+        var invoice = app.Seed(data => ServiceTests.SeedInvoice(data).Invoice.IsFinalized = false).Documents[0];
+        var client = await app.SignedInClient();
+
+        var response = await Post(client, "MailClient", invoice.Id);
+
+        Assert.StartsWith("mailto:kunde@example.test?subject=Rechnung%20RE-1001", response.Headers.Location!.OriginalString);
+        Assert.True(Find(app, "Rechnung").IsFinalized);
+    }
+
+    [Fact]
+    public async Task Email_sends_the_document_with_its_pdf_through_smtp_and_logs_it()
+    {
+        using var app = new TestApp();
+        var port = ServiceTests.FreePort();
+        using var smtp = SimpleSmtpServer.Start(port);
+        var invoice = app.Seed(data =>
+        {
+            ServiceTests.SeedInvoice(data);
+            data.Mail.Enabled = true;
+            data.Mail.SmtpHost = "127.0.0.1";
+            data.Mail.SmtpPort = port;
+            data.Mail.SecurityMode = "None";
+            data.Mail.FromAddress = "buero@example.test";
+        }).Documents[0];
+        var client = await app.SignedInClient();
+
+        await Post(client, "EmailDocument", invoice.Id, ("recipientEmail", "einkauf@example.test"));
+
+        var message = Assert.Single(smtp.ReceivedEmail);
+        Assert.Equal("einkauf@example.test", message.ToAddresses.Single().Address);
+        Assert.Contains("Rechnung RE-1001", message.Headers["Subject"]);
+        Assert.Contains("Content-Type: application/pdf", message.Data);
+        Assert.Contains(Find(app, "Rechnung").ActionLog, x => x.Action.StartsWith("Per E-Mail an einkauf@example.test"));
+    }
 }
