@@ -119,4 +119,105 @@ public class DocumentsTests
         Assert.Contains("Content-Type: application/pdf", message.Data);
         Assert.Contains(Find(app, "Rechnung").ActionLog, x => x.Action.StartsWith("Per E-Mail an einkauf@example.test"));
     }
+
+    [Fact]
+    public async Task Clone_makes_one_delivery_note_from_an_offer()
+    {
+        using var app = new TestApp();
+        var offer = app.Seed(data => data.Documents.Add(Offer(ServiceTests.SeedInvoice(data).Customer))).Documents[1];
+        var client = await app.SignedInClient();
+
+        var first = await Post(client, "Clone", offer.Id, ("targetType", "Lieferschein"));
+        await Post(client, "Clone", offer.Id, ("targetType", "Lieferschein"));
+
+        var deliveryNote = Find(app, "Lieferschein");
+        Assert.Equal(offer.Id, deliveryNote.SourceDocumentId);
+        Assert.Equal("Planung", Assert.Single(deliveryNote.Items).Text);
+        Assert.Contains($"selected={deliveryNote.Id}", first.Headers.Location!.OriginalString);
+    }
+
+    [Fact]
+    public async Task Clone_is_refused_for_a_tenant_the_employee_does_not_work_in()
+    {
+        using var app = new TestApp();
+        var offer = app.Seed(data =>
+        {
+            var own = new Tenant { Name = "Eigene" };
+            var other = new Tenant { Name = "Andere" };
+            data.Tenants.AddRange([own, other]);
+            data.Employees.Add(new Employee { Id = Guid.Parse("6f1c1a52-3c1e-4d8f-9a59-2f4f5b0c7a11"), Name = "Administrator", UserName = "admin", TenantId = own.Id });
+            var document = Offer(ServiceTests.SeedInvoice(data).Customer);
+            document.TenantId = other.Id;
+            data.Documents.Add(document);
+        }).Documents[1];
+        var client = await app.SignedInClient();
+
+        var response = await Post(client, "Clone", offer.Id, ("targetType", "Rechnung"));
+        var page = await client.GetStringAsync(response.Headers.Location!.OriginalString);
+
+        Assert.Equal(2, app.Store.Load().Documents.Count);
+        Assert.Contains("Keine Berechtigung", page);
+    }
+
+    [Fact]
+    public async Task Use_as_template_prepares_a_new_document_with_the_same_positions()
+    {
+        using var app = new TestApp();
+        var offer = app.Seed(data =>
+        {
+            data.AdvancedFeatures.DuplicateDocumentFromExistingEnabled = true;
+            data.Documents.Add(Offer(ServiceTests.SeedInvoice(data).Customer));
+        }).Documents[1];
+        var client = await app.SignedInClient();
+
+        await Post(client, "UseAsTemplate", offer.Id);
+
+        var copy = Assert.Single(app.Store.Load().Documents, x => x.CopiedFromDocumentId == offer.Id);
+        Assert.Equal("Angebot", copy.Type);
+        Assert.Equal("Planung", Assert.Single(copy.Items).Text);
+    }
+
+    [Fact]
+    public async Task Reminder_before_the_due_date_is_made_only_when_confirmed()
+    {
+        using var app = new TestApp();
+        var invoice = app.Seed(data => ServiceTests.SeedInvoice(data).Invoice.DueDate = DateOnly.FromDateTime(DateTime.Today.AddDays(7))).Documents[0];
+        var client = await app.SignedInClient();
+
+        var refused = await Post(client, "CreateReminder", invoice.Id, ("reminderType", "Zahlungserinnerung"), ("allowBeforeDue", "false"));
+        var warning = await client.GetStringAsync(refused.Headers.Location!.OriginalString);
+        await Post(client, "CreateReminder", invoice.Id, ("reminderType", "Zahlungserinnerung"), ("allowBeforeDue", "true"));
+
+        Assert.Contains("Trotzdem eine Zahlungserinnerung erstellen?", warning);
+        Assert.Equal(148.70m, Assert.Single(Find(app, "Zahlungserinnerung").Items).NetPrice);
+        Assert.Equal(1, Find(app, "Rechnung").MahnStufe);
+    }
+
+    [Fact]
+    public async Task Payment_confirmation_confirms_the_latest_payment()
+    {
+        using var app = new TestApp();
+        var invoice = app.Seed(data => ServiceTests.SeedInvoice(data)).Documents[0];
+        var client = await app.SignedInClient();
+
+        await Post(client, "CreatePaymentConfirmation", invoice.Id);
+
+        var confirmation = Find(app, "Zahlungsbestätigung");
+        Assert.Equal(invoice.Id, confirmation.SourceDocumentId);
+        Assert.Equal(100m, Assert.Single(confirmation.Items).NetPrice);
+    }
+
+    [Fact]
+    public async Task Return_slip_takes_the_invoice_positions()
+    {
+        using var app = new TestApp();
+        var invoice = app.Seed(data => ServiceTests.SeedInvoice(data)).Documents[0];
+        var client = await app.SignedInClient();
+
+        await Post(client, "CreateReturnForm", invoice.Id);
+
+        var slip = Find(app, "Retourenschein");
+        Assert.Equal(invoice.Id, slip.SourceDocumentId);
+        Assert.Equal(["Beratung", "Buch"], slip.Items.Select(x => x.Text));
+    }
 }

@@ -200,6 +200,20 @@ public sealed partial class EvtetecStore
         return document;
     }
 
+    /// <summary>A return slip for an invoice with its positions.</summary>
+    public Document CreateReturnForm(Guid invoiceId, Guid? employeeId)
+    {
+        var data = Load();
+        var invoice = data.Documents.Single(x => x.Id == invoiceId);
+        var document = CopyDocument(data, invoice, "Retourenschein");
+        document.SourceDocumentId = invoice.Id;
+        document.EmployeeId = employeeId ?? invoice.EmployeeId;
+        invoice.ActionLog.Add(new DocumentActionLog { CreatedAt = DateTime.Now, EmployeeId = employeeId, Action = $"Retourenschein {document.Number} erstellt" });
+        data.Documents.Add(document);
+        Save(data);
+        return document;
+    }
+
     /// <summary>
     /// A confirmation of a payment on an invoice. Like a reminder it carries the amount as
     /// reference only (no VAT, no new claim).
