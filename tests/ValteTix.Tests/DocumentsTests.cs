@@ -121,6 +121,36 @@ public class DocumentsTests
     }
 
     [Fact]
+    public async Task Cancel_marks_the_invoice_and_adds_a_cancellation_invoice()
+    {
+        using var app = new TestApp();
+        var invoice = app.Seed(data => ServiceTests.SeedInvoice(data)).Documents[0];
+        var client = await app.SignedInClient();
+
+        await Post(client, "Cancel", invoice.Id, ("note", "Manuell storniert"));
+
+        Assert.Equal("Storniert", Find(app, "Rechnung").Status);
+        var cancellation = Find(app, "Stornorechnung");
+        Assert.Equal(invoice.Id, cancellation.SourceDocumentId);
+        Assert.All(cancellation.Items, x => Assert.True(x.Quantity < 0));
+    }
+
+    [Fact]
+    public async Task Cancelled_invoice_refuses_reminder_payment_confirmation_return_slip_and_a_second_cancel()
+    {
+        using var app = new TestApp();
+        var invoice = app.Seed(data => ServiceTests.SeedInvoice(data).Invoice.Status = "Storniert").Documents[0];
+        var client = await app.SignedInClient();
+
+        await Post(client, "CreateReminder", invoice.Id, ("reminderType", "Zahlungserinnerung"), ("allowBeforeDue", "true"));
+        await Post(client, "CreatePaymentConfirmation", invoice.Id);
+        await Post(client, "CreateReturnForm", invoice.Id);
+        await Post(client, "Cancel", invoice.Id);
+
+        Assert.Single(app.Store.Load().Documents);
+    }
+
+    [Fact]
     public async Task Clone_makes_one_delivery_note_from_an_offer()
     {
         using var app = new TestApp();
@@ -219,5 +249,18 @@ public class DocumentsTests
         var slip = Find(app, "Retourenschein");
         Assert.Equal(invoice.Id, slip.SourceDocumentId);
         Assert.Equal(["Beratung", "Buch"], slip.Items.Select(x => x.Text));
+    }
+
+    [Fact]
+    public async Task Delete_removes_an_offer_but_refuses_an_invoice()
+    {
+        using var app = new TestApp();
+        var seeded = app.Seed(data => data.Documents.Add(Offer(ServiceTests.SeedInvoice(data).Customer)));
+        var client = await app.SignedInClient();
+
+        await Post(client, "Delete", seeded.Documents[1].Id);
+        await Post(client, "Delete", seeded.Documents[0].Id);
+
+        Assert.Equal("RE-1001", Assert.Single(app.Store.Load().Documents).Number);
     }
 }

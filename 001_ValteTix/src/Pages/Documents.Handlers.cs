@@ -1,5 +1,5 @@
-// A handler the compiled view Pages_Documents renders a form for that the first commit has nowhere
-// (CreateReturnForm), and the request check the archive handlers call.
+// Handlers the compiled view Pages_Documents renders forms for that the first commit has nowhere
+// (Delete, CreateReturnForm), and the request check the archive handlers call.
 using ValteTix.Services;
 using Microsoft.AspNetCore.Mvc;
 
@@ -9,6 +9,26 @@ internal sealed partial class Pages_Documents
 {
     /// <summary>The page's script marks its background posts with "X-A4W-Async: 1".</summary>
     private bool IsAjaxRequest() => new DocumentRequestScope { page = this }.IsAsyncRequest();
+
+    /// <summary>
+    /// Deletes a document unless DeleteBlockMessage names a reason (invoices, follow-up documents,
+    /// payments, archive files).
+    /// </summary>
+    public IActionResult OnPostDelete([FromServices] EvtetecStore store, Guid documentId, string? returnUrl)
+    {
+        var data = store.Load();
+        var document = data.Documents.FirstOrDefault(x => x.Id == documentId);
+        var blockMessage = document is null ? "Beleg wurde nicht gefunden." : DeleteBlockMessage(data, document);
+        if (!string.IsNullOrWhiteSpace(blockMessage))
+        {
+            TempData["DocumentWarning"] = blockMessage;
+            return Redirect(SelectedReturnUrl(returnUrl, documentId));
+        }
+
+        store.DeleteDocument(documentId, EvtetecStore.CurrentEmployeeId(data, Request));
+        TempData["DocumentMessage"] = $"{EvtetecStore.OutputDocumentType(document!)} {document!.Number} wurde gelöscht.";
+        return Redirect(IsSafeLocalReturn(returnUrl) ? returnUrl! : "/Documents");
+    }
 
     public IActionResult OnPostCreateReturnForm([FromServices] EvtetecStore store, Guid documentId, string? returnUrl)
     {

@@ -250,6 +250,15 @@ public sealed partial class EvtetecStore
         return document;
     }
 
+    public void DeleteDocument(Guid documentId, Guid? employeeId)
+    {
+        var data = Load();
+        var document = data.Documents.Single(x => x.Id == documentId);
+        data.Documents.Remove(document);
+        AddAuditLogEntry(data, employeeId, "Document", document.Id, $"{OutputDocumentType(document)} {document.Number}", "Gelöscht", "", "", "", "Documents", "");
+        Save(data);
+    }
+
     /// <summary>
     /// A new, unsaved document of the given type with copies of the source's positions, dated today
     /// with the source's payment terms.
