@@ -67,6 +67,23 @@ public class DocumentsTests
     }
 
     [Fact]
+    public async Task Batch_runs_the_action_on_the_marked_documents_and_shows_the_run()
+    {
+        using var app = new TestApp();
+        var invoice = app.Seed(data => ServiceTests.SeedInvoice(data)).Documents[0];
+        var client = await app.SignedInClient();
+
+        var response = await TestApp.PostFormAsync(client, "/Documents?handler=Batch",
+            new() { ["documentIds"] = invoice.Id.ToString(), ["batchAction"] = "Archive", ["returnUrl"] = "/Documents?typeView=" }, "/Documents");
+        var page = await client.GetStringAsync(response.Headers.Location!.OriginalString);
+
+        var run = Assert.Single(app.Store.Load().BatchRuns);
+        Assert.Equal("Abgeschlossen", run.Status);
+        Assert.Equal("HTML", Assert.Single(Find(app, "Rechnung").ArchiveEntries).Kind);
+        Assert.Contains("Sammelverarbeitung", page);
+    }
+
+    [Fact]
     public async Task Archive_stores_the_document_as_pdf_and_as_html()
     {
         using var app = new TestApp();

@@ -1,5 +1,5 @@
 // Handlers the compiled view Pages_Documents renders forms for that the first commit has nowhere
-// (Delete, CreateReturnForm), and the request check the archive handlers call.
+// (Batch, Delete, CreateReturnForm), and the request check the archive handlers call.
 using ValteTix.Services;
 using Microsoft.AspNetCore.Mvc;
 
@@ -9,6 +9,23 @@ internal sealed partial class Pages_Documents
 {
     /// <summary>The page's script marks its background posts with "X-A4W-Async: 1".</summary>
     private bool IsAjaxRequest() => new DocumentRequestScope { page = this }.IsAsyncRequest();
+
+    /// <summary>
+    /// Runs the chosen batch action on the marked documents and shows the run's result above the
+    /// list.
+    /// </summary>
+    public IActionResult OnPostBatch([FromServices] EvtetecStore store, List<Guid> documentIds, string batchAction, string? returnUrl)
+    {
+        var baseUrl = IsSafeLocalReturn(returnUrl) ? returnUrl! : "/Documents";
+        if (documentIds.Count == 0)
+        {
+            TempData["DocumentWarning"] = "Bitte zuerst Belege markieren.";
+            return Redirect(baseUrl);
+        }
+
+        var run = store.RunDocumentBatch(documentIds, batchAction, EvtetecStore.CurrentEmployeeId(store.Load(), Request));
+        return Redirect($"{baseUrl}{(baseUrl.Contains('?') ? "&" : "?")}batchId={run.Id}");
+    }
 
     /// <summary>
     /// Deletes a document unless DeleteBlockMessage names a reason (invoices, follow-up documents,

@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Text.Json;
 using ValteTix.Models;
 
@@ -257,6 +258,48 @@ public sealed partial class EvtetecStore
         data.Documents.Remove(document);
         AddAuditLogEntry(data, employeeId, "Document", document.Id, $"{OutputDocumentType(document)} {document.Number}", "Gelöscht", "", "", "", "Documents", "");
         Save(data);
+    }
+
+    /// <summary>
+    /// Runs one action on each marked document and records the outcome per document as a batch
+    /// run: "ArchivePdf", "Archive" (HTML) or "Reminder" (payment reminder, only for invoices due).
+    /// </summary>
+    public BatchRun RunDocumentBatch(IReadOnlyList<Guid> documentIds, string action, Guid? employeeId)
+    {
+        var run = new BatchRun
+        {
+            Action = action switch { "ArchivePdf" => "PDF-Ablage", "Archive" => "HTML-Ablage", "Reminder" => "Zahlungserinnerungen", _ => action },
+            Note = documentIds.Count.ToString(CultureInfo.InvariantCulture) + " Beleg(e)"
+        };
+        foreach (var id in documentIds)
+        {
+            var document = Load().Documents.FirstOrDefault(x => x.Id == id);
+            var item = new BatchRunItem { DocumentId = id, SourceNumber = document is null ? id.ToString() : $"{OutputDocumentType(document)} {document.Number}", Status = "OK" };
+            try
+            {
+                if (document is null) throw new InvalidOperationException("Beleg wurde nicht gefunden.");
+                item.Message = action switch
+                {
+                    "ArchivePdf" => Path.GetFileName(ArchiveDocumentPdf(id).FilePath),
+                    "Archive" => Path.GetFileName(ArchiveDocumentHtml(id).FilePath),
+                    "Reminder" => "Zahlungserinnerung " + CreatePaymentReminder(id, "Zahlungserinnerung", false).Number,
+                    _ => throw new InvalidOperationException("Unbekannte Sammelaktion.")
+                };
+            }
+            catch (InvalidOperationException exception)
+            {
+                item.Status = "Fehler";
+                item.Message = exception.Message;
+            }
+            run.Items.Add(item);
+        }
+
+        run.Status = run.Items.All(x => x.Status == "OK") ? "Abgeschlossen" : "Mit Fehlern";
+        var data = Load();
+        AddAuditLogEntry(data, employeeId, "BatchRun", run.Id, run.Action, "Sammelverarbeitung", "", "", run.Status, "Documents", run.Note);
+        data.BatchRuns.Add(run);
+        Save(data);
+        return run;
     }
 
     /// <summary>
