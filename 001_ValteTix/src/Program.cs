@@ -37,7 +37,7 @@ app.UseRouting();
 app.UseSession();
 app.UseAuthentication();
 app.UseAuthorization();
-app.MapGet("/", () => Results.Redirect("/Login"));
+app.MapGet("/", () => Results.Redirect("/Documents"));
 app.MapRazorPages();
 
 app.Run();

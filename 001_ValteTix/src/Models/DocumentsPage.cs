@@ -14,31 +14,10 @@ public sealed partial class Employee
     public int Number { get; set; }
 }
 
-public sealed partial class EvtetecData
-{
-    public AdvancedFeatureSettings AdvancedFeatures { get; set; } = new();
-}
-
 public sealed partial class AdvancedFeatureSettings
 {
     /// <summary>Offers "use as template" on documents.</summary>
     public bool DuplicateDocumentFromExistingEnabled { get; set; }
-}
-
-public sealed partial class BatchRun
-{
-    public string Action { get; set; } = "";
-    public string Status { get; set; } = "";
-    public string Note { get; set; } = "";
-    public List<BatchRunItem> Items { get; set; } = new();
-}
-
-public sealed partial class BatchRunItem
-{
-    public Guid DocumentId { get; set; }
-    public string SourceNumber { get; set; } = "";
-    public string Status { get; set; } = "";
-    public string Message { get; set; } = "";
 }
 
 /// <summary>

@@ -163,25 +163,7 @@ namespace ValteTix.Pages
             var data = _store.Load();
             var source = data.Documents.FirstOrDefault(x => x.Id == documentId && x.CustomerId == customerId);
             if (source is null) return NotFound();
-            var today = DateOnly.FromDateTime(DateTime.Today);
-            var document = new Document
-            {
-                Type = source.Type,
-                Number = EvtetecStore.NextDocumentNumber(data, source.Type, today),
-                Status = "Entwurf",
-                TenantId = source.TenantId,
-                CustomerId = source.CustomerId,
-                EmployeeId = CurrentEmployeeId ?? source.EmployeeId,
-                CopiedFromDocumentId = source.Id,
-                CopiedFromDocumentNumber = source.Number,
-                Date = today,
-                DueDate = today.AddDays(source.PaymentTerms.DueDays),
-                PaymentTerms = new PaymentTerms { Text = source.PaymentTerms.Text, DueDays = source.PaymentTerms.DueDays },
-                Items = JsonSerializer.Deserialize<List<DocumentItem>>(JsonSerializer.Serialize(source.Items))!
-            };
-            document.Items.ForEach(x => x.Id = Guid.NewGuid());
-            data.Documents.Add(document);
-            _store.Save(data);
+            var document = _store.CreateDocumentFromTemplate(source.Id, source.Type, CurrentEmployeeId);
             TempData["Message"] = $"{EvtetecStore.OutputDocumentType(document)} {document.Number} mit den Positionen aus {source.Number} vorbereitet.";
             return BackTo(returnUrl, source);
         }
@@ -196,30 +178,7 @@ namespace ValteTix.Pages
             var invoice = data.Documents.FirstOrDefault(x => x.Id == documentId && x.CustomerId == customerId);
             var payment = data.Payments.Where(x => x.DocumentId == documentId).OrderByDescending(x => x.Date).FirstOrDefault();
             if (invoice is null || payment is null) return NotFound();
-            var today = DateOnly.FromDateTime(DateTime.Today);
-            var document = new Document
-            {
-                Type = "Zahlungsbestätigung",
-                Number = EvtetecStore.NextDocumentNumber(data, "Zahlungsbestätigung", today),
-                Status = "Entwurf",
-                TenantId = invoice.TenantId,
-                CustomerId = invoice.CustomerId,
-                EmployeeId = CurrentEmployeeId ?? invoice.EmployeeId,
-                SourceDocumentId = invoice.Id,
-                Date = today,
-                DueDate = today,
-                Items =
-                {
-                    new DocumentItem
-                    {
-                        Text = $"Zahlung vom {payment.Date:dd.MM.yyyy} zu {EvtetecStore.OutputDocumentType(invoice)} {invoice.Number} vom {invoice.Date:dd.MM.yyyy}",
-                        Quantity = 1, Unit = "", NetPrice = payment.Amount, VatRate = 0
-                    }
-                }
-            };
-            invoice.ActionLog.Add(new DocumentActionLog { CreatedAt = DateTime.Now, EmployeeId = CurrentEmployeeId, Action = $"Zahlungsbestätigung {document.Number} erstellt" });
-            data.Documents.Add(document);
-            _store.Save(data);
+            var document = _store.CreatePaymentConfirmation(payment.Id, CurrentEmployeeId);
             TempData["Message"] = $"Zahlungsbestätigung {document.Number} erstellt.";
             return BackTo(returnUrl, invoice);
         }

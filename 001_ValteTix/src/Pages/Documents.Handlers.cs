@@ -23,7 +23,7 @@ internal sealed partial class Pages_Documents
             return Redirect(baseUrl);
         }
 
-        var run = store.RunDocumentBatch(documentIds, batchAction, EvtetecStore.CurrentEmployeeId(store.Load(), Request));
+        var run = store.RunDocumentBatch(documentIds, batchAction, "Zahlungserinnerung", "", EvtetecStore.CurrentEmployeeId(store.Load(), Request));
         return Redirect($"{baseUrl}{(baseUrl.Contains('?') ? "&" : "?")}batchId={run.Id}");
     }
 

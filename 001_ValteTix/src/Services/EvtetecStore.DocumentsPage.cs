@@ -262,29 +262,42 @@ public sealed partial class EvtetecStore
 
     /// <summary>
     /// Runs one action on each marked document and records the outcome per document as a batch
-    /// run: "ArchivePdf", "Archive" (HTML) or "Reminder" (payment reminder, only for invoices due).
+    /// run: "ArchivePdf", "Archive" (HTML) or "Reminder" (a reminder of reminderType through
+    /// CreatePaymentReminder, only for invoices due).
     /// </summary>
-    public BatchRun RunDocumentBatch(IReadOnlyList<Guid> documentIds, string action, Guid? employeeId)
+    public BatchRun RunDocumentBatch(IEnumerable<Guid> documentIds, string action, string reminderType, string note, Guid? employeeId)
     {
+        var ids = documentIds.ToList();
         var run = new BatchRun
         {
-            Action = action switch { "ArchivePdf" => "PDF-Ablage", "Archive" => "HTML-Ablage", "Reminder" => "Zahlungserinnerungen", _ => action },
-            Note = documentIds.Count.ToString(CultureInfo.InvariantCulture) + " Beleg(e)"
+            Action = action switch { "ArchivePdf" => "PDF-Ablage", "Archive" => "HTML-Ablage", "Reminder" or "reminder" => "Zahlungserinnerungen", _ => action },
+            Note = string.IsNullOrWhiteSpace(note) ? ids.Count.ToString(CultureInfo.InvariantCulture) + " Beleg(e)" : note,
+            EmployeeId = employeeId,
+            DocumentIds = ids
         };
-        foreach (var id in documentIds)
+        foreach (var id in ids)
         {
             var document = Load().Documents.FirstOrDefault(x => x.Id == id);
             var item = new BatchRunItem { DocumentId = id, SourceNumber = document is null ? id.ToString() : $"{OutputDocumentType(document)} {document.Number}", Status = "OK" };
             try
             {
                 if (document is null) throw new InvalidOperationException("Beleg wurde nicht gefunden.");
-                item.Message = action switch
+                switch (action)
                 {
-                    "ArchivePdf" => Path.GetFileName(ArchiveDocumentPdf(id).FilePath),
-                    "Archive" => Path.GetFileName(ArchiveDocumentHtml(id).FilePath),
-                    "Reminder" => "Zahlungserinnerung " + CreatePaymentReminder(id, "Zahlungserinnerung", false).Number,
-                    _ => throw new InvalidOperationException("Unbekannte Sammelaktion.")
-                };
+                    case "ArchivePdf":
+                        item.Message = Path.GetFileName(ArchiveDocumentPdf(id).FilePath);
+                        break;
+                    case "Archive":
+                        item.Message = Path.GetFileName(ArchiveDocumentHtml(id).FilePath);
+                        break;
+                    case "Reminder" or "reminder":
+                        var reminder = CreatePaymentReminder(id, reminderType, false);
+                        item.ResultDocumentId = reminder.Id;
+                        item.Message = $"{reminder.Type} {reminder.Number} erstellt";
+                        break;
+                    default:
+                        throw new InvalidOperationException("Unbekannte Sammelaktion.");
+                }
             }
             catch (InvalidOperationException exception)
             {
