@@ -1,5 +1,6 @@
 using System.Text.Json;
 using Microsoft.AspNetCore.Authentication.Cookies;
+using ValteTix.Core;
 using ValteTix.Services;
 using ValteTix.Services.Storage;
 
@@ -10,6 +11,8 @@ builder.Services.AddSingleton(new JsonSerializerOptions(JsonSerializerDefaults.W
 builder.Services.AddSingleton<JsonDataStorageProvider>();
 builder.Services.AddSingleton<SqliteDataStorageProvider>();
 builder.Services.AddSingleton<EvtetecStore>();
+builder.Services.AddSingleton<IAppRepository>(services => services.GetRequiredService<EvtetecStore>());
+builder.Services.AddSingleton<ILegalPolicyService, LegalPolicyService>();
 builder.Services.AddSingleton<EmailService>();
 builder.Services.AddSingleton<AuditLogService>();
 builder.Services.AddSingleton<DatevExportService>();
@@ -30,6 +33,10 @@ builder.Services.AddAuthentication(CookieAuthenticationDefaults.AuthenticationSc
 builder.Services.AddAuthorization();
 
 var app = builder.Build();
+
+// Outside addresses the Settings page fetches from: settings pointing at this machine (stubs/outside).
+EvtetecSettings.DefaultGoBob11Url = app.Configuration["LegalTexts:Url"] ?? "";
+EvtetecSourceRepositorySettings.DefaultRepositoryUrl = app.Configuration["SourceRepository:Url"] ?? "";
 
 app.UseStaticFiles();
 app.UseRouting();

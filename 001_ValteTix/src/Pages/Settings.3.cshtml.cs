@@ -1,4 +1,6 @@
 using ValteTix.Core;
+using ValteTix.Models;
+using ValteTix.Services;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Mvc.RazorPages;
@@ -6,10 +8,15 @@ using Microsoft.AspNetCore.Mvc.RazorPages;
 namespace ValteTix.Pages;
 
 [Authorize(Roles = "Admin")]
-public class SettingsModel(IAppRepository repo, ILegalPolicyService legalPolicy) : PageModel
+public class SettingsModel(IAppRepository repo, ILegalPolicyService legalPolicy, EvtetecStore store, AppUpdateService updates, IConfiguration configuration) : PageModel
 {
     public SettingsData data { get; private set; } = new();
     public bool HasDatabase => repo.HasDatabase;
+    public string UpdateManifestUrl => configuration["Updates:ManifestUrl"] ?? "";
+    public UpdateDownloadProgress UpdateProgress => updates.CurrentDownloadProgress();
+    public bool IsSqlite => store.Provider == store.Sqlite;
+    public StorageStatus StorageStatus => store.Provider.GetStatus();
+    public StorageMigrationPreview StoragePreview => store.Provider.PreviewMigrationTo(IsSqlite ? store.Json.ProviderKey : store.Sqlite.ProviderKey);
 
     public void OnGet() => data = repo.GetSettingsData();
 
@@ -160,7 +167,7 @@ public class SettingsModel(IAppRepository repo, ILegalPolicyService legalPolicy)
         {
             NotificationSettings = new EvtetecNotificationSettings(
                 CheckboxValue(notificationsEnabled, true),
-                CheckboxValue(emailEnabled, true),
+                emailEnabled is null ? currentNotifications.EmailEnabled : CheckboxValue(emailEnabled, true), // not in the form: keep the stored value
                 repeatMinutes == EvtetecNotificationSettings.NoRepeat ? EvtetecNotificationSettings.NoRepeat : Math.Max(5, repeatMinutes),
                 currentNotifications.ShowMailNotifications,
                 currentNotifications.ShowChatNotifications,
@@ -198,8 +205,9 @@ public class SettingsModel(IAppRepository repo, ILegalPolicyService legalPolicy)
         return RedirectToPage(new { saved = "access-agreement" });
     }
 
-    public IActionResult OnPostDataProtection(string reportUnauthorizedAccess, string anonymizeIpAddress, string forwardToNoServices, string forwardToNoCountries)
+    public IActionResult OnPostDataProtection(string reportUnauthorizedAccess, string anonymizeIpAddress, string forwardToNoServices, string forwardToNoCountries, string requireOnLogin, string agreementText)
     {
+        OnPostAccessAgreement(requireOnLogin, agreementText);
         SettingsData next = repo.GetSettingsData() with
         {
             DataProtectionSettings = new EvtetecDataProtectionSettings(
@@ -492,10 +500,96 @@ public class SettingsModel(IAppRepository repo, ILegalPolicyService legalPolicy)
         return RedirectToPage(new { sourceSaved = "1" });
     }
 
+    public IActionResult OnPostUpdatePrerequisites(string sourceStandardConfirmed)
+    {
+        SettingsData current = repo.GetSettingsData();
+        repo.SaveSettingsData(current with { SourceRepository = current.SourceRepository with { StandardConfirmed = CheckboxValue(sourceStandardConfirmed, false) } });
+        repo.LogIssue("Info", nameof(Pages_Settings), "UpdatePrerequisitesConfirmed", "Programmstandard wurde bestätigt.");
+        return RedirectToPage(new { sourceSaved = "1" });
+    }
+
+    public IActionResult OnPostMail(IFormCollection form)
+    {
+        SaveMail(form);
+        return RedirectToPage(new { saved = "mail" });
+    }
+
+    public async Task<IActionResult> OnPostTestMailAsync(IFormCollection form, [FromServices] EmailService email)
+    {
+        MailSettings mail = SaveMail(form);
+        EmailSendResult result = await email.SendAsync(new EmailSendRequest(
+            form["testRecipient"].ToString(), "Testmail", "Diese Testmail bestätigt die E-Mail-Einstellungen.", "Testmail",
+            EvtetecStore.CurrentEmployeeId(store.Load(), Request), HttpContext.Connection.RemoteIpAddress?.ToString() ?? "",
+            BlindCopyRecipient: mail.BlindCopyEnabled ? mail.BlindCopyAddress : null,
+            RequestReadReceipt: mail.RequestReadReceiptByDefault, RequestDeliveryReceipt: mail.RequestDeliveryReceiptByDefault));
+        return RedirectToPage(new { saved = "mail", msg = result.Message });
+    }
+
+    public async Task<IActionResult> OnPostUpdateCheckAsync()
+    {
+        UpdateCheckResult result = await updates.CheckAsync(UpdateManifestUrl);
+        return RedirectToPage(new { msg = $"{result.Message} Installiert: {result.LocalVersion}, angeboten: {result.RemoteVersion?.ToString() ?? "-"}." });
+    }
+
+    public async Task<IActionResult> OnPostUpdateDownloadAsync()
+    {
+        UpdateDownloadResult result = await updates.DownloadUpdatePayloadAsync(UpdateManifestUrl);
+        return RedirectToPage(new { msg = result.Message });
+    }
+
+    public IActionResult OnPostUpdateInstall()
+    {
+        string payload = Directory.GetFiles(store.Paths.UpdatesRootPath, "*.zip").OrderByDescending(System.IO.File.GetLastWriteTime).FirstOrDefault() ?? "";
+        UpdateStartResult result = updates.StartUpdater(payload);
+        return RedirectToPage(new { msg = result.Message });
+    }
+
+    public IActionResult OnPostStorageBackup()
+    {
+        if (!IsSqlite)
+            return RedirectToPage(new { msg = "Eine Sicherungskopie der Datenbank gibt es nur für SQLite." });
+        string target = Path.Combine(store.Paths.BackupRootPath, $"a4w-data-{DateTime.Now:yyyyMMdd-HHmmss}.sqlite");
+        store.Sqlite.CreateBackupCopy(store.Sqlite.ResolveDatabasePath(new StorageSettings()), target);
+        repo.LogIssue("Info", nameof(Pages_Settings), "SqliteBackupCopy", "Sicherungskopie erstellt: " + target);
+        return RedirectToPage(new { msg = "Sicherungskopie erstellt: " + target });
+    }
+
+    // The mail section's fields into the MailSettings EmailService reads; an empty password field
+    // keeps the stored password, a new one is kept encrypted only.
+    private MailSettings SaveMail(IFormCollection form)
+    {
+        SettingsData current = repo.GetSettingsData();
+        MailSettings mail = current.Mail;
+        mail.Enabled = CheckboxValue(form["mailEnabled"], false);
+        mail.SmtpHost = form["smtpHost"].ToString().Trim();
+        mail.SmtpPort = int.TryParse(form["smtpPort"], out int port) ? port : mail.SmtpPort;
+        mail.SecurityMode = form["securityMode"].ToString();
+        mail.UseStartTls = CheckboxValue(form["useStartTls"], true);
+        mail.AllowInvalidCertificate = CheckboxValue(form["allowInvalidCertificate"], false);
+        mail.UserName = form["userName"].ToString().Trim();
+        if (!string.IsNullOrEmpty(form["password"]))
+            mail.PasswordEncrypted = store.EncryptSecret(form["password"].ToString());
+        mail.FromAddress = form["fromAddress"].ToString().Trim();
+        mail.FromName = form["fromName"].ToString().Trim();
+        mail.DocumentEmailSubjectTemplate = form["documentEmailSubjectTemplate"].ToString();
+        mail.DocumentEmailBodyTemplate = form["documentEmailBodyTemplate"].ToString();
+        mail.BlindCopyEnabled = CheckboxValue(form["blindCopyEnabled"], false);
+        mail.BlindCopyAddress = form["blindCopyAddress"].ToString();
+        mail.RequestReadReceiptByDefault = CheckboxValue(form["requestReadReceiptByDefault"], false);
+        mail.RequestDeliveryReceiptByDefault = CheckboxValue(form["requestDeliveryReceiptByDefault"], false);
+        mail.MaxMailsPerHour = int.TryParse(form["maxMailsPerHour"], out int perHour) ? perHour : mail.MaxMailsPerHour;
+        mail.LogRetentionMonths = int.TryParse(form["mailLogRetentionMonths"], out int months) ? months : mail.LogRetentionMonths;
+        mail.MaxLogEntries = int.TryParse(form["maxMailLogEntries"], out int entries) ? entries : mail.MaxLogEntries;
+        repo.SaveSettingsData(current);
+        return mail;
+    }
+
+    // An unchecked checkbox posts no value, so no value is off; defaultValue only names the box's
+    // default, which the settings records carry.
     private static bool CheckboxValue(string? value, bool defaultValue)
     {
         if (string.IsNullOrWhiteSpace(value))
-            return defaultValue;
+            return false;
 
         return string.Equals(value, "true", StringComparison.OrdinalIgnoreCase)
                || string.Equals(value, "on", StringComparison.OrdinalIgnoreCase)
