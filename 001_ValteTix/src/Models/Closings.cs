@@ -14,7 +14,8 @@ public sealed partial class Tenant
 
 public sealed partial class CompanySettings
 {
-    public string SmallBusinessNote { get; set; } = "";
+    /// <summary>The small-business tax note of the settings page (CommercialSettings.SmallBusinessTaxNote).</summary>
+    public string SmallBusinessNote { get; set; } = ValteTix.Core.EvtetecCommercialSettings.DefaultSmallBusinessTaxNote;
 }
 
 /// <summary>

@@ -138,7 +138,7 @@ public sealed partial class EvtetecStore
         }
         html.AppendLine("</tbody></table>");
         html.AppendLine($"<p class=\"num\">Netto: {M(totals.Net)}<br>MwSt.: {M(totals.Vat)}<br><strong>Gesamt: {M(totals.Gross)}</strong></p>");
-        if (small) html.AppendLine("<p>Gemäß § 19 UStG wird keine Umsatzsteuer berechnet.</p>");
+        if (small) html.AppendLine($"<p>{H(string.IsNullOrWhiteSpace(tenant?.SmallBusinessNote) ? data.Company.SmallBusinessNote : tenant.SmallBusinessNote)}</p>");
         if (!string.IsNullOrWhiteSpace(document.PaymentTerms.Text)) html.AppendLine($"<p>{H(document.PaymentTerms.Text)}</p>");
         html.AppendLine($"<p class=\"small\">{H(tenant?.BankName ?? data.Company.BankName)} · IBAN {H(tenant?.Iban ?? data.Company.Iban)} · BIC {H(tenant?.Bic ?? data.Company.Bic)}</p>");
         html.AppendLine("</body></html>");
