@@ -18,6 +18,9 @@ builder.Services.AddSingleton<GoBDExportService>();
 builder.Services.AddSingleton<EInvoiceExportService>();
 builder.Services.AddSingleton<AppUpdateService>();
 builder.Services.AddSingleton<LicenseService>();
+builder.Services.AddHttpContextAccessor();
+builder.Services.AddSingleton<IDbConnectionFactory, DbConnectionFactory>();
+builder.Services.AddSingleton<IDocumentPdfService, DocumentPdfService>();
 
 builder.Services.AddRazorPages();
 builder.Services.AddDistributedMemoryCache();

@@ -33,6 +33,8 @@ public class DocumentCreateModel : PageModel
 
     public void OnGet(string type, string? clientName)
     {
+        // The links on /Documents send the type as the program spells it ("Rechnung").
+        type = type?.ToLowerInvariant() ?? "";
         // Any type outside this list falls back to "angebot", so the label switch below never
         // reaches its default branch. This only shapes the form; the POST handler uses doc_type
         // exactly as submitted.
@@ -178,7 +180,7 @@ public class DocumentCreateModel : PageModel
         // The redirect uses the DocumentId returned by the PDF service, not docId from the insert
         // above. The payload passes positions with their TaxAmount and Total as the model computes
         // them.
-        return RedirectToPage("/DocumentView", new { id = (int)(await _pdf.CreateDocumentAsync(System.Text.Json.JsonSerializer.Serialize(new { owner, docNumber, doc_type, client_name, client_company, client_street, client_city, client_email, our_reference, payment_terms, notes, positions = positions.Select(p => new { p.PositionType, p.Description, p.Quantity, p.Unit, p.UnitPrice, p.TaxRate, p.TaxAmount, p.Total }).ToList(), Total = total, SubTotal = subtotal, TaxAmount = taxTotal }))).DocumentId });
+        return RedirectToPage("/DocumentView", new { id = (await _pdf.CreateDocumentAsync(System.Text.Json.JsonSerializer.Serialize(new { owner, docNumber, doc_type, client_name, client_company, client_street, client_city, client_email, our_reference, payment_terms, notes, positions = positions.Select(p => new { p.PositionType, p.Description, p.Quantity, p.Unit, p.UnitPrice, p.TaxRate, p.TaxAmount, p.Total }).ToList(), Total = total, SubTotal = subtotal, TaxAmount = taxTotal }))).DocumentId });
     }
 
     private async static Task<string?> GenerateDocNumber(Microsoft.Data.Sqlite.SqliteConnection conn, string userId, string docType)
