@@ -17,6 +17,9 @@ builder.Services.AddSingleton<GoBDExportService>();
 builder.Services.AddSingleton<EInvoiceExportService>();
 builder.Services.AddSingleton<AppUpdateService>();
 builder.Services.AddSingleton<LicenseService>();
+builder.Services.AddSingleton<PdfService>();
+builder.Services.AddSingleton<TenantConfigService>();
+builder.Services.AddSingleton<TimingXmlService>();
 
 builder.Services.AddRazorPages();
 builder.Services.AddDistributedMemoryCache();
