@@ -24,6 +24,9 @@ builder.Services.AddSingleton<LicenseService>();
 builder.Services.AddHttpContextAccessor();
 builder.Services.AddSingleton<IDbConnectionFactory, DbConnectionFactory>();
 builder.Services.AddSingleton<IDocumentPdfService, DocumentPdfService>();
+builder.Services.AddSingleton<PdfService>();
+builder.Services.AddSingleton<TenantConfigService>();
+builder.Services.AddSingleton<TimingXmlService>();
 
 builder.Services.AddRazorPages();
 builder.Services.AddDistributedMemoryCache();

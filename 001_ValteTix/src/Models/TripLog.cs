@@ -61,17 +61,3 @@ public sealed partial class TripGeoPoint
     public decimal? Longitude { get; set; }
     public decimal? AccuracyMeters { get; set; }
 }
-
-public sealed partial class Project
-{
-    public List<WorkEntry> Entries { get; set; } = new();
-}
-
-/// <summary>
-/// A work entry (Einsatz) of a project; trips may point to one.
-/// </summary>
-public sealed partial class WorkEntry
-{
-    public Guid Id { get; set; } = Guid.NewGuid();
-    public DateTime CreatedAt { get; set; } = DateTime.Now;
-}

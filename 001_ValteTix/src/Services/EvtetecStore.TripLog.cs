@@ -1,4 +1,3 @@
-using System.Globalization;
 using ValteTix.Models;
 
 namespace ValteTix.Services;
@@ -6,8 +5,9 @@ namespace ValteTix.Services;
 public sealed partial class EvtetecStore
 {
     /// <summary>
-    /// The short label of a work entry in lists and exports: its date and time, e.g. "03.05.2024 14:30".
+    /// The short label of a work entry (a project position) in lists and exports: when it was
+    /// recorded and its text.
     /// </summary>
     public static string FormatWorkEntryLabel(WorkEntry entry)
-        => entry.CreatedAt.ToString("dd.MM.yyyy HH:mm", CultureInfo.GetCultureInfo("de-DE"));
+        => string.Join(" · ", new[] { entry.RecordedTimestamp, entry.Text }.Where(x => !string.IsNullOrWhiteSpace(x)));
 }
