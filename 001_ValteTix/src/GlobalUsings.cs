@@ -8,3 +8,4 @@ global using ArticleItem = ValteTix.Models.Article;
 global using TimeEntryItem = ValteTix.Models.WorkEntry;
 global using SmtpService = ValteTix.Services.EmailService;
 global using OrderXInvoiceXmlService = ValteTix.Services.EInvoiceExportService;
+global using PortalDataStore = ValteTix.Services.EvtetecStore;

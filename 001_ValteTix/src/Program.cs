@@ -27,6 +27,10 @@ builder.Services.AddSingleton<IDocumentPdfService, DocumentPdfService>();
 builder.Services.AddSingleton<PdfService>();
 builder.Services.AddSingleton<TenantConfigService>();
 builder.Services.AddSingleton<TimingXmlService>();
+builder.Services.AddSingleton<DatabaseInitializer>();
+builder.Services.AddSingleton<NativeDatabaseService>();
+builder.Services.AddSingleton<LocalFileService>();
+builder.Services.AddSingleton<SalesFlowService>();
 
 builder.Services.AddRazorPages();
 builder.Services.AddDistributedMemoryCache();

@@ -6,7 +6,7 @@ using Microsoft.AspNetCore.Mvc.RazorPages;
 namespace ValteTix.Pages
 {
     [Authorize]
-    internal sealed partial class Pages_DocumentEdit : Page
+    partial class DocumentEditModel : PageModel
     {
         private bool IsAjaxRequest()
         {

@@ -5,7 +5,7 @@ using Microsoft.AspNetCore.Mvc.RazorPages;
 namespace ValteTix.Pages;
 
 [Authorize]
-internal sealed partial class Pages_DocumentEdit : Page
+partial class DocumentEditModel : PageModel
 {
     /// <summary>
     /// Null yields ""; 2.50 gives "2.5", 1.23456 gives "1.235", always with '.'.
