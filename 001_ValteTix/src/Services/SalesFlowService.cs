@@ -1,8 +1,0 @@
-namespace ValteTix.Services;
-
-/// <summary>
-/// Taken by /DocumentEdit's constructor; no caller uses a member of it.
-/// </summary>
-public sealed class SalesFlowService
-{
-}
