@@ -4,6 +4,6 @@ internal static class ApplicationConfiguration
     {
         System.Windows.Forms.Application.EnableVisualStyles();
         System.Windows.Forms.Application.SetCompatibleTextRenderingDefault(false);
-        System.Windows.Forms.Application.SetHighDpiMode(System.Windows.Forms.HighDpiMode.SystemAware);
+        // net48 has no Application.SetHighDpiMode (and no HighDpiMode): the process stays DPI-unaware.
     }
 }

@@ -65,7 +65,7 @@ internal static class Program
             Log(logPath, $"Programmdateien-Backup erstellt: {backupPath}");
 
             progress.SetStatus("Update-Dateien werden entpackt...", 45);
-            ZipFile.ExtractToDirectory(payloadPath, extractRoot, true);
+            ZipFile.ExtractToDirectory(payloadPath, extractRoot); // extractRoot is new: nothing to overwrite (net48 has no overwrite overload)
             Log(logPath, $"Payload entpackt: {extractRoot}");
 
             progress.SetStatus("Dateien werden aktualisiert...", 60);
@@ -178,7 +178,7 @@ internal static class Program
             }
             catch (Exception ex)
             {
-                Log(logPath, $"Prozess konnte nicht beendet werden ({process.ProcessName}, {process.Id}): {ex.Message}");
+                Log(logPath, $"Prozess konnte nicht beendet werden ({process.Id}): {ex.Message}"); // ProcessName throws once the process has exited
             }
             finally
             {
@@ -323,7 +323,7 @@ internal static class Program
         try
         {
             Log(logPath, $"Rollback wird versucht: {backupPath}");
-            ZipFile.ExtractToDirectory(backupPath, extractRoot, true);
+            ZipFile.ExtractToDirectory(backupPath, extractRoot); // extractRoot is new: nothing to overwrite
             CopyDirectory(extractRoot, targetPath, NullUpdateProgress.Instance);
             Log(logPath, "Rollback aus Programmdateien-Backup abgeschlossen.");
         }
