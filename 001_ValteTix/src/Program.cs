@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Text.Json;
 using Microsoft.AspNetCore.Authentication.Cookies;
 using ValteTix.Core;
@@ -5,6 +6,9 @@ using ValteTix.Services;
 using ValteTix.Services.Storage;
 
 var builder = WebApplication.CreateBuilder(args);
+
+// The forms write numbers in the invariant culture; model binding reads them in the current culture.
+CultureInfo.DefaultThreadCurrentCulture = CultureInfo.DefaultThreadCurrentUICulture = CultureInfo.InvariantCulture;
 
 builder.Services.AddSingleton<AppPaths>();
 builder.Services.AddSingleton(new JsonSerializerOptions(JsonSerializerDefaults.Web) { WriteIndented = true });

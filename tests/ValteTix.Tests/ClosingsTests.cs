@@ -106,6 +106,20 @@ public class ClosingsTests
     }
 
     [Fact]
+    public async Task Closing_saved_from_a_chosen_tenants_preview_belongs_to_that_tenant()
+    {
+        using var app = new TestApp();
+        var tenant = new Tenant { Name = "Nord" };
+        var client = await app.SignedInClient();
+        app.Seed(data => { Seed(data); data.Tenants.Add(tenant); data.Documents.ForEach(x => x.TenantId = tenant.Id); });
+
+        await TestApp.PostFormAsync(client, "/Closings?handler=Save",
+            new() { ["type"] = "month", ["date"] = "2026-03-01", ["month"] = "3", ["year"] = "2026" }, $"{MonthPage}&tenantId={tenant.Id}");
+
+        Assert.Equal(tenant.Id, SavedSnapshots(app).Single().TenantId);
+    }
+
+    [Fact]
     public async Task Saved_closing_is_listed_with_its_details_and_downloads()
     {
         using var app = new TestApp();
@@ -138,7 +152,7 @@ public class ClosingsTests
         await Save(client, 3, "&tenantId=" + other.Id);
         var id = SavedSnapshots(app).Single().Id;
 
-        await TestApp.PostFormAsync(client, "/Closings?handler=Archive", new() { ["id"] = id.ToString() }, MonthPage);
+        await TestApp.PostFormAsync(client, "/Closings?handler=Archive", new() { ["id"] = id.ToString() }, MonthPage + "&tenantId=" + own.Id);
         var refused = SavedSnapshots(app).Single().Status;
         await TestApp.PostFormAsync(client, "/Closings?handler=Archive&tenantId=" + other.Id, new() { ["id"] = id.ToString() }, MonthPage);
 

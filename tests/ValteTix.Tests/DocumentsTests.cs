@@ -280,4 +280,31 @@ public class DocumentsTests
 
         Assert.Equal("RE-1001", Assert.Single(app.Store.Load().Documents).Number);
     }
+
+    [Fact]
+    public async Task Customer_and_project_links_open_that_customer_in_its_tenant_and_that_project()
+    {
+        using var app = new TestApp();
+        Document invoice = null!;
+        var project = new Project { Name = "Umbau Halle" };
+        app.Seed(data =>
+        {
+            var tenant = new Tenant { Name = "Nord" };
+            (var customer, invoice) = ServiceTests.SeedInvoice(data);
+            customer.TenantId = invoice.TenantId = tenant.Id;
+            invoice.ProjectId = project.Id;
+            data.Tenants.Add(tenant);
+            data.Projects.Add(project);
+        });
+        var client = await app.SignedInClient();
+
+        var page = await client.GetStringAsync($"/Documents?selected={invoice.Id}&customerId={invoice.CustomerId}");
+        var links = System.Text.RegularExpressions.Regex.Matches(page, "<a [^>]*href=\"([^\"]*)\"[^>]*>(Kunde AG|Kunde öffnen|Kunde bearbeiten|Zurück zum Kunden|Projekt: Umbau Halle)</a>")
+            .Select(x => (Href: WebUtility.HtmlDecode(x.Groups[1].Value), Text: x.Groups[2].Value)).ToList();
+
+        Assert.Contains(links, x => x.Text == "Kunde bearbeiten");
+        foreach (var link in links.Where(x => !x.Text.StartsWith("Projekt")))
+            Assert.Contains("<h2>Kunde bearbeiten</h2>", await client.GetStringAsync(link.Href));
+        Assert.Contains("Umbau Halle", await client.GetStringAsync(Assert.Single(links, x => x.Text.StartsWith("Projekt")).Href));
+    }
 }

@@ -81,6 +81,24 @@ public class OrganizationTests
     }
 
     [Fact]
+    public async Task Bulk_change_made_on_a_chosen_tenants_page_stays_with_that_tenant()
+    {
+        using var app = new TestApp();
+        Tenant north = new() { Name = "Nord" }, south = new() { Name = "Sued" };
+        Supplier own = new() { Name = "Nordholz", City = "Kiel", TenantId = north.Id }, foreign = new() { Name = "Suedholz", City = "Kiel", TenantId = south.Id };
+        app.Seed(data => { data.Tenants.AddRange([north, south]); data.Suppliers.AddRange([own, foreign]); });
+        var client = await app.SignedInClient();
+
+        await TestApp.PostFormAsync(client, "/Organization?handler=ApplySuppliers", new()
+        {
+            ["supplierCity"] = "Kiel", ["selectionMode"] = "filter", ["countryMode"] = "set", ["countryText"] = "Dänemark"
+        }, $"/Organization?tab=suppliers&tenantId={north.Id}&supplierCity=Kiel");
+
+        var data = app.Store.Load();
+        Assert.Equal(("Dänemark", "Deutschland"), (data.Suppliers.Single(x => x.Id == own.Id).Country, data.Suppliers.Single(x => x.Id == foreign.Id).Country));
+    }
+
+    [Fact]
     public async Task Reminder_batch_creates_the_reminder_for_the_ticked_overdue_invoice_and_records_the_run()
     {
         using var app = new TestApp();

@@ -129,3 +129,36 @@ public class PaymentsTests
         Assert.DoesNotContain(data.Documents, x => x.SourceDocumentId == notDue.Id);
     }
 }
+
+/// <summary>Runs alone: it gives the process the culture of a German server.</summary>
+[CollectionDefinition(nameof(GermanServerTests), DisableParallelization = true)]
+[Collection(nameof(GermanServerTests))]
+public class GermanServerTests
+{
+    [Fact]
+    public async Task Pre_filled_payment_amount_books_the_open_amount_on_a_german_server()
+    {
+        var serverCulture = System.Globalization.CultureInfo.DefaultThreadCurrentCulture;
+        System.Globalization.CultureInfo.DefaultThreadCurrentCulture = System.Globalization.CultureInfo.GetCultureInfo("de-DE");
+        try
+        {
+            using var app = new TestApp();
+            var invoice = new Document { Type = "Rechnung", Number = "RE-1", Status = "Offen", Items = { new DocumentItem { Text = "Beratung", Quantity = 1, NetPrice = 60m, VatRate = 19 } } };
+            app.Seed(data => data.Documents.Add(invoice));
+            var client = await app.SignedInClient();
+
+            var page = await client.GetStringAsync($"/Payments?id={invoice.Id}");
+            var amount = System.Text.RegularExpressions.Regex.Match(page, "name=\"Amount\" value=\"([^\"]*)\"").Groups[1].Value;
+            await TestApp.PostFormAsync(client, "/Payments?handler=PostPayment", new()
+            {
+                ["DocumentId"] = invoice.Id.ToString(), ["Date"] = "2026-12-01", ["Method"] = "Überweisung", ["Account"] = "Bank", ["Amount"] = amount
+            }, $"/Payments?id={invoice.Id}");
+
+            Assert.Equal(71.40m, app.Store.Load().Payments.Single().Amount);
+        }
+        finally
+        {
+            System.Globalization.CultureInfo.DefaultThreadCurrentCulture = serverCulture;
+        }
+    }
+}

@@ -1,3 +1,4 @@
+using System.Text.RegularExpressions;
 using System.Net;
 using ValteTix.Models;
 
@@ -97,13 +98,17 @@ public class ReportsTests
     }
 
     [Fact]
-    public async Task Login_time_is_recorded_per_session_and_closed_at_sign_out()
+    public async Task Login_time_is_recorded_per_session_and_closed_by_the_layouts_sign_out()
     {
         using var app = new TestApp();
         var client = await app.SignedInClient();
 
-        await TestApp.PostFormAsync(client, "/Login?handler=Logout", new(), "/Reports");
+        var form = Regex.Match(await client.GetStringAsync("/Reports"), "<form [^>]*action=\"([^\"]*)\"[^>]*><button type=\"submit\">Abmelden</button>(.*?)</form>");
+        var fields = Regex.Matches(form.Groups[2].Value, "name=\"([^\"]+)\" type=\"hidden\" value=\"([^\"]*)\"").ToDictionary(x => x.Groups[1].Value, x => x.Groups[2].Value);
+        var signOut = await client.PostAsync(WebUtility.HtmlDecode(form.Groups[1].Value), new FormUrlEncodedContent(fields));
 
+        Assert.Equal("/Login", signOut.Headers.Location?.OriginalString);
+        Assert.Contains("/Login?ReturnUrl", (await client.GetAsync("/Reports")).Headers.Location!.OriginalString);
         var session = Assert.Single(app.Store.Load().LoginSessions);
         Assert.Equal("admin", session.LoginName);
         Assert.NotNull(session.LogoutAt);

@@ -126,6 +126,16 @@ public class TripLogTests
     }
 
     [Fact]
+    public async Task Visitor_who_is_not_signed_in_is_sent_to_login()
+    {
+        using var app = new TestApp();
+
+        var response = await app.Client().GetAsync("/TripLog");
+
+        Assert.Contains("/Login?ReturnUrl=%2FTripLog", response.Headers.Location!.OriginalString);
+    }
+
+    [Fact]
     public async Task Page_shows_only_the_own_unfinished_trips_as_open()
     {
         using var app = new TestApp();

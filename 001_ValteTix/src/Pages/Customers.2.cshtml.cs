@@ -42,12 +42,13 @@ namespace ValteTix.Pages
         public List<CustomerRevision> RevisionHistory { get; private set; } = new();
 
         /// <summary>
-        /// "edit" opens a customer of the tenant with its photos and revisions; "documentId" selects
-        /// the customer of a document.
+        /// "edit" (also "selected" and "id", as the document list links) opens a customer, in its own
+        /// tenant, with its photos and revisions; "documentId" selects the customer of a document.
         /// </summary>
-        public void OnGet(string? search, Guid? edit, Guid? documentId, string? communicationKind, string? communicationStatus)
+        public void OnGet(string? search, Guid? edit, Guid? documentId, string? communicationKind, string? communicationStatus, Guid? selected, Guid? id)
         {
-            TenantId = CurrentTenantId;
+            edit ??= selected ?? id;
+            TenantId = State.Customers.FirstOrDefault(x => x.Id == edit)?.TenantId ?? CurrentTenantId;
             SelectedTenant = EvtetecStore.FindTenant(State, TenantId);
             CurrentSearch = search?.Trim() ?? "";
             CommunicationKind = communicationKind ?? "";

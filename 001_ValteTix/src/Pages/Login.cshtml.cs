@@ -64,6 +64,7 @@ public class LoginModel(IConfiguration configuration, EvtetecStore store) : Page
             session.LogoutAt = DateTime.Now;
             store.Save(data);
         }
+        HttpContext.Session.Clear();
         await HttpContext.SignOutAsync(CookieAuthenticationDefaults.AuthenticationScheme);
         return RedirectToPage("/Login");
     }

@@ -1,5 +1,6 @@
 using ValteTix.Models;
 using ValteTix.Services;
+using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Mvc.RazorPages;
 using System.Net.Http.Headers;
@@ -8,6 +9,7 @@ using System.Text.Json;
 
 namespace ValteTix.Pages;
 
+[Authorize]
 public sealed partial class TripLogModel : PageModel
 {
     private static readonly HttpClient ReverseGeocodingHttpClient = new() { Timeout = TimeSpan.FromSeconds(10) };

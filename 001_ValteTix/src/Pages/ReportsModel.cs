@@ -152,7 +152,7 @@ public partial class ReportsModel
         string M(decimal value) => EvtetecStore.Money(data, value, tenantId);
         var html = new StringBuilder("<!DOCTYPE html><html lang=\"de\"><head><meta charset=\"utf-8\"><style>body{font-family:Arial,sans-serif;font-size:10pt}table{width:100%;border-collapse:collapse}td,th{border-bottom:1px solid #ccc;padding:3px;text-align:left}</style></head><body>");
         html.Append($"<h1>Bericht {from.ToString("dd.MM.yyyy", De)} bis {to.ToString("dd.MM.yyyy", De)}</h1><p>{H(EvtetecStore.TenantName(data, tenantId))}</p>");
-        html.Append($"<p>Umsatz: {M(report.Revenue)} · Zahlungen: {M(report.PaymentTotal)} · Offen: {M(report.OpenTotal)} · Rechnungen: {report.InvoiceCount} · Überfällig: {report.OverdueInvoices} · Mahnungen: {report.ReminderCount} · {H(report.CompareLabel)}: {report.ChangeRate:P0}</p>");
+        html.Append($"<p>Umsatz: {M(report.Revenue)} · Zahlungen: {M(report.PaymentTotal)} · Offen: {M(report.OpenTotal)} · Rechnungen: {report.InvoiceCount} · Überfällig: {report.OverdueInvoices} · Mahnungen: {report.ReminderCount} · {H(report.CompareLabel)}: {report.ChangeRate.ToString("+0.0 %;-0.0 %;0.0 %", De)}</p>");
         html.Append("<table><tr><th>Datum</th><th>Nummer</th><th>Kunde</th><th>Status</th><th>Brutto</th><th>Bezahlt</th><th>Offen</th></tr>");
         foreach (var row in report.Rows)
             html.Append($"<tr><td>{row.Date.ToString("dd.MM.yyyy", De)}</td><td>{H(row.Number)}</td><td>{H(row.CustomerName)}</td><td>{H(row.Status)}</td><td>{M(row.Gross)}</td><td>{M(row.Paid)}</td><td>{M(row.Open)}</td></tr>");

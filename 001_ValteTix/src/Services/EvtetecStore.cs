@@ -61,12 +61,15 @@ public sealed partial class EvtetecStore
     }
 
     /// <summary>
-    /// The tenant the request works in: a "tenantId" in the query wins, then the data set's active
-    /// tenant, then the signed-in employee's own tenant.
+    /// The tenant the request works in: a "tenantId" in the query wins and is kept in the session, so
+    /// that the page's own links and posts stay with it; then the data set's active tenant, then the
+    /// signed-in employee's own tenant.
     /// </summary>
     public static Guid? CurrentTenantId(EvtetecData data, HttpRequest request)
     {
-        if (Guid.TryParse(request.Query["tenantId"].FirstOrDefault(), out var queried) && data.Tenants.Any(x => x.Id == queried))
+        if (request.Query.TryGetValue("tenantId", out var chosen))
+            request.HttpContext.Session.SetString("evtetec_tenantid", chosen.ToString());
+        if (Guid.TryParse(request.HttpContext.Session.GetString("evtetec_tenantid"), out var queried) && data.Tenants.Any(x => x.Id == queried))
             return queried;
         if (data.ActiveTenantId is { } active && data.Tenants.Any(x => x.Id == active))
             return active;
