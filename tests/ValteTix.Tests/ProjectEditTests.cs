@@ -62,7 +62,7 @@ public class ProjectEditTests
         Assert.Equal("in Arbeit", app.Store.Load().Projects[0].Status);
         var response = await Post(client, project.Id, "DeleteProject", new());
 
-        Assert.Equal("/", response.Headers.Location!.OriginalString);
+        Assert.Equal("/Projects", response.Headers.Location!.OriginalString);
         Assert.Empty(app.Store.Load().Projects);
     }
 
@@ -104,6 +104,59 @@ public class ProjectEditTests
         Assert.Equal(["Kabel", "A2", "C", "A2"], Texts(app.Store.Load().Projects[0]));
         page = await client.GetStringAsync($"/ProjectEdit/{project.Id}");
         Assert.True(page.IndexOf(">Kabel<") < page.IndexOf(">A2<"));
+    }
+
+    [Fact]
+    public async Task An_edited_position_keeps_its_article()
+    {
+        using var app = new TestApp();
+        var article = new Article { Number = "K-1", Name = "Kabel" };
+        var project = app.Seed(data => { SeedProject(data).Project.Entries[0].ArticleId = article.Id; data.Articles.Add(article); }).Projects[0];
+        var client = await app.SignedInClient();
+
+        var page = await client.GetStringAsync($"/ProjectEdit/{project.Id}");
+        Assert.Contains("setField(form, 'articleId', d.articleId);", page);
+        var articleId = System.Text.RegularExpressions.Regex.Match(page, $"data-id=\"{project.Entries[0].Id}\"[^>]*data-article-id=\"([^\"]*)\"").Groups[1].Value;
+        await Post(client, project.Id, "UpdatePosition", new() { ["entryId"] = project.Entries[0].Id.ToString(), ["projectId"] = project.Id.ToString(), ["articleId"] = articleId, ["name"] = "A2", ["quantity"] = "2", ["netPrice"] = "50", ["vatRate"] = "19", ["positionType"] = "Arbeitszeit" });
+
+        Assert.Equal(article.Id, app.Store.Load().Projects[0].Entries.Single(x => x.Text == "A2").ArticleId);
+    }
+
+    [Fact]
+    public async Task A_position_added_to_a_new_project_saves_the_project_first_with_its_customer()
+    {
+        using var app = new TestApp();
+        var customer = app.Seed(data => ServiceTests.SeedInvoice(data)).Customers[0];
+        var client = await app.SignedInClient();
+        var id = Guid.NewGuid();
+
+        var page = await client.GetStringAsync($"/ProjectEdit/{id}?customerId={customer.Id}");
+        Assert.Matches("id=\"editor-form\"[^>]*onsubmit=\"return SaveProjectBeforeAction\\(this.submit.bind\\(this\\)\\);\"", page);
+        await TestApp.PostFormAsync(client, $"/ProjectEdit/{id}?handler=SaveProject", new() { ["id"] = id.ToString(), ["customerId"] = customer.Id.ToString(), ["name"] = "", ["status"] = "in Arbeit" }, $"/ProjectEdit/{id}?customerId={customer.Id}");
+        await Post(client, id, "AddPosition", new() { ["projectId"] = id.ToString(), ["text"] = "Kabel", ["quantity"] = "1", ["netPrice"] = "5", ["vatRate"] = "19", ["positionType"] = "Material" });
+
+        var saved = app.Store.Load().Projects.Single();
+        Assert.Equal((customer.Id, "Kabel", (Guid?)customer.Id), (saved.CustomerId!.Value, saved.Entries.Single().Text, saved.Entries.Single().CustomerId));
+    }
+
+    [Fact]
+    public async Task Projects_lists_the_projects_of_the_chosen_customer_and_opens_each_or_a_new_one()
+    {
+        using var app = new TestApp();
+        var other = new Project { Name = "Garten", ProjectNumber = "P-" + Year + "-0009", Status = "Abgeschlossen" };
+        var seeded = app.Seed(data => { SeedProject(data); data.Projects.Add(other); });
+        var (customer, project) = (seeded.Customers[0], seeded.Projects[0]);
+        var client = await app.SignedInClient();
+
+        var all = await client.GetStringAsync("/Projects");
+        var own = await client.GetStringAsync($"/Projects?customerId={customer.Id}");
+
+        Assert.Contains($"href=\"/ProjectEdit/{project.Id}\">P-{Year}-0007</a>", all);
+        Assert.Contains($"href=\"/ProjectEdit/{other.Id}\">P-{Year}-0009</a>", all);
+        Assert.Contains("<td>Kunde AG</td>", own);
+        Assert.DoesNotContain("Garten", own);
+        var start = System.Text.RegularExpressions.Regex.Match(own, "href=\"(/ProjectEdit/[0-9a-f-]{36}\\?customerId=[0-9a-f-]{36})\">Neues Projekt").Groups[1].Value;
+        Assert.Contains("Kunde AG", await client.GetStringAsync(start));
     }
 
     [Fact]

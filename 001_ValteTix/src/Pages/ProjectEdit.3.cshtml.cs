@@ -42,10 +42,12 @@ public class ProjectEditModel : PageModel
 
     /// <summary>
     /// The project the route names with the entry the query names; an id that is not saved yet opens
-    /// a new project (for the customer the query names), which "Speichern" creates.
+    /// a new project (for the customer the query names), which "Speichern" creates. Without an id it leads to the list.
     /// </summary>
     public IActionResult OnGet(Guid id, Guid? entryId, Guid? customerId)
     {
+        if (id == Guid.Empty)
+            return RedirectToPage("Projects");
         Data = _repository.GetData();
         Project = Data.Projects.FirstOrDefault(x => x.Id == id) ?? new ProjectItem
         {
@@ -97,7 +99,7 @@ public class ProjectEditModel : PageModel
     public async Task<IActionResult> OnPostDeleteProjectAsync(Guid id)
     {
         await _repository.DeleteProjectAsync(id);
-        return Redirect("/");
+        return RedirectToPage("Projects");
     }
 
     public async Task<IActionResult> OnPostReopenOrderAsync(Guid id)
