@@ -115,6 +115,20 @@ public class TripLogTests
     }
 
     [Fact]
+    public async Task An_edited_trips_distance_follows_its_odometer()
+    {
+        using var app = new TestApp();
+        var (client, _, trip) = await OpenTrip(app);
+        app.Seed(data => { data.TripLog[0].EndOdometer = 142; data.TripLog[0].DistanceKm = 42; });
+        var form = await client.GetStringAsync($"/TripLog?focusTripId={trip.Id}");
+        var distance = System.Text.RegularExpressions.Regex.Match(form, "Strecke km <input name=\"distanceKm\" type=\"number\" step=\"0.1\"(?: value=\"([^\"]*)\")?").Groups[1].Value;
+
+        await Post(client, "SaveTrip", new() { ["id"] = trip.Id.ToString(), ["startOdometer"] = "100", ["endOdometer"] = "150", ["distanceKm"] = distance });
+
+        Assert.Equal(50m, app.Store.Load().TripLog.Single().DistanceKm);
+    }
+
+    [Fact]
     public async Task Delete_removes_the_trip()
     {
         using var app = new TestApp();
