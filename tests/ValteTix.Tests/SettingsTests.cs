@@ -56,6 +56,19 @@ public class SettingsTests
     }
 
     [Fact]
+    public async Task The_reverse_geocoding_choice_is_saved_with_its_section()
+    {
+        using var app = new TestApp();
+        var client = await app.SignedInClient();
+
+        Assert.Contains("<option value=\"OpenStreetMap\">OpenStreetMap / Nominatim</option>", await client.GetStringAsync("/Settings"));
+        await Post(client, "AdvancedFeatures", new() { ["tripLogReverseGeocodingProvider"] = "OpenStreetMap" });
+
+        Assert.Equal("OpenStreetMap", app.Store.Load().AdvancedFeatures.TripLogReverseGeocodingProvider);
+        Assert.Contains("<option value=\"OpenStreetMap\" selected=\"selected\">", await client.GetStringAsync("/Settings"));
+    }
+
+    [Fact]
     public async Task Network_form_saves_the_access_agreement_and_confirms_the_program_standard()
     {
         using var app = new TestApp();

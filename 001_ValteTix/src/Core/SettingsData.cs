@@ -6,8 +6,8 @@ namespace ValteTix.Core;
 /// <summary>
 /// The Settings page's view of the one data set: EvtetecStore.GetSettingsData maps it from
 /// EvtetecData and SaveSettingsData writes it back. Company, the small-business switch, tax
-/// compliance and mail are the very values other code reads (EvtetecData.Company, .TaxCompliance,
-/// .Mail); the wrong-login lists are shown only and changed by their own store methods.
+/// compliance, mail and the advanced features are the very values other code reads (EvtetecData.Company,
+/// .TaxCompliance, .Mail, .AdvancedFeatures); the wrong-login lists are shown only and changed by their own store methods.
 /// </summary>
 public sealed record SettingsData
 {
@@ -25,6 +25,7 @@ public sealed record SettingsData
     public EvtetecGoBobSettings GoBobSettings { get; init; } = new();
     public EvtetecUI_Settings UISettings { get; init; } = new();
     public MailSettings Mail { get; init; } = new();
+    public AdvancedFeatureSettings AdvancedFeatures { get; init; } = new();
     public List<AppWrongLoginEntry> WrongLoginEntries { get; init; } = new();
     public List<AppGeoIpProfile> GeoIpProfiles { get; init; } = new();
 }

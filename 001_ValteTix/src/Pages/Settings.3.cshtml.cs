@@ -514,6 +514,14 @@ public class SettingsModel(IAppRepository repo, ILegalPolicyService legalPolicy,
         return RedirectToPage(new { saved = "mail" });
     }
 
+    public IActionResult OnPostAdvancedFeatures(string tripLogReverseGeocodingProvider)
+    {
+        SettingsData current = repo.GetSettingsData();
+        current.AdvancedFeatures.TripLogReverseGeocodingProvider = tripLogReverseGeocodingProvider ?? "";
+        repo.SaveSettingsData(current);
+        return RedirectToPage(new { saved = "advanced" });
+    }
+
     public async Task<IActionResult> OnPostTestMailAsync(IFormCollection form, [FromServices] EmailService email)
     {
         MailSettings mail = SaveMail(form);

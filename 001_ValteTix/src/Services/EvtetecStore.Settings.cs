@@ -6,7 +6,7 @@ namespace ValteTix.Services;
 
 /// <summary>
 /// The store as the Settings page's repository: its settings are kept in the one data set, and those
-/// that other code reads (company, small-business mode, tax compliance, mail) are those very values.
+/// that other code reads (company, small-business mode, tax compliance, mail, advanced features) are those very values.
 /// </summary>
 public sealed partial class EvtetecStore : IAppRepository
 {
@@ -38,6 +38,7 @@ public sealed partial class EvtetecStore : IAppRepository
             GoBobSettings = data.GoBobSettings,
             UISettings = data.UISettings,
             Mail = data.Mail,
+            AdvancedFeatures = data.AdvancedFeatures,
             WrongLoginEntries = data.WrongLoginEntries,
             GeoIpProfiles = data.GeoIpProfiles
         };
@@ -81,6 +82,7 @@ public sealed partial class EvtetecStore : IAppRepository
             data.GoBobSettings = settings.GoBobSettings;
             data.UISettings = settings.UISettings;
             data.Mail = settings.Mail;
+            data.AdvancedFeatures = settings.AdvancedFeatures;
             Provider.Save(data);
         }
     }
