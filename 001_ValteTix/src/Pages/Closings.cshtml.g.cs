@@ -211,7 +211,7 @@ namespace ValteTix.Pages
                 CreatedAt = DateTime.Now,
                 Version = version,
                 Status = status,
-                CurrencySymbol = currency,
+                CurrencySymbol = string.IsNullOrWhiteSpace(currency.Symbol) ? currency.Code : currency.Symbol,
                 SmallBusinessMode = small,
                 SmallBusinessNote = tenant?.SmallBusinessNote ?? data.Company.SmallBusinessNote,
                 DeliveryHintCount = deliveryHints,

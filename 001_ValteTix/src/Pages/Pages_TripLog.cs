@@ -338,7 +338,8 @@ public sealed partial class TripLogModel : PageModel
         {
             var lat = latitude.Value.ToString(System.Globalization.CultureInfo.InvariantCulture);
             var lon = longitude.Value.ToString(System.Globalization.CultureInfo.InvariantCulture);
-            var url = $"{configuration["ReverseGeocoding:BaseUrl"]?.TrimEnd('/')}/reverse?format=jsonv2&lat={Uri.EscapeDataString(lat)}&lon={Uri.EscapeDataString(lon)}&zoom=18&addressdetails=1&accept-language=de";
+            var url = $"https://nominatim.openstreetmap.org/reverse?format=jsonv2&lat={Uri.EscapeDataString(lat)}&lon={Uri.EscapeDataString(lon)}&zoom=18&addressdetails=1&accept-language=de";
+            if (!string.IsNullOrWhiteSpace(configuration["ReverseGeocoding:BaseUrl"])) url = url.Replace("https://nominatim.openstreetmap.org", configuration["ReverseGeocoding:BaseUrl"]!.TrimEnd('/'));
             using var request = new HttpRequestMessage(HttpMethod.Get, url);
             request.Headers.UserAgent.ParseAdd("BRATARA-Auftrag4Works/1.0");
             request.Headers.Accept.ParseAdd("application/json");

@@ -68,16 +68,17 @@ public sealed partial class EvtetecStore
     public static string CurrentTenantName(EvtetecData data, HttpRequest request)
         => TenantName(data, CurrentTenantId(data, request));
 
-    public static string CurrencyFor(EvtetecData data, Guid? tenantId)
+    /// <summary>The tenant's currency, else the company's, else EUR; the data keeps no symbol, so Symbol is empty.</summary>
+    public static (string Code, string Symbol) CurrencyFor(EvtetecData data, Guid? tenantId)
     {
         var code = FindTenant(data, tenantId)?.CurrencyCode;
         if (string.IsNullOrWhiteSpace(code)) code = data.Company.CurrencyCode;
-        return string.IsNullOrWhiteSpace(code) ? "EUR" : code.Trim().ToUpperInvariant();
+        return (string.IsNullOrWhiteSpace(code) ? "EUR" : code.Trim().ToUpperInvariant(), "");
     }
 
     public static string Money(EvtetecData data, decimal amount, Guid? tenantId)
     {
-        var code = CurrencyFor(data, tenantId);
+        var code = CurrencyFor(data, tenantId).Code;
         return amount.ToString("N2", De) + " " + (code == "EUR" ? "€" : code);
     }
 

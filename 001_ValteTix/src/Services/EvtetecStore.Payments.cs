@@ -50,7 +50,7 @@ public sealed partial class EvtetecStore
             EmployeeId = employeeId,
             Date = date,
             Amount = RoundMoney(amount),
-            CurrencyCode = CurrencyFor(data, invoice.TenantId),
+            CurrencyCode = CurrencyFor(data, invoice.TenantId).Code,
             Method = method?.Trim() ?? "",
             Account = account?.Trim() ?? ""
         };
