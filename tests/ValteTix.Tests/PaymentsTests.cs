@@ -128,4 +128,24 @@ public class PaymentsTests
         Assert.Equal(0, data.Documents.Single(x => x.Id == notDue.Id).MahnStufe);
         Assert.DoesNotContain(data.Documents, x => x.SourceDocumentId == notDue.Id);
     }
+
+    [Fact]
+    public async Task Book_payment_link_on_documents_opens_the_form_for_its_own_invoice()
+    {
+        using var app = new TestApp();
+        Document second = null!;
+        app.Seed(data =>
+        {
+            var first = Invoice(data, "Alpha AG", "RE-1", Today.AddDays(3));
+            second = Invoice(data, "Alpha AG", "RE-2", Today.AddDays(3));
+            second.CustomerId = first.CustomerId;
+        });
+        var client = await app.SignedInClient();
+
+        var documents = await client.GetStringAsync($"/Documents?selected={second.Id}");
+        var link = System.Text.RegularExpressions.Regex.Match(documents, $"href=\"(/Payments\\?documentId={second.Id}[^\"]*)\"").Groups[1].Value;
+        var page = await client.GetStringAsync(System.Net.WebUtility.HtmlDecode(link));
+
+        Assert.Contains($"name=\"DocumentId\" value=\"{second.Id}\"", page);
+    }
 }
