@@ -93,4 +93,33 @@ public class DocumentEditTests
             Assert.Equal(document.Items[0].Text, app.Store.Load().Documents.Single(x => x.Id == document.Id).Items[0].Text);
         }
     }
+
+    [Fact]
+    public async Task Archived_or_paid_invoice_is_locked_while_the_switch_is_on()
+    {
+        using var app = new TestApp();
+        Document archived = null!, paid = null!;
+        app.Seed(data =>
+        {
+            (_, archived) = ServiceTests.SeedInvoice(data, "RE-1");
+            (_, paid) = ServiceTests.SeedInvoice(data, "RE-2");
+            data.Payments.Clear();
+            archived.IsFinalized = paid.IsFinalized = false;
+        });
+        var client = await app.SignedInClient();
+        await TestApp.PostFormAsync(client, "/Documents?handler=Archive", new() { ["documentId"] = archived.Id.ToString(), ["returnUrl"] = "/Documents" }, "/Documents");
+        await TestApp.PostFormAsync(client, "/Payments?handler=PostPayment", new() { ["DocumentId"] = paid.Id.ToString(), ["Date"] = "2026-04-01", ["Amount"] = "10" }, "/Payments?view=all");
+        async Task<string> Save(Document document)
+        {
+            var fields = Header(document, document.CustomerId);
+            fields["items[0].Id"] = document.Items[0].Id.ToString();
+            fields["items[0].Text"] = "Geändert"; fields["items[0].Quantity"] = "1"; fields["items[0].Unit"] = "Stk"; fields["items[0].NetPrice"] = "1"; fields["items[0].VatRate"] = "19";
+            await TestApp.PostFormAsync(client, "/DocumentEdit?handler=Save", fields, "/Documents");
+            return app.Store.Load().Documents.Single(x => x.Id == document.Id).Items[0].Text;
+        }
+
+        Assert.Equal(["Beratung", "Beratung"], [await Save(archived), await Save(paid)]);
+        app.Seed(data => data.TaxCompliance = data.TaxCompliance with { LockInvoicesAfterFinalization = false });
+        Assert.Equal(["Geändert", "Geändert"], [await Save(archived), await Save(paid)]);
+    }
 }

@@ -38,7 +38,7 @@ public partial class DocumentEditModel(IWebHostEnvironment environment, PortalDa
         var document = Data.Documents.FirstOrDefault(x => x.Id == id);
         if (document is null) return NotFound();
         Document = document;
-        CanEdit = EvtetecStore.CanEditDocument(document);
+        CanEdit = EvtetecStore.CanEditDocument(Data, document);
         return Page();
     }
 
@@ -52,9 +52,9 @@ public partial class DocumentEditModel(IWebHostEnvironment environment, PortalDa
         var document = data.Documents.FirstOrDefault(x => x.Id == id);
         if (document is null) return NotFound();
         var name = $"{EvtetecStore.OutputDocumentType(document)} {document.Number}";
-        if (!EvtetecStore.CanEditDocument(document))
+        if (!EvtetecStore.CanEditDocument(data, document))
         {
-            return DocumentActionResult(id, returnUrl ?? "", false, $"{name} ist {(EvtetecStore.IsCanceledDocument(document) ? "storniert" : "finalisiert")} und kann nicht mehr bearbeitet werden.");
+            return DocumentActionResult(id, returnUrl ?? "", false, $"{name} ist {(EvtetecStore.IsCanceledDocument(document) ? "storniert" : document.IsFinalized ? "finalisiert" : "gesperrt")} und kann nicht mehr bearbeitet werden.");
         }
 
         document.CustomerId = customerId;

@@ -169,7 +169,7 @@ internal sealed partial class Pages_Documents : Page
         // current filter still blocks creating a second one.
         var selectedHasInvoice = selected != null && view.data.Documents.Any(view.IsInvoiceOfSelected);
         var selectedHasDelivery = selected != null && view.data.Documents.Any(view.IsDeliveryOfSelected);
-        var canEditSelected = selected != null && EvtetecStore.CanEditDocument(selected);
+        var canEditSelected = selected != null && EvtetecStore.CanEditDocument(view.data, selected);
         // Only invoices can be cancelled, and a document already cancelled cannot be cancelled
         // again.
         var canCancelSelected = selected != null && selected.Type.Equals("Rechnung", StringComparison.OrdinalIgnoreCase) && !EvtetecStore.IsCanceledDocument(selected);
@@ -458,7 +458,7 @@ internal sealed partial class Pages_Documents : Page
             var rowIsCanceled = EvtetecStore.IsCanceledDocument(document);
             var rowHasInvoice = view.data.Documents.Any(row.IsInvoiceOfRow);
             var rowHasDelivery = view.data.Documents.Any(row.IsDeliveryOfRow);
-            var rowCanEdit = EvtetecStore.CanEditDocument(document);
+            var rowCanEdit = EvtetecStore.CanEditDocument(view.data, document);
             var rowCanCancel = rowIsInvoice && !rowIsCanceled;
             // The row menu offers delete only for non-invoices that have no archive entry, no
             // payment and no follow-up document.

@@ -41,7 +41,13 @@ public sealed partial class EvtetecStore
     public static bool IsDiscardableTemplateCopy(Document document, bool hasPayments)
         => document.CopiedFromDocumentId.HasValue && !document.IsFinalized && document.ArchiveEntries.Count == 0 && !hasPayments;
 
-    public static bool CanEditDocument(Document document) => !IsCanceledDocument(document) && !document.IsFinalized;
+    /// <summary>
+    /// Drafts and documents not yet issued can be changed; a cancelled or finalized one cannot. While
+    /// TaxCompliance.LockInvoicesAfterFinalization is on, an invoice is also locked after PDF/archive or a payment.
+    /// </summary>
+    public static bool CanEditDocument(EvtetecData data, Document document) => !IsCanceledDocument(document) && !document.IsFinalized
+        && !(data.TaxCompliance.LockInvoicesAfterFinalization && document.Type.Equals("Rechnung", StringComparison.OrdinalIgnoreCase)
+            && (document.ArchiveEntries.Count > 0 || data.Payments.Any(x => x.DocumentId == document.Id)));
 
     public static bool CanUseAsDocumentTemplate(Document document)
         => !IsCanceledDocument(document) && document.Items.Count > 0
