@@ -280,4 +280,34 @@ public class DocumentsTests
 
         Assert.Equal("RE-1001", Assert.Single(app.Store.Load().Documents).Number);
     }
+
+    [Fact]
+    public async Task Preview_link_shows_the_document_as_its_archive_html()
+    {
+        using var app = new TestApp();
+        var invoice = app.Seed(data => ServiceTests.SeedInvoice(data)).Documents[0];
+        var client = await app.SignedInClient();
+
+        var list = await client.GetStringAsync($"/Documents?selected={invoice.Id}");
+        var link = System.Text.RegularExpressions.Regex.Match(list, "btn-outline-secondary\" href=\"([^\"]+)\" data-preview-dialog").Groups[1].Value;
+        var preview = await client.GetStringAsync(link);
+
+        Assert.Contains("<h1>Rechnung RE-1001</h1>", preview);
+    }
+
+    [Fact]
+    public async Task Archive_leads_to_the_customer_archive_where_the_file_opens()
+    {
+        using var app = new TestApp();
+        var invoice = app.Seed(data => ServiceTests.SeedInvoice(data)).Documents[0];
+        var client = await app.SignedInClient();
+
+        var response = await TestApp.PostFormAsync(client, "/Documents?handler=Archive", new() { ["documentId"] = invoice.Id.ToString() }, "/Documents");
+        var archive = await client.GetStringAsync(response.Headers.Location!.OriginalString);
+        var file = Path.GetFileName(Find(app, "Rechnung").ArchiveEntries.Single().FilePath);
+        var link = System.Text.RegularExpressions.Regex.Match(archive, "href=\"([^\"]+)\"[^>]*>" + file + " \\(neu abgelegt\\)").Groups[1].Value;
+
+        Assert.StartsWith($"/CustomerArchive/{invoice.CustomerId}", response.Headers.Location.OriginalString);
+        Assert.Contains("<h1>Rechnung RE-1001</h1>", await client.GetStringAsync(System.Net.WebUtility.HtmlDecode(link)));
+    }
 }

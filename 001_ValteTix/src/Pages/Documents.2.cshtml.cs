@@ -195,11 +195,12 @@ internal sealed partial class Pages_Documents : Page
         try
         {
             var entry = store.ArchiveDocumentHtml(documentId);
+            var doc = store.Load().Documents.Single(x => x.Id == documentId);
             var message = $"HTML-Ablage aktualisiert: {System.IO.Path.GetFileName(entry.FilePath)}";
             TempData["DocumentMessage"] = message;
             var redirectBack = IsSafeLocalReturn(returnUrl)
                 ? returnUrl
-                : SelectedReturnUrl(returnUrl, documentId);
+                : Url.Page("/CustomerArchive", new { id = doc.CustomerId, file = System.IO.Path.GetFileName(entry.FilePath) }) ?? $"/CustomerArchive/{doc.CustomerId}";
             if (IsAjaxRequest())
             {
                 return new JsonResult(new
@@ -215,7 +216,7 @@ internal sealed partial class Pages_Documents : Page
                 return Redirect(returnUrl!);
             }
 
-            return Redirect(SelectedReturnUrl(returnUrl, documentId));
+            return RedirectToPage("/CustomerArchive", new { id = doc.CustomerId, file = System.IO.Path.GetFileName(entry.FilePath) });
         }
         catch (Exception exception)
         {
@@ -241,11 +242,12 @@ internal sealed partial class Pages_Documents : Page
         try
         {
             var entry = store.ArchiveDocumentPdf(documentId);
+            var doc = store.Load().Documents.Single(x => x.Id == documentId);
             var message = $"PDF-Ablage aktualisiert: {System.IO.Path.GetFileName(entry.FilePath)}";
             TempData["DocumentMessage"] = message;
             var redirectBack = IsSafeLocalReturn(returnUrl)
                 ? returnUrl
-                : SelectedReturnUrl(returnUrl, documentId);
+                : Url.Page("/CustomerArchive", new { id = doc.CustomerId, file = System.IO.Path.GetFileName(entry.FilePath) }) ?? $"/CustomerArchive/{doc.CustomerId}";
             if (IsAjaxRequest())
             {
                 return new JsonResult(new
@@ -261,7 +263,7 @@ internal sealed partial class Pages_Documents : Page
                 return Redirect(returnUrl!);
             }
 
-            return Redirect(SelectedReturnUrl(returnUrl, documentId));
+            return RedirectToPage("/CustomerArchive", new { id = doc.CustomerId, file = System.IO.Path.GetFileName(entry.FilePath) });
         }
         catch (Exception exception)
         {

@@ -621,7 +621,7 @@ internal sealed partial class Pages_Documents : Page
                 await EndTagHelperAsync();
                 WriteLiteral("\n");
             }
-            WriteLiteral("                                    <a class=\"dropdown-item\" href=\"/Documents?selected=");
+            WriteLiteral("                                    <a class=\"dropdown-item\" href=\"/Print/");
             Write(document.Id);
             // The preview dialog takes its action buttons from the hidden block whose id is built
             // from the document id. That id must be unique per row, which holds as long as
@@ -991,7 +991,7 @@ internal sealed partial class Pages_Documents : Page
                 }
                 WriteLiteral("                                </tbody>\n                            </table>\n                        </div>\n");
             }
-            WriteLiteral("                </div>\n                <div class=\"document-action-panel mb-3\">\n                    <div class=\"document-detail-section-head\">\n                        <div>\n                            <strong>Aktionen</strong>\n                            <span>Vorschau, Bearbeitung und Folgebelege für den ausgewählten Beleg.</span>\n                        </div>\n                    </div>\n                    <div class=\"document-action-grid\">\n                        <a class=\"btn btn-outline-secondary\" href=\"/Documents?selected=");
+            WriteLiteral("                </div>\n                <div class=\"document-action-panel mb-3\">\n                    <div class=\"document-detail-section-head\">\n                        <div>\n                            <strong>Aktionen</strong>\n                            <span>Vorschau, Bearbeitung und Folgebelege für den ausgewählten Beleg.</span>\n                        </div>\n                    </div>\n                    <div class=\"document-action-grid\">\n                        <a class=\"btn btn-outline-secondary\" href=\"/Print/");
             Write(selected.Id);
             WriteLiteral("\" data-preview-dialog data-preview-action-source=\"#selectedPreviewActions\" data-preview-title=\"");
             Write(selectedTypeName + " " + selected.Number);
