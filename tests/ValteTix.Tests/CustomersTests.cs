@@ -76,6 +76,19 @@ public class CustomersTests
     }
 
     [Fact]
+    public async Task New_customers_get_the_next_numbers_of_the_data_set()
+    {
+        using var app = new TestApp();
+        var tenantId = app.Seed(data => { data.Tenants.Add(new Tenant { Name = "Alpha GmbH" }); data.Customers.Add(new Customer { Number = 41, Name = "Alt" }); }).Tenants[0].Id;
+        var client = await app.SignedInClient();
+
+        foreach (var lastName in new[] { "Mueller", "Schmidt" })
+            await Post(client, tenantId, "SaveCustomer", new() { ["tenantId"] = tenantId.ToString(), ["firstName"] = "Erika", ["lastName"] = lastName });
+
+        Assert.Equal([41, 42, 43], app.Store.Load().Customers.Select(x => x.Number));
+    }
+
+    [Fact]
     public async Task Communication_entry_is_added_marked_done_and_deleted()
     {
         using var app = new TestApp();

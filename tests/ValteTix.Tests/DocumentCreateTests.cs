@@ -11,14 +11,16 @@ public class DocumentCreateTests
     private const string MixedPositions = """{"positions":[{"type":"item","description":"Beratung","quantity":2,"unit":"Std","unit_price":50,"tax_rate":19},{"type":"item","description":"Buch","quantity":1,"unit":"Stk","unit_price":10,"tax_rate":7}]}""";
 
     /// <summary>Posts the create form as its script does and returns where the page redirects to.</summary>
-    private static async Task<string> Create(HttpClient client, string docType, string positionsJson)
+    private static async Task<string> Create(HttpClient client, string docType, string positionsJson, params (string Key, string Value)[] fields)
     {
-        var response = await TestApp.PostFormAsync(client, "/DocumentCreate", new()
+        var form = new Dictionary<string, string>
         {
             ["doc_type"] = docType, ["client_name"] = "Hans Müller", ["client_company"] = "Müller GmbH", ["client_street"] = "Weg 1",
             ["client_city"] = "Berlin", ["client_email"] = "hm@example.test", ["our_reference"] = "", ["payment_terms"] = "30 Tage netto",
             ["notes"] = "", ["positions_json"] = positionsJson
-        });
+        };
+        foreach (var (key, value) in fields) form[key] = value;
+        var response = await TestApp.PostFormAsync(client, "/DocumentCreate", form);
         Assert.Equal(HttpStatusCode.Redirect, response.StatusCode);
         return response.Headers.Location!.OriginalString;
     }
@@ -106,5 +108,17 @@ public class DocumentCreateTests
         Assert.Equal(("Angebot", $"AN-{Year}-0001", 0), (document.Type, document.Number, document.Items.Count));
         Assert.Equal([0m, 0m, 0m], Assert.Single(await Rows(app, "select subtotal, tax_amount, total from business_documents")).Select(Convert.ToDecimal));
         Assert.Empty(await Rows(app, "select * from business_document_positions"));
+    }
+
+    [Fact]
+    public async Task New_customers_get_the_next_numbers_of_the_data_set()
+    {
+        using var app = new TestApp();
+        var client = await app.SignedInClient();
+
+        await Create(client, "rechnung", MixedPositions);
+        await Create(client, "rechnung", MixedPositions, ("client_company", "Schmidt KG"));
+
+        Assert.Equal([1, 2], app.Store.Load().Customers.Select(x => x.Number));
     }
 }

@@ -104,6 +104,7 @@ namespace ValteTix.Pages
             var customer = customerId is null ? new Customer() : data.Customers.FirstOrDefault(x => x.Id == customerId);
             if (customer is null) return NotFound();
             if (customerId is null) data.Customers.Add(customer);
+            if (customerId is null) customer.Number = data.Customers.Max(x => x.Number) + 1;
             customer.TenantId = tenantId;
             customer.FirstName = firstName?.Trim() ?? "";
             customer.LastName = lastName?.Trim() ?? "";

@@ -35,7 +35,7 @@ public sealed class DocumentPdfService(EvtetecStore store, IHttpContextAccessor 
         var customer = data.Customers.FirstOrDefault(x => x.TenantId == tenantId && x.Name.Equals(name, StringComparison.OrdinalIgnoreCase));
         if (customer is null)
         {
-            customer = new Customer { TenantId = tenantId, Name = name, ContactPerson = company.Length > 0 ? client : "", Street = Text("client_street"), City = Text("client_city"), Email = Text("client_email") };
+            customer = new Customer { Number = data.Customers.Select(x => x.Number).DefaultIfEmpty(0).Max() + 1, TenantId = tenantId, Name = name, ContactPerson = company.Length > 0 ? client : "", Street = Text("client_street"), City = Text("client_city"), Email = Text("client_email") };
             data.Customers.Add(customer);
         }
 
