@@ -121,4 +121,17 @@ public class DocumentCreateTests
 
         Assert.Equal([1, 2], app.Store.Load().Customers.Select(x => x.Number));
     }
+
+    [Fact]
+    public async Task Notes_and_our_reference_show_on_the_created_document()
+    {
+        using var app = new TestApp();
+        var client = await app.SignedInClient();
+
+        await Create(client, "rechnung", MixedPositions, ("our_reference", "HM/42"), ("notes", "Lieferung frei Haus"));
+        var page = await client.GetStringAsync($"/Print/{app.Store.Load().Documents.Single().Id}");
+
+        Assert.Contains("Unser Zeichen: HM/42", page);
+        Assert.Contains("Lieferung frei Haus", page);
+    }
 }

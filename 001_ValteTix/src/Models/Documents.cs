@@ -24,6 +24,9 @@ public sealed partial class Document
     public DateTime? FinalizedAt { get; set; }
     public bool IsLegacyRecord { get; set; }
     public PaymentTerms PaymentTerms { get; set; } = new();
+    /// <summary>"Unser Zeichen" and the note of the document (from /DocumentCreate); both show on its page and PDF.</summary>
+    public string OurReference { get; set; } = "";
+    public string Notes { get; set; } = "";
     public List<DocumentItem> Items { get; set; } = new();
     public List<DocumentArchiveEntry> ArchiveEntries { get; set; } = new();
     public List<DocumentActionLog> ActionLog { get; set; } = new();

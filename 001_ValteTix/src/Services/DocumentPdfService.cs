@@ -51,6 +51,8 @@ public sealed class DocumentPdfService(EvtetecStore store, IHttpContextAccessor 
             EmployeeId = EvtetecStore.CurrentEmployeeId(data, request),
             Date = today,
             PaymentTerms = new PaymentTerms { Text = Text("payment_terms") },
+            OurReference = Text("our_reference"),
+            Notes = Text("notes"),
             Items = source["positions"]!.AsArray().Select(x => new DocumentItem
             {
                 Text = (string?)x!["Description"] ?? "",

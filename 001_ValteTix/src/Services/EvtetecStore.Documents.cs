@@ -129,7 +129,7 @@ public sealed partial class EvtetecStore
         html.AppendLine($"<p class=\"small\">{H(sender)}</p>");
         html.AppendLine($"<p>{H(customer.Name)}<br>{H(customer.ContactPerson)}<br>{H(customer.Street)}<br>{H(customer.Zip)} {H(customer.City)}</p>");
         html.AppendLine($"<h1>{H(OutputDocumentType(document))} {H(document.Number)}</h1>");
-        html.AppendLine($"<p>Datum: {document.Date.ToString("dd.MM.yyyy", De)} · Fällig: {document.DueDate.ToString("dd.MM.yyyy", De)}{(customer.Number > 0 ? " · Kundennummer: " + customer.Number : "")}</p>");
+        html.AppendLine($"<p>Datum: {document.Date.ToString("dd.MM.yyyy", De)} · Fällig: {document.DueDate.ToString("dd.MM.yyyy", De)}{(customer.Number > 0 ? " · Kundennummer: " + customer.Number : "")}{(document.OurReference.Length > 0 ? " · Unser Zeichen: " + H(document.OurReference) : "")}</p>");
         html.AppendLine("<table><thead><tr><th>Pos.</th><th>Text</th><th class=\"num\">Menge</th><th>Einheit</th><th class=\"num\">Einzelpreis</th><th class=\"num\">MwSt.</th><th class=\"num\">Netto</th></tr></thead><tbody>");
         for (var i = 0; i < document.Items.Count; i++)
         {
@@ -139,6 +139,7 @@ public sealed partial class EvtetecStore
         html.AppendLine("</tbody></table>");
         html.AppendLine($"<p class=\"num\">Netto: {M(totals.Net)}<br>MwSt.: {M(totals.Vat)}<br><strong>Gesamt: {M(totals.Gross)}</strong></p>");
         if (small) html.AppendLine($"<p>{H(string.IsNullOrWhiteSpace(tenant?.SmallBusinessNote) ? data.Company.SmallBusinessNote : tenant.SmallBusinessNote)}</p>");
+        if (document.Notes.Length > 0) html.AppendLine($"<p>{H(document.Notes)}</p>");
         if (!string.IsNullOrWhiteSpace(document.PaymentTerms.Text)) html.AppendLine($"<p>{H(document.PaymentTerms.Text)}</p>");
         html.AppendLine($"<p class=\"small\">{H(tenant?.BankName ?? data.Company.BankName)} · IBAN {H(tenant?.Iban ?? data.Company.Iban)} · BIC {H(tenant?.Bic ?? data.Company.Bic)}</p>");
         html.AppendLine("</body></html>");
