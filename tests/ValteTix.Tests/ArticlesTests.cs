@@ -228,4 +228,17 @@ public class ArticlesTests
         Assert.Equal(HttpStatusCode.Redirect, response.StatusCode);
         Assert.Contains("/Login", response.Headers.Location!.OriginalString);
     }
+
+    [Fact]
+    public async Task Companion_document_text_keeps_its_spaces()
+    {
+        using var app = new TestApp();
+        var article = new Article { Number = "N-1", Name = "Kabel" };
+        app.Seed(data => data.Articles.Add(article));
+        var client = await app.SignedInClient();
+
+        await PostPageForm(client, $"/Articles?edit={article.Id}", "Save", new() { ["Name"] = "Kabel", ["CompanionDocumentText"] = "Datenblatt / Handbuch", ["Active"] = "true" });
+
+        Assert.Equal("Datenblatt / Handbuch", app.Store.Load().Articles.Single().CompanionDocumentText);
+    }
 }

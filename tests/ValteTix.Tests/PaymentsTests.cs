@@ -148,4 +148,18 @@ public class PaymentsTests
 
         Assert.Contains($"name=\"DocumentId\" value=\"{second.Id}\"", page);
     }
+
+    [Fact]
+    public async Task Descending_link_sorts_the_list_descending()
+    {
+        using var app = new TestApp();
+        app.Seed(data => { Invoice(data, "Alpha AG", "RE-EARLY", Today.AddDays(1)); Invoice(data, "Beta KG", "RE-LATE", Today.AddDays(9)); });
+        var client = await app.SignedInClient();
+
+        var list = await client.GetStringAsync("/Payments?view=all");
+        var link = System.Text.RegularExpressions.Regex.Match(list, "href=\"([^\"]+)\">Abw").Groups[1].Value;
+        var page = await client.GetStringAsync(System.Net.WebUtility.HtmlDecode(link));
+
+        Assert.Equal(["RE-LATE", "RE-EARLY"], System.Text.RegularExpressions.Regex.Matches(page, "RE-(LATE|EARLY)").Select(x => x.Value).Distinct());
+    }
 }

@@ -108,4 +108,16 @@ public class ReportsTests
         Assert.Equal("admin", session.LoginName);
         Assert.NotNull(session.LogoutAt);
     }
+
+    [Fact]
+    public async Task Comparison_leaves_cancelled_invoices_out()
+    {
+        using var app = SeededApp();
+        app.Seed(data => data.Documents.Add(new Document { Type = "Rechnung", Number = "RE-1100", CustomerId = data.Customers[0].Id, Date = new DateOnly(2026, 4, 10), Items = { new DocumentItem { Text = "April", NetPrice = 100 } } }));
+        var client = await app.SignedInClient();
+
+        var page = WebUtility.HtmlDecode(await client.GetStringAsync("/Reports?from=2026-04-01&to=2026-04-30&compare=previous-month"));
+
+        Assert.Contains("<dt>Umsatz (brutto)</dt><dd>119,00 € (Vormonat: -52,2 %)</dd>", page);
+    }
 }

@@ -345,7 +345,7 @@ public class ArticlesModel : PageModel
             LeadTimeDays?.Trim() ?? string.Empty,
             NormalizeStockNumber(ReorderQuantityText),
             ReorderQuantity,
-            NormalizeStockNumber(CompanionDocumentText) ?? CompanionDocument?.ToString(),
+            CompanionDocumentText?.Trim() ?? CompanionDocument?.ToString(),
             NormalizeStockNumber(CompanionDocumentOnlyText) ?? CompanionDocumentOnly?.ToString(),
             string.IsNullOrWhiteSpace(AttachmentMode) ? "selective-parent" : AttachmentMode,
             AttachmentMetadataTouched,

@@ -171,8 +171,8 @@ public partial class ReportsModel : PageModel
             .ToList();
         var (compareFrom, compareTo, compareLabel) = CompareRange(from, to, compare);
         // Comparison rows ignore the status filter and only apply tenant, employee and the
-        // comparison date range.
-        var compareRows = BuildRows(data, tenantId, employeeId)
+        // comparison date range; cancelled invoices stay out, as in the report's own rows.
+        var compareRows = BuildRows(data, tenantId, employeeId).Where(x => x.Status != "Storniert")
             .Where(x => x.Date >= compareFrom && x.Date <= compareTo)
             .ToList();
         var compareRevenue = compareRows.Sum(x => x.Gross);
