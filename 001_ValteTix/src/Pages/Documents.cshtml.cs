@@ -169,7 +169,7 @@ internal sealed partial class Pages_Documents : Page
         // current filter still blocks creating a second one.
         var selectedHasInvoice = selected != null && view.data.Documents.Any(view.IsInvoiceOfSelected);
         var selectedHasDelivery = selected != null && view.data.Documents.Any(view.IsDeliveryOfSelected);
-        var canEditSelected = selected != null && EvtetecStore.CanEditDocument(selected);
+        var canEditSelected = selected != null && EvtetecStore.CanEditDocument(view.data, selected);
         // Only invoices can be cancelled, and a document already cancelled cannot be cancelled
         // again.
         var canCancelSelected = selected != null && selected.Type.Equals("Rechnung", StringComparison.OrdinalIgnoreCase) && !EvtetecStore.IsCanceledDocument(selected);
@@ -458,7 +458,7 @@ internal sealed partial class Pages_Documents : Page
             var rowIsCanceled = EvtetecStore.IsCanceledDocument(document);
             var rowHasInvoice = view.data.Documents.Any(row.IsInvoiceOfRow);
             var rowHasDelivery = view.data.Documents.Any(row.IsDeliveryOfRow);
-            var rowCanEdit = EvtetecStore.CanEditDocument(document);
+            var rowCanEdit = EvtetecStore.CanEditDocument(view.data, document);
             var rowCanCancel = rowIsInvoice && !rowIsCanceled;
             // The row menu offers delete only for non-invoices that have no archive entry, no
             // payment and no follow-up document.
@@ -621,7 +621,7 @@ internal sealed partial class Pages_Documents : Page
                 await EndTagHelperAsync();
                 WriteLiteral("\n");
             }
-            WriteLiteral("                                    <a class=\"dropdown-item\" href=\"/Documents?selected=");
+            WriteLiteral("                                    <a class=\"dropdown-item\" href=\"/Print/");
             Write(document.Id);
             // The preview dialog takes its action buttons from the hidden block whose id is built
             // from the document id. That id must be unique per row, which holds as long as
@@ -991,7 +991,7 @@ internal sealed partial class Pages_Documents : Page
                 }
                 WriteLiteral("                                </tbody>\n                            </table>\n                        </div>\n");
             }
-            WriteLiteral("                </div>\n                <div class=\"document-action-panel mb-3\">\n                    <div class=\"document-detail-section-head\">\n                        <div>\n                            <strong>Aktionen</strong>\n                            <span>Vorschau, Bearbeitung und Folgebelege für den ausgewählten Beleg.</span>\n                        </div>\n                    </div>\n                    <div class=\"document-action-grid\">\n                        <a class=\"btn btn-outline-secondary\" href=\"/Documents?selected=");
+            WriteLiteral("                </div>\n                <div class=\"document-action-panel mb-3\">\n                    <div class=\"document-detail-section-head\">\n                        <div>\n                            <strong>Aktionen</strong>\n                            <span>Vorschau, Bearbeitung und Folgebelege für den ausgewählten Beleg.</span>\n                        </div>\n                    </div>\n                    <div class=\"document-action-grid\">\n                        <a class=\"btn btn-outline-secondary\" href=\"/Print/");
             Write(selected.Id);
             WriteLiteral("\" data-preview-dialog data-preview-action-source=\"#selectedPreviewActions\" data-preview-title=\"");
             Write(selectedTypeName + " " + selected.Number);
