@@ -11,7 +11,7 @@ public class DocumentCreateTests
     private const string MixedPositions = """{"positions":[{"type":"item","description":"Beratung","quantity":2,"unit":"Std","unit_price":50,"tax_rate":19},{"type":"item","description":"Buch","quantity":1,"unit":"Stk","unit_price":10,"tax_rate":7}]}""";
 
     /// <summary>Posts the create form as its script does and returns where the page redirects to.</summary>
-    private static async Task<string> Create(HttpClient client, string docType, string positionsJson, params (string Key, string Value)[] fields)
+    internal static async Task<string> Create(HttpClient client, string docType, string positionsJson, params (string Key, string Value)[] fields)
     {
         var form = new Dictionary<string, string>
         {
@@ -55,7 +55,7 @@ public class DocumentCreateTests
     }
 
     [Fact]
-    public async Task Created_document_with_mixed_tax_rates_is_stored_archived_as_pdf_and_shown_on_Documents()
+    public async Task Created_document_with_mixed_tax_rates_is_stored_and_shown_on_Documents()
     {
         using var app = new TestApp();
         var client = await app.SignedInClient();
@@ -71,7 +71,6 @@ public class DocumentCreateTests
         Assert.Equal(("Rechnung", $"RE-{Year}-0001", customer.Id), (document.Type, document.Number, document.CustomerId));
         Assert.Equal(("Müller GmbH", "Hans Müller"), (customer.Name, customer.ContactPerson));
         Assert.Equal((110m, 19.70m, 129.70m), EvtetecStore.CalculateTotals(document, false));
-        Assert.True(HtmlPdf.IsUsablePdfFile(Assert.Single(document.ArchiveEntries, x => x.Kind == "PDF").FilePath));
         var stored = Assert.Single(await Rows(app, "select subtotal, tax_amount, total from business_documents"));
         Assert.Equal([110m, 19.7m, 129.7m], stored.Select(Convert.ToDecimal));
         Assert.Equal(2, (await Rows(app, "select * from business_document_positions")).Count);

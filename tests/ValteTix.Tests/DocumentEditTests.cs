@@ -122,4 +122,24 @@ public class DocumentEditTests
         app.Seed(data => data.TaxCompliance = data.TaxCompliance with { LockInvoicesAfterFinalization = false });
         Assert.Equal(["Geändert", "Geändert"], [await Save(archived), await Save(paid)]);
     }
+
+    [Fact]
+    public async Task Invoice_made_on_DocumentCreate_stays_editable_until_its_pdf_is_archived()
+    {
+        using var app = new TestApp();
+        var client = await app.SignedInClient();
+        await DocumentCreateTests.Create(client, "rechnung", """{"positions":[{"type":"item","description":"Beratung","quantity":2,"unit":"Std","unit_price":50,"tax_rate":19}]}""");
+        var invoice = app.Store.Load().Documents.Single();
+
+        var link = WebUtility.HtmlDecode(Regex.Match(await client.GetStringAsync($"/Documents?selected={invoice.Id}"), "href=\"(/DocumentEdit[^\"]*)\"[^>]*>Bearbeiten<").Groups[1].Value);
+        var editor = await EditorUrl(client, link);
+        var fields = Header(invoice, invoice.CustomerId);
+        fields["items[0].Id"] = invoice.Items[0].Id.ToString();
+        fields["items[0].Text"] = "Beratung vor Ort"; fields["items[0].Quantity"] = "2"; fields["items[0].Unit"] = "Std"; fields["items[0].NetPrice"] = "50"; fields["items[0].VatRate"] = "19";
+        await TestApp.PostFormAsync(client, "/DocumentEdit?handler=Save", fields, editor);
+        Assert.Equal("Beratung vor Ort", app.Store.Load().Documents.Single().Items[0].Text);
+
+        await TestApp.PostFormAsync(client, "/Documents?handler=ArchivePdf", new() { ["documentId"] = invoice.Id.ToString() }, "/Documents");
+        Assert.Contains("finalisiert und kann nicht mehr bearbeitet werden.", await client.GetStringAsync(editor));
+    }
 }

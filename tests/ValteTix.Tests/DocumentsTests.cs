@@ -337,4 +337,21 @@ public class DocumentsTests
         Assert.StartsWith($"/CustomerArchive/{invoice.CustomerId}", response.Headers.Location.OriginalString);
         Assert.Contains("<h1>Rechnung RE-1001</h1>", await client.GetStringAsync(System.Net.WebUtility.HtmlDecode(link)));
     }
+
+    [Fact]
+    public async Task Pdf_archive_message_shows_on_the_customer_archive_and_not_again_on_Documents()
+    {
+        using var app = new TestApp();
+        var invoice = app.Seed(data => ServiceTests.SeedInvoice(data)).Documents[0];
+        var client = await app.SignedInClient();
+
+        var response = await Post(client, "ArchivePdf", invoice.Id, ("returnUrl", ""));
+        var archive = await client.GetStringAsync(response.Headers.Location!.OriginalString);
+        var file = Path.GetFileName(Find(app, "Rechnung").ArchiveEntries.Single().FilePath);
+        var link = System.Text.RegularExpressions.Regex.Match(archive, "href=\"([^\"]+)\"[^>]*>" + file + " \\(neu abgelegt\\)").Groups[1].Value;
+
+        Assert.Contains($"<div class=\"alert\" role=\"status\">PDF-Ablage aktualisiert: {file}</div>", archive);
+        Assert.StartsWith("%PDF-", await client.GetStringAsync(System.Net.WebUtility.HtmlDecode(link)));
+        Assert.DoesNotContain("PDF-Ablage aktualisiert", await client.GetStringAsync("/Documents"));
+    }
 }

@@ -13,7 +13,7 @@ public sealed record DocumentPdfResult(Guid DocumentId);
 
 /// <summary>
 /// Makes the document that DocumentCreate sends as JSON a document of the data set, in the
-/// request's tenant, and archives its PDF.
+/// request's tenant, as a draft: its PDF is archived (and an invoice locked) by "PDF-Ablage" on /Documents.
 /// </summary>
 public sealed class DocumentPdfService(EvtetecStore store, IHttpContextAccessor http) : IDocumentPdfService
 {
@@ -65,7 +65,6 @@ public sealed class DocumentPdfService(EvtetecStore store, IHttpContextAccessor 
         document.DueDate = today.AddDays(document.PaymentTerms.DueDays);
         data.Documents.Add(document);
         store.Save(data);
-        store.ArchiveDocumentPdf(document.Id);
         return Task.FromResult(new DocumentPdfResult(document.Id));
     }
 }
