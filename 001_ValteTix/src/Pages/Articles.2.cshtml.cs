@@ -393,13 +393,13 @@ internal sealed partial class Pages_Articles : Page
             }
 
             // The hidden archived field is written outside the master block, so it is posted from
-            // every view of an existing article. Its value is taken directly from
+            // every view of an existing article. Its value is the inverse of
             // editArticle.Active.
             if (editArticle != null)
             {
                 page.WriteLiteral("                <input type=\"hidden\" name=\"archived\"");
                 page.BeginWriteAttribute("value", " value=\"", 46687, "\"", 46735, 1);
-                page.WriteAttributeValue("", 46695, editArticle.Active ? "true" : "false", 46695, 40, false);
+                page.WriteAttributeValue("", 46695, editArticle.Active ? "false" : "true", 46695, 40, false);
                 page.EndWriteAttribute();
                 page.WriteLiteral(">\n");
             }
