@@ -202,7 +202,7 @@ public partial class ArticlesModel : PageModel
         // Components and candidates match the current tenant exactly, so shared articles with a
         // null tenant are left out here, unlike in the main list.
         ComponentItems = Data.ArticleComponents
-            .Where(x => x.TenantId == tenantId)
+            .Where(x => x.TenantId == tenantId && EditArticle != null && x.ParentArticleId == EditArticle.Id)
             .OrderBy(x => x.SortOrder)
             .ThenBy(x => x.CreatedAt)
             .Select(component =>
