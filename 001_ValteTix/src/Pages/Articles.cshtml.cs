@@ -297,6 +297,11 @@ public class ArticlesModel : PageModel
         string ReturnUrl,
         CancellationToken cancellationToken)
     {
+        if (!PageAccess.CanArticles(User))
+        {
+            return Forbid();
+        }
+
         var articleKind = NormalizeArticleKind(PositionType, Name, Sku, Number, Unit, Category, Tags);
         PositionType = ArticlePositionKinds.ToString(articleKind);
         Unit = NormalizeArticleUnit(Unit, articleKind);
