@@ -81,5 +81,5 @@ public partial class DocumentEditModel(IWebHostEnvironment environment, PortalDa
     }
 
     private static bool IsSafeLocalReturn(string? value)
-        => !string.IsNullOrWhiteSpace(value) && value.StartsWith('/') && !value.StartsWith("//");
+        => !string.IsNullOrWhiteSpace(value) && value.StartsWith('/') && !value.StartsWith("//") && !value.StartsWith("/\\");
 }

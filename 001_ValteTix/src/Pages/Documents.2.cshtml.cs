@@ -11,7 +11,7 @@ namespace ValteTix.Pages;
 internal sealed partial class Pages_Documents : Page
 {
     private static bool IsSafeLocalReturn(string? value)
-        => !string.IsNullOrWhiteSpace(value) && value.StartsWith('/') && !value.StartsWith("//");
+        => !string.IsNullOrWhiteSpace(value) && value.StartsWith('/') && !value.StartsWith("//") && !value.StartsWith("/\\");
 
     private static string DocumentsReturnUrl(ValteTix.Models.Document document)
     {
