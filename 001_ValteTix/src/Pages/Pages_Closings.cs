@@ -132,7 +132,7 @@ namespace ValteTix.Pages
                 var closingType = "Jahr";
                 var invoices = BuildInvoiceRows(Store, Tenant, closing.From, closing.To, closingType);
                 var payments = BuildPaymentRows(Store, Tenant, closing.From, closing.To, closingType);
-                var cutoffInvoices = BuildInvoiceRows(Store, Tenant, closing.From.AddDays(-1), closing.To, closingType);
+                var cutoffInvoices = BuildInvoiceRows(Store, Tenant, closing.From.AddDays(-1), closing.From.AddDays(-1), closingType);
                 var warningCount = invoices.Count (item => !string.IsNullOrWhiteSpace(item.Warning));
                 var cutoffWarnings = cutoffInvoices.Count (item => !string.IsNullOrWhiteSpace(item.Warning));
 
