@@ -86,7 +86,7 @@ public class ProjectEditTests
         var saved = app.Store.Load().Projects[0];
         Assert.Equal(["A2", "C", "Kabel", "A2"], Texts(saved));
         var added = saved.Entries.Single(x => x.Text == "Kabel");
-        Assert.Equal((article.Id, 4m, (Guid?)project.CustomerId), (added.ArticleId!.Value, added.Count, added.CustomerId));
+        Assert.Equal((article.Id, 4m, (Guid?)project.CustomerId, 5.95m), (added.ArticleId!.Value, added.Count, added.CustomerId, added.GrossPrice));
         Assert.NotEqual(project.Id, added.Id);
         Assert.True(saved.Entries.Single(x => x.Text == "C").Optional);
         Assert.Equal(3 * 40 * 2 + 20m, saved.NetValueTotal);

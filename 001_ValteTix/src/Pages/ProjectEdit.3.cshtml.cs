@@ -129,7 +129,7 @@ public class ProjectEditModel : PageModel
             Type = normalizedPositionType,
             ResourceType = normalizedUnit,
             NetPrice = netPrice ?? grossPrice ?? 0,
-            GrossPrice = grossPrice ?? 0,
+            GrossPrice = grossPrice ?? (netPrice ?? 0) * (1 + normalizedVatRate / 100m),
             Duration = 0,
             Count = quantity <= 0 ? 1 : quantity,
             VatRate = normalizedVatRate
@@ -293,7 +293,7 @@ public class ProjectEditModel : PageModel
         var item = new ArticleItem
         {
             Id = id ?? Guid.NewGuid(),
-            Number = new Random().Next(100000, 999999).ToString(),
+            Number = _repository.GetData().Articles.FirstOrDefault(x => x.Id == id)?.Number ?? new Random().Next(100000, 999999).ToString(),
             Name = description.Trim(),
             Description = longDescription?.Trim() ?? "",
             PositionType = string.IsNullOrWhiteSpace(type) ? "Material" : type.Trim(),
