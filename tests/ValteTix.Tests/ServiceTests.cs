@@ -106,7 +106,12 @@ public class ServiceTests
     public void Datev_export_books_each_vat_rate_and_the_payment()
     {
         using var app = new TestApp();
-        app.Seed(data => SeedInvoice(data));
+        app.Seed(data =>
+        {
+            var invoice = SeedInvoice(data).Invoice;
+            data.Payments.Add(new Payment { DocumentId = invoice.Id, Date = new DateOnly(2026, 3, 25), Amount = -20m, Method = "Ueberweisung" });
+            data.Payments.Add(new Payment { DocumentId = invoice.Id, Date = new DateOnly(2026, 4, 2), Amount = 50m, Method = "Ueberweisung" });
+        });
 
         var file = app.Get<DatevExportService>().CreatePreparedExport(new DateOnly(2026, 3, 1), new DateOnly(2026, 3, 31), null);
 
@@ -116,6 +121,8 @@ public class ServiceTests
         Assert.Contains("238,00;S;EUR;;;;10042;8400;9;1003;RE-1001", stack);
         Assert.Contains("10,70;S;EUR;;;;10042;8300;8;1003;RE-1001", stack);
         Assert.Contains("100,00;H;EUR;;;;10042;1200;;2003;RE-1001", stack);
+        Assert.Contains("20,00;S;EUR;;;;10042;1200;;2503;RE-1001", stack);
+        Assert.DoesNotContain("50,00;", stack);
         Assert.Contains("OK", files["plausibilitaetspruefung.csv"]);
         Assert.Contains(app.Store.Load().AuditLog, x => x.Source == nameof(DatevExportService));
     }

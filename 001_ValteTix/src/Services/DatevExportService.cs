@@ -25,11 +25,10 @@ public sealed class DatevExportService : TaxExportBaseService
             .OrderBy(x => x.Date)
             .ThenBy(x => x.Number, StringComparer.OrdinalIgnoreCase)
             .ToList();
-        var invoiceIds = invoices.Select(x => x.Id).ToHashSet();
         var payments = data.Payments
             .Select(x => new DatevPaymentRow(x, data.Documents.FirstOrDefault(d => d.Id == x.DocumentId)))
             .Where(x => x.Document is not null)
-            .Where(x => x.Payment.Date >= from && x.Payment.Date <= to || invoiceIds.Contains(x.Payment.DocumentId))
+            .Where(x => x.Payment.Date >= from && x.Payment.Date <= to)
             .Where(x => !tenantId.HasValue || x.Document!.TenantId == tenantId)
             .OrderBy(x => x.Payment.Date)
             .ThenBy(x => x.Document!.Number, StringComparer.OrdinalIgnoreCase)
@@ -185,12 +184,12 @@ public sealed class DatevExportService : TaxExportBaseService
 
     /// <summary>
     /// The amount is written unsigned in German format, e.g. -12.5 becomes "12,50"; the sign is
-    /// carried only by the S/H indicator, so a negative item group or refund is booked in the same
-    /// direction as a positive one.
+    /// carried only by the S/H indicator, which is flipped for a negative amount, so a negative item
+    /// group or refund is booked in the opposite direction to a positive one.
     /// </summary>
     private static string DatevLine(decimal amount, string debitCredit, string currency, string account, string contraAccount, string buKey, DateOnly date, string voucher1, string voucher2, string text) => string.Join(";",
         Math.Abs(amount).ToString("0.00", CultureInfo.GetCultureInfo("de-DE")),
-        debitCredit,
+        amount < 0 ? (debitCredit == "S" ? "H" : "S") : debitCredit,
         CsvValue(string.IsNullOrWhiteSpace(currency) ? "EUR" : currency),
         "",
         "",
