@@ -56,11 +56,17 @@ public class ExportPagesTests
         var client = await app.SignedInClient();
 
         var check = await client.GetStringAsync("/EInvoice?id=" + incomplete);
-        var xml = await TestApp.PostFormAsync(client, "/EInvoice?handler=XRechnung", new() { ["id"] = complete.ToString() }, "/EInvoice?id=" + complete);
+        var xml = await (await TestApp.PostFormAsync(client, "/EInvoice?handler=XRechnung", new() { ["id"] = complete.ToString() }, "/EInvoice?id=" + complete)).Content.ReadAsStringAsync();
 
         Assert.Contains("Kundenstrasse fehlt.", check);
-        Assert.Contains("<cbc:ID>RE-1001</cbc:ID>", await xml.Content.ReadAsStringAsync());
+        Assert.Contains("<cbc:ID>RE-1001</cbc:ID>", xml);
+        Assert.True(xml.IndexOf("<cac:AdditionalDocumentReference>") < xml.IndexOf("<cac:AccountingSupplierParty>"));
+        Assert.True(xml.IndexOf("<cac:LegalMonetaryTotal>") < xml.IndexOf("<cac:InvoiceLine>"));
         Assert.Equal("XRechnung", app.Store.Load().Documents.Single(x => x.Id == complete).EInvoiceFormat);
+
+        var zugferd = await (await TestApp.PostFormAsync(client, "/EInvoice?handler=Zugferd", new() { ["id"] = complete.ToString() }, "/EInvoice?id=" + complete)).Content.ReadAsStringAsync();
+
+        Assert.Contains("<SellerTradeParty><Name>Muster GmbH</Name>", zugferd);
     }
 
     [Fact]

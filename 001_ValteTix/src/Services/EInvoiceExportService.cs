@@ -171,8 +171,8 @@ public sealed class EInvoiceExportService : TaxExportBaseService
                         new XElement(ram + "ApplicableTradeTax", new XElement(ram + "TypeCode", "VAT"), new XElement(ram + "RateApplicablePercent", DecimalValue(item.VatRate))),
                         new XElement(ram + "SpecifiedTradeSettlementLineMonetarySummation", new XElement(ram + "LineTotalAmount", DecimalValue(item.NetTotal)))))),
                 new XElement(ram + "ApplicableHeaderTradeAgreement",
-                    new XElement(ram + "SellerTradeParty", PartyElement(ram, company.Name, company.Street, company.Zip, company.City, company.Country, company.VatId, company.TaxNumber)),
-                    new XElement(ram + "BuyerTradeParty", PartyElement(ram, customer.Name, customer.Street, customer.Zip, customer.City, customer.Country, customer.VatId, ""))),
+                    new XElement(ram + "SellerTradeParty", PartyElement(ram, company.Name, company.Street, company.Zip, company.City, company.Country, company.VatId, company.TaxNumber).Elements()),
+                    new XElement(ram + "BuyerTradeParty", PartyElement(ram, customer.Name, customer.Street, customer.Zip, customer.City, customer.Country, customer.VatId, "").Elements())),
                 new XElement(ram + "ApplicableHeaderTradeSettlement",
                     new XElement(ram + "InvoiceCurrencyCode", "EUR"),
                     new XElement(ram + "SpecifiedTradeSettlementPaymentMeans", new XElement(ram + "TypeCode", "58"), new XElement(ram + "PayeePartyCreditorFinancialAccount", new XElement(ram + "IBANID", company.Iban))),
@@ -198,14 +198,14 @@ public sealed class EInvoiceExportService : TaxExportBaseService
             new XElement(cbc + "InvoiceTypeCode", "380"),
             new XElement(cbc + "DocumentCurrencyCode", "EUR"),
             new XElement(cbc + "BuyerReference", string.IsNullOrWhiteSpace(customer.BuyerReference) ? customer.LeitwegId : customer.BuyerReference),
+            new XElement(cac + "AdditionalDocumentReference", new XElement(cbc + "ID", "A4W-Preparation"), new XElement(cbc + "DocumentDescription", $"PflichtfelderVollstaendig: {BoolValue(validation.IsValid)}; Fehler: {string.Join(" | ", validation.Errors)}; Warnungen: {string.Join(" | ", validation.Warnings)}")),
             PartyElement(cac, cbc, "AccountingSupplierParty", company.Name, company.Street, company.Zip, company.City, company.Country, company.VatId, company.TaxNumber),
             PartyElement(cac, cbc, "AccountingCustomerParty", customer.Name, customer.Street, customer.Zip, customer.City, customer.Country, customer.VatId, ""),
             new XElement(cac + "PaymentMeans", new XElement(cbc + "PaymentMeansCode", "58"), new XElement(cac + "PayeeFinancialAccount", new XElement(cbc + "ID", company.Iban), new XElement(cbc + "Name", company.BankName), new XElement(cac + "FinancialInstitutionBranch", new XElement(cbc + "ID", company.Bic)))),
             new XElement(cac + "PaymentTerms", new XElement(cbc + "Note", PaymentTermsText(document))),
-            document.Items.Select((item, index) => new XElement(cac + "InvoiceLine", new XElement(cbc + "ID", index + 1), new XElement(cbc + "InvoicedQuantity", new XAttribute("unitCode", item.Unit), DecimalValue(item.Quantity)), new XElement(cbc + "LineExtensionAmount", new XAttribute("currencyID", "EUR"), DecimalValue(item.NetTotal)), new XElement(cac + "Item", new XElement(cbc + "Name", item.Text), new XElement(cac + "ClassifiedTaxCategory", new XElement(cbc + "Percent", DecimalValue(item.VatRate)), new XElement(cac + "TaxScheme", new XElement(cbc + "ID", "VAT")))), new XElement(cac + "Price", new XElement(cbc + "PriceAmount", new XAttribute("currencyID", "EUR"), DecimalValue(item.NetPrice))))),
             new XElement(cac + "TaxTotal", new XElement(cbc + "TaxAmount", new XAttribute("currencyID", "EUR"), DecimalValue(document.Items.Sum(x => x.VatTotal)))),
             new XElement(cac + "LegalMonetaryTotal", new XElement(cbc + "LineExtensionAmount", new XAttribute("currencyID", "EUR"), DecimalValue(document.Items.Sum(x => x.NetTotal))), new XElement(cbc + "TaxInclusiveAmount", new XAttribute("currencyID", "EUR"), DecimalValue(document.Items.Sum(x => x.GrossTotal))), new XElement(cbc + "PayableAmount", new XAttribute("currencyID", "EUR"), DecimalValue(document.Items.Sum(x => x.GrossTotal)))),
-            new XElement(cac + "AdditionalDocumentReference", new XElement(cbc + "ID", "A4W-Preparation"), new XElement(cbc + "DocumentDescription", $"PflichtfelderVollstaendig: {BoolValue(validation.IsValid)}; Fehler: {string.Join(" | ", validation.Errors)}; Warnungen: {string.Join(" | ", validation.Warnings)}"))));
+            document.Items.Select((item, index) => new XElement(cac + "InvoiceLine", new XElement(cbc + "ID", index + 1), new XElement(cbc + "InvoicedQuantity", new XAttribute("unitCode", item.Unit), DecimalValue(item.Quantity)), new XElement(cbc + "LineExtensionAmount", new XAttribute("currencyID", "EUR"), DecimalValue(item.NetTotal)), new XElement(cac + "Item", new XElement(cbc + "Name", item.Text), new XElement(cac + "ClassifiedTaxCategory", new XElement(cbc + "Percent", DecimalValue(item.VatRate)), new XElement(cac + "TaxScheme", new XElement(cbc + "ID", "VAT")))), new XElement(cac + "Price", new XElement(cbc + "PriceAmount", new XAttribute("currencyID", "EUR"), DecimalValue(item.NetPrice)))))));
     }
 
     private static XElement PartyElement(XNamespace ram, string name, string street, string zip, string city, string country, string vatId, string taxNumber)
