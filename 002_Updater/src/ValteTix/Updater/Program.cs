@@ -438,7 +438,7 @@ internal static class Program
         protected override async void OnShown(EventArgs e)
         {
             base.OnShown(e);
-            ExitCode = await RunUpdateAsync(_args, this);
+            ExitCode = await Task.Run(() => RunUpdateAsync(_args, this));
             _isRunning = false;
             TopMost = false;
 
