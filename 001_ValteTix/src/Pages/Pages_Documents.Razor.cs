@@ -1,7 +1,7 @@
 // The members the Razor compiler generates for a compiled page, for the compiled view Pages_Documents
 // (its ExecuteAsync is in Documents.cshtml.cs): the registration as the razor page /Pages/Documents.cshtml,
 // the tag-helper attributes and fields the view uses, the injected properties and the typed Model/ViewData.
-// The page has no separate model, so it is its own model and its handlers (Documents.2.cshtml.cs) are the page's.
+// The page has no separate model, so it is its own model and its handlers (Documents.Functions.cs) are the page's.
 #pragma warning disable 1591
 [assembly: global::Microsoft.AspNetCore.Razor.Hosting.RazorCompiledItemAttribute(typeof(ValteTix.Pages.Pages_Documents), @"mvc.1.0.razor-page", @"/Pages/Documents.cshtml")]
 namespace ValteTix.Pages
