@@ -675,8 +675,7 @@ public sealed class AppUpdateService
     private static string UpdateLogPath(string contentRootPath)
     {
         var appDataDirectoryName = Directory.Exists(Path.Combine(contentRootPath, "data")) ? "data" : "App_Data";
-        var appDataPath = Path.Combine(contentRootPath, appDataDirectoryName);
-        return Path.Combine(appDataPath, "ProgramBackups", "updater-launch.log");
+        return Path.Combine(contentRootPath, appDataDirectoryName, "ProgramBackups", "updater-launch.log");
     }
 
     private static void Log(string logPath, string message)

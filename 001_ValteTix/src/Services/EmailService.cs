@@ -21,9 +21,9 @@ public sealed class EmailService
         var started = DateTime.UtcNow;
         // The split list is used only for the log entry; if nothing is left after splitting, the
         // raw input is logged instead.
-        var recipientRecipients = SplitRecipientList(request.Recipient);
+        var toRecipients = SplitRecipientList(request.Recipient);
         var blindCopyRecipients = SplitRecipientList(request.BlindCopyRecipient ?? "");
-        var recipient = recipientRecipients.Count == 0 ? request.Recipient ?? "" : string.Join(", ", recipientRecipients);
+        var recipient = toRecipients.Count == 0 ? request.Recipient ?? "" : string.Join(", ", toRecipients);
         var subject = request.Subject ?? "";
         var purpose = request.Purpose ?? "";
         var ipAddress = request.IpAddress ?? "";

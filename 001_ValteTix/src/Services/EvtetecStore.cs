@@ -69,8 +69,8 @@ public sealed partial class EvtetecStore
     {
         if (request.Query.TryGetValue("tenantId", out var chosen))
             request.HttpContext.Session.SetString("evtetec_tenantid", chosen.ToString());
-        if (Guid.TryParse(request.HttpContext.Session.GetString("evtetec_tenantid"), out var queried) && data.Tenants.Any(x => x.Id == queried))
-            return queried;
+        if (Guid.TryParse(request.HttpContext.Session.GetString("evtetec_tenantid"), out var sessionTenantId) && data.Tenants.Any(x => x.Id == sessionTenantId))
+            return sessionTenantId;
         if (data.ActiveTenantId is { } active && data.Tenants.Any(x => x.Id == active))
             return active;
         var employeeId = CurrentEmployeeId(data, request);

@@ -36,7 +36,7 @@ public sealed class GoBDExportService : TaxExportBaseService
         // The file name prefers the tenant number and falls back to the GUID without hyphens if
         // the tenant is missing. SafeFilePart is applied because the number comes from stored
         // data.
-        var tenant=tenantId.HasValue?"-"+SafeFilePart(data.Tenants.FirstOrDefault(x=>x.Id==tenantId.Value)?.Number??tenantId.Value.ToString("N")):""; var fileName=$"a4w-gobd-export{tenant}-{DateValue(from)}-{DateValue(to)}-{Stamp()}.zip";
+        var tenantSuffix=tenantId.HasValue?"-"+SafeFilePart(data.Tenants.FirstOrDefault(x=>x.Id==tenantId.Value)?.Number??tenantId.Value.ToString("N")):""; var fileName=$"a4w-gobd-export{tenantSuffix}-{DateValue(from)}-{DateValue(to)}-{Stamp()}.zip";
         // The audit entry is added to the same loaded data and saved before the zip is returned.
         // This means an export always leaves a trace, even when it contains no invoices. A failure
         // in Save stops the export.
@@ -48,7 +48,7 @@ public sealed class GoBDExportService : TaxExportBaseService
         var invoiceIds=invoices.Select(x=>x.Id).ToHashSet();
         var tenant=tenantId.HasValue?data.Tenants.FirstOrDefault(x=>x.Id==tenantId)  : null;
         // AuditLog compares the local calendar date of CreatedAt, so an entry at 23:59 on the last
-        // day counts. It uses the same filter as aenaenderungsprotokoll.csv, and the counts must
+        // day counts. It uses the same filter as aenderungsprotokoll.csv, and the counts must
         // stay in step with the filters in CreateExport.
         var rows=new List<string[]> { new[]{"Feld","Wert"}, new[]{"ErstelltAm",DateTimeValue(DateTime.Now)}, new[]{"Von",DateValue(from)}, new[]{"Bis",DateValue(to)}, new[]{"Mandant",tenant==null?"alle":(tenant.Number+" "+tenant.Name).Trim()}, new[]{"Rechnungen",invoices.Count.ToString()}, new[]{"Positionen",invoices.Sum(x=>x.Items.Count).ToString()}, new[]{"Zahlungen",data.Payments.Count(x=>invoiceIds.Contains(x.DocumentId)).ToString()}, new[]{"Kassenbuch",data.CashBook.Count(x=>x.Date>=from&&x.Date<=to&&(!tenantId.HasValue||x.TenantId==tenantId)).ToString()}, new[]{"AuditLog",data.AuditLog.Count(x=>DateOnly.FromDateTime(x.CreatedAt)>=from&&DateOnly.FromDateTime(x.CreatedAt)<=to).ToString()} };
         return Csv(rows);

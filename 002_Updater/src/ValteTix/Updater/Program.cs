@@ -141,7 +141,7 @@ internal static class Program
         var currentId = Environment.ProcessId;
         StopParentProcess(parentProcessId, currentId, logPath);
 
-        var interestingProcesses = 0;
+        var foundProcessCount = 0;
         foreach (var process in Process.GetProcesses())
         {
             try
@@ -151,8 +151,7 @@ internal static class Program
                     continue;
                 }
 
-                var module = process.MainModule;
-                var filePath = module?.FileName;
+                var filePath = process.MainModule?.FileName;
                 if (string.IsNullOrWhiteSpace(filePath))
                 {
                     continue;
@@ -168,7 +167,7 @@ internal static class Program
                     continue;
                 }
 
-                interestingProcesses++;
+                foundProcessCount++;
                 Log(logPath, $"Beende Prozess {process.ProcessName} ({process.Id}): {filePath}");
                 process.Kill(true);
                 if (!process.WaitForExit(10000))
@@ -186,7 +185,7 @@ internal static class Program
             }
         }
 
-        Log(logPath, $"Prozesssuche abgeschlossen. Gefundene A4W-Prozesse im Zielordner: {interestingProcesses}.");
+        Log(logPath, $"Prozesssuche abgeschlossen. Gefundene A4W-Prozesse im Zielordner: {foundProcessCount}.");
     }
 
     private static bool IsA4WProcess(string processName)
