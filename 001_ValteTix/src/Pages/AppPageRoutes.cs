@@ -10,6 +10,6 @@ public static class AppPageRoutes
     /// handler of /DocumentEdit, which changes the document's header and positions in the data set.
     /// The template id is carried along; the editor here opens the document by its id.
     /// </summary>
-    public static string OrderlyDocumentEdit(Guid id, Guid? templateId)
+    public static string DocumentEditor(Guid id, Guid? templateId)
         => $"/DocumentEdit?handler=Editor&id={id}" + (templateId.HasValue ? $"&templateId={templateId.Value}" : "");
 }

@@ -197,16 +197,16 @@ public class DocumentCreateModel : PageModel
         var format = r.GetString(1);
 
         // The counter stays 0 unless counter_format is YYYY, YY or MM.
-        var max = 0;
+        var counter = 0;
         var now = DateTime.Now;
-        var counterStr = format switch
+        var periodText = format switch
         {
             "YYYY" => now.ToString("yyyy"),
             "YY" => now.ToString("yy"),
             "MM" => now.ToString("MM"),
             _ => ""
         };
-        if (!string.IsNullOrEmpty(counterStr))
+        if (!string.IsNullOrEmpty(periodText))
         {
             await using var c = new Microsoft.Data.Sqlite.SqliteCommand(
                 "select count(*) from document_registry where created_by_user_id = $uid and doc_type = $type", conn);
@@ -215,10 +215,10 @@ public class DocumentCreateModel : PageModel
             var res = await c.ExecuteScalarAsync();
             // The counter is the user's registry row count for this type plus one. For example, 4
             // existing rows give 5. The count covers every year and month.
-            max = (res is long l ? (int)l : 0) + 1;
+            counter = (res is long l ? (int)l : 0) + 1;
         }
 
-        return Services.DocumentNumberGenerator.Generate(template, max);
+        return Services.DocumentNumberGenerator.Generate(template, counter);
     }
 
     private List<Models.Models.DocumentPosition>? ParsePositions(string? json)

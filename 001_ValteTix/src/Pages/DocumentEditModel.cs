@@ -19,7 +19,7 @@ public partial class DocumentEditModel(IWebHostEnvironment environment, PortalDa
     /// Every GET is redirected, even an unknown id; the optional template id is passed through so
     /// the shared editor can start a new document from that template.
     /// </summary>
-    public IActionResult OnGet(Guid id, Guid? templateId = null) => Redirect(AppPageRoutes.OrderlyDocumentEdit(id, templateId));
+    public IActionResult OnGet(Guid id, Guid? templateId = null) => Redirect(AppPageRoutes.DocumentEditor(id, templateId));
 
     public EvtetecData Data { get; private set; } = new();
     public Document Document { get; private set; } = new();

@@ -345,8 +345,7 @@ internal sealed partial class Pages_Documents : Page
                 var blindCopyNote = string.IsNullOrWhiteSpace(blindCopy)
                     ? ""
                     : $" Blindkopie: {blindCopy.Replace("\r\n", ", ").Replace("\n", ", ").Replace("\r", ", ")}.";
-                var sendSuccessMessage = $"Beleg wurde per SMTP an {recipient} gesendet.{blindCopyNote} {result.Message}";
-                return EmailSendResultResponse(true, sendSuccessMessage);
+                return EmailSendResultResponse(true, $"Beleg wurde per SMTP an {recipient} gesendet.{blindCopyNote} {result.Message}");
             }
 
             return EmailSendResultResponse(false, result.Message);

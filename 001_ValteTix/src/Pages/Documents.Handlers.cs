@@ -1,5 +1,5 @@
-// Handlers the compiled view Pages_Documents renders forms for that the first commit has nowhere
-// (Batch, Delete, CreateReturnForm), and the request check the archive handlers call.
+// Handlers for forms that the compiled view Pages_Documents renders (Batch, Delete,
+// CreateReturnForm), and the request check the archive handlers call.
 using ValteTix.Services;
 using Microsoft.AspNetCore.Mvc;
 

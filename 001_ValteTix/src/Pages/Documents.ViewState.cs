@@ -1,7 +1,7 @@
 // The state objects of the compiled view Pages_Documents: what ExecuteAsync parses from the request
 // (DocumentsViewState, filters, sort and URLs after Documents.4.cshtml.cs), one document row
 // (DocumentRowState), its action menu (DocumentRowMenuState) and the sort keys. Their other parts
-// (the form contents) are in Pages_Documents.cs and Documents.cshtml(.2).g.cs.
+// (the form contents) are in Pages_Documents.cs, Documents.cshtml.g.cs and Documents.cshtml.CustomerSearchForm.g.cs.
 #nullable disable
 #pragma warning disable 1998
 using System;
@@ -59,8 +59,8 @@ internal sealed partial class Pages_Documents
         public bool IsInvoiceOfSelected(Document x) => x.SourceDocumentId == selectedDocument.Id && x.Type.Equals("Rechnung", StringComparison.OrdinalIgnoreCase) && !EvtetecStore.IsCanceledDocument(x);
         public bool IsDeliveryOfSelected(Document x) => x.SourceDocumentId == selectedDocument.Id && x.Type.Equals("Lieferschein", StringComparison.OrdinalIgnoreCase) && !EvtetecStore.IsCanceledDocument(x);
         /// <summary>Source and template are listed on their own lines, so the linked list leaves them out.</summary>
-        public bool IsListedLinkedDocument(Document x) => selectedRelations.SourceDocument == null || x.Id != selectedRelations.SourceDocument.Id;
-        public bool IsDistinctLinkedDocument(Document x) => selectedRelations.CopiedFromDocument == null || x.Id != selectedRelations.CopiedFromDocument.Id;
+        public bool IsNotSelectedSource(Document x) => selectedRelations.SourceDocument == null || x.Id != selectedRelations.SourceDocument.Id;
+        public bool IsNotSelectedTemplate(Document x) => selectedRelations.CopiedFromDocument == null || x.Id != selectedRelations.CopiedFromDocument.Id;
 
         /// <summary>
         /// A missing value filters nothing: no tenant, customer or employee filter means every
@@ -144,10 +144,10 @@ internal sealed partial class Pages_Documents
         public string TypeUrl(string value) => $"/Documents?q={Uri.EscapeDataString(q ?? "")}&from={Uri.EscapeDataString(fromText)}&to={Uri.EscapeDataString(toText)}&quick={Uri.EscapeDataString(quick ?? "")}&statusView={Uri.EscapeDataString(statusView ?? "")}&typeView={Uri.EscapeDataString(value)}&employeeId={Uri.EscapeDataString(employeeFilterText ?? "")}&sort={Uri.EscapeDataString(sort)}&dir={Uri.EscapeDataString(dir)}{customerContextQuery}";
         /// <summary>
         /// A link of the customer picker: keeps the customer search, sets the given customer as
-        /// context (none clears it), and with clearCustomer (no customer chosen yet, paging) reopens
+        /// context (none clears it), and with openDialog (no customer chosen yet, paging) reopens
         /// the picker on the given page.
         /// </summary>
-        public string DocumentsUrl(Guid? customerId, bool clearCustomer, int? customerPage = null) => $"/Documents?q={Uri.EscapeDataString(q ?? "")}&from={Uri.EscapeDataString(fromText)}&to={Uri.EscapeDataString(toText)}&quick={Uri.EscapeDataString(quick ?? "")}&statusView={Uri.EscapeDataString(statusView ?? "")}&typeView={Uri.EscapeDataString(typeView ?? "")}&employeeId={Uri.EscapeDataString(employeeFilterText ?? "")}&sort={Uri.EscapeDataString(sort)}&dir={Uri.EscapeDataString(dir)}&customerSearch={Uri.EscapeDataString(customerSearch ?? "")}{(!customerId.HasValue ? "" : $"&customerId={customerId}")}{(!customerPage.HasValue ? "" : $"&customerPage={customerPage}")}{(clearCustomer ? "&searchDialog=customer" : "")}";
+        public string DocumentsUrl(Guid? customerId, bool openDialog, int? customerPage = null) => $"/Documents?q={Uri.EscapeDataString(q ?? "")}&from={Uri.EscapeDataString(fromText)}&to={Uri.EscapeDataString(toText)}&quick={Uri.EscapeDataString(quick ?? "")}&statusView={Uri.EscapeDataString(statusView ?? "")}&typeView={Uri.EscapeDataString(typeView ?? "")}&employeeId={Uri.EscapeDataString(employeeFilterText ?? "")}&sort={Uri.EscapeDataString(sort)}&dir={Uri.EscapeDataString(dir)}&customerSearch={Uri.EscapeDataString(customerSearch ?? "")}{(!customerId.HasValue ? "" : $"&customerId={customerId}")}{(!customerPage.HasValue ? "" : $"&customerPage={customerPage}")}{(openDialog ? "&searchDialog=customer" : "")}";
 
         internal async Task HeaderPrimaryLinkContent() => page.WriteLiteral("Neue Rechnung");
         internal async Task HeaderSecondaryLinkContent() => page.WriteLiteral("Neues Angebot");

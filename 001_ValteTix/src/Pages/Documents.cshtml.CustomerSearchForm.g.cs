@@ -205,7 +205,7 @@ page.WriteAttributeValue(" ", 56195, customerContextId == customer.Id ? "is-sele
             page.WriteLiteral(" data-search-row data-search-href=\"");
 #nullable restore
 #line (266,83)-(266,124) 85 "/code/docuBiz/Auftrag4Works.Web/Pages/Documents.cshtml"
-                                                                                                    page.Write(DocumentsUrl(customerId: customer.Id, clearCustomer: false));
+                                                                                                    page.Write(DocumentsUrl(customerId: customer.Id, openDialog: false));
 
 #line default
 #line hidden
@@ -284,7 +284,7 @@ page.WriteAttributeValue(" ", 57087, customerPage <= 1 ? "disabled" : "", 57088,
             page.BeginWriteAttribute("href", " href=\"", 57127, "\"", 57197, 1);
 #nullable restore
 #line (279,163)-(279,196) 85 "/code/docuBiz/Auftrag4Works.Web/Pages/Documents.cshtml"
-page.WriteAttributeValue("", 57134, DocumentsUrl(customerId: null, clearCustomer: true, customerPage: customerPage - 1), 57134, 63, false);
+page.WriteAttributeValue("", 57134, DocumentsUrl(customerId: null, openDialog: true, customerPage: customerPage - 1), 57134, 63, false);
 
 #line default
 #line hidden
@@ -330,7 +330,7 @@ page.WriteAttributeValue(" ", 57510, customerPage >= customerTotalPages ? "disab
             page.BeginWriteAttribute("href", " href=\"", 57567, "\"", 57637, 1);
 #nullable restore
 #line (281,178)-(281,211) 85 "/code/docuBiz/Auftrag4Works.Web/Pages/Documents.cshtml"
-page.WriteAttributeValue("", 57574, DocumentsUrl(customerId: null, clearCustomer: true, customerPage: customerPage + 1), 57574, 63, false);
+page.WriteAttributeValue("", 57574, DocumentsUrl(customerId: null, openDialog: true, customerPage: customerPage + 1), 57574, 63, false);
 
 #line default
 #line hidden
@@ -364,7 +364,7 @@ page.WriteAttributeValue("", 57574, DocumentsUrl(customerId: null, clearCustomer
             page.BeginWriteAttribute("href", " href=\"", 57983, "\"", 58013, 1);
 #nullable restore
 #line (291,74)-(291,117) 88 "/code/docuBiz/Auftrag4Works.Web/Pages/Documents.cshtml"
-page.WriteAttributeValue("", 57990, DocumentsUrl(customerId: null, clearCustomer: false), 57990, 23, false);
+page.WriteAttributeValue("", 57990, DocumentsUrl(customerId: null, openDialog: false), 57990, 23, false);
 
 #line default
 #line hidden

@@ -152,11 +152,11 @@ internal sealed partial class Pages_Documents : Page
         var selectedTenant = selected == null ? null : EvtetecStore.FindTenant(view.data, selected.TenantId);
         var selectedIsWorkEntry = selected?.Type.Equals("Arbeitseinsatz", StringComparison.OrdinalIgnoreCase) ?? false;
         // Work entries carry no prices, so their total is 0 and the panel shows "ohne Preise". The
-        // tax mode falls back to the company setting when the tenant lookup yields nothing. Item3
+        // tax mode falls back to the company setting when the tenant lookup yields nothing. Gross
         // is the value shown as "Gesamt".
         var selectedTotal = selected == null || selectedIsWorkEntry
             ? 0m
-            : EvtetecStore.CalculateTotals(selected, selectedTenant?.SmallBusinessMode ?? view.data.Company.SmallBusinessMode).Item3;
+            : EvtetecStore.CalculateTotals(selected, selectedTenant?.SmallBusinessMode ?? view.data.Company.SmallBusinessMode).Gross;
         // Computed for every type but shown only for invoices. It also gates reminders and payment
         // booking.
         var selectedOpenAmount = selected == null ? 0m : EvtetecStore.OpenAmount(view.data, selected);
@@ -447,7 +447,7 @@ internal sealed partial class Pages_Documents : Page
             var rowRelationTooltip = RelationTooltip(view.data, document);
             var rowIsWorkEntry = document.Type.Equals("Arbeitseinsatz", StringComparison.OrdinalIgnoreCase);
             // Same total rule as the detail panel: work entries show "-" instead of an amount.
-            var total = rowIsWorkEntry ? 0m : EvtetecStore.CalculateTotals(document, rowTenant?.SmallBusinessMode ?? view.data.Company.SmallBusinessMode).Item3;
+            var total = rowIsWorkEntry ? 0m : EvtetecStore.CalculateTotals(document, rowTenant?.SmallBusinessMode ?? view.data.Company.SmallBusinessMode).Gross;
             var rowOpenAmount = EvtetecStore.OpenAmount(view.data, document);
             var rowCanReminder = document.Type.Equals("Rechnung", StringComparison.OrdinalIgnoreCase) && rowOpenAmount > 0m && !EvtetecStore.IsCanceledDocument(document);
             menu.rowReminderRequiresConfirmation = rowCanReminder && !EvtetecStore.IsInvoicePaymentDue(document);
@@ -892,8 +892,8 @@ internal sealed partial class Pages_Documents : Page
                         WriteLiteral("\n");
                     }
                     var listedDocuments = relations.LinkedDocuments
-                        .Where(view.IsListedLinkedDocument)
-                        .Where(view.IsDistinctLinkedDocument);
+                        .Where(view.IsNotSelectedSource)
+                        .Where(view.IsNotSelectedTemplate);
                     foreach (var linked in listedDocuments)
                     {
                         string relationLabel;
