@@ -13,7 +13,7 @@ public sealed partial class OrganizationModel(EvtetecStore store) : PageModel
     /// <summary>
     /// Null until OnGet has loaded the store. The page reads all its rows from here.
     /// </summary>
-    public DataStore? Data { get; private set; }
+    public EvtetecData? Data { get; private set; }
     public List<Tenant> TransferTenants { get; private set; } = [];
     public List<Article> ArticleRows { get; private set; } = [];
     public List<string> ArticleCategoryValues { get; private set; } = [];

@@ -4,12 +4,11 @@ using Microsoft.AspNetCore.Mvc.RazorPages;
 using ValteTix.Models;
 using ValteTix.Services;
 using System.Linq;
-using User = ValteTix.Models.Employee;
 namespace ValteTix.Pages;
 [Authorize(Roles="Admin,Einstellungen")]
 public partial class OrganizationModel : PageModel {
     public AppData data { get; set; } = default!;
-    public User? CurrentUser => this.CurrentUser();
+    public Employee? CurrentUser => this.CurrentUser();
     public List<Tenant> Tenants { get; set; } = new();
     public List<LocationType> LocationTypes { get; set; } = new();
     public List<MachineType> MachineTypes { get; set; } = new();

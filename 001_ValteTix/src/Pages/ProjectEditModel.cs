@@ -18,11 +18,11 @@ public class ProjectEditModel : PageModel
     private readonly SmtpService _smtpService;
     private readonly TenantConfigService _tenantConfigService;
     private readonly PdfService _pdfService;
-    private readonly OrderXInvoiceXmlService _invoiceXmlService;
+    private readonly EInvoiceExportService _invoiceXmlService;
     private readonly TimingXmlService _timingXmlService;
     private readonly IWebHostEnvironment _environment;
 
-    public ProjectEditModel(AppRepository repository, SmtpService smtpService, TenantConfigService tenantConfigService, PdfService pdfService, OrderXInvoiceXmlService invoiceXmlService, TimingXmlService timingXmlService, IWebHostEnvironment environment)
+    public ProjectEditModel(AppRepository repository, SmtpService smtpService, TenantConfigService tenantConfigService, PdfService pdfService, EInvoiceExportService invoiceXmlService, TimingXmlService timingXmlService, IWebHostEnvironment environment)
     {
         _repository = repository;
         _smtpService = smtpService;
@@ -305,8 +305,8 @@ public class ProjectEditModel : PageModel
             IsMaster = ValteTix.Services.PriceLocalService.ParseIsMaster(isMaster)
         };
         await _repository.UpsertArticleAsync(item);
-        var projectIdForRedirect = Request.Form.TryGetValue("projectId", out var projectIdQuery)
-            ? projectIdQuery.ToString()
+        var projectIdForRedirect = Request.Form.TryGetValue("projectId", out var postedProjectId)
+            ? postedProjectId.ToString()
             : Guid.Empty.ToString();
         return RedirectToPage(new { id = projectIdForRedirect });
     }
