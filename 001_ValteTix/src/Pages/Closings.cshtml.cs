@@ -62,7 +62,7 @@ public sealed partial class ClosingsModel : PageModel
             Status = cancellation ? "Storniert" : InvoiceStatus(document, paid, open),
             Net = totals.Item1 * sign,
             Vat = totals.Item2 * sign,
-            Gross = totals.Item3 * sign,
+            Gross = totals.Gross * sign,
             Paid = cancellation ? 0M : paid,
             Open = cancellation ? 0M : open,
             Type = cancellation ? "Stornorechnung" : "Rechnung"
@@ -263,8 +263,7 @@ public sealed partial class ClosingsModel : PageModel
         var html = BuildClosingHtml(snapshot);
         var tempDir = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "A4W-Auftrag4Works-Closings");
         Directory.CreateDirectory(tempDir);
-        var baseName = System.IO.Path.Combine(tempDir, Guid.NewGuid().ToString("N"));
-        var pdfPath = baseName + ".pdf";
+        var pdfPath = System.IO.Path.Combine(tempDir, Guid.NewGuid().ToString("N")) + ".pdf";
 
         if (!TryRenderHtmlPdf(html, pdfPath, out message))
         {

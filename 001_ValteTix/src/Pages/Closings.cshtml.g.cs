@@ -124,8 +124,8 @@ namespace ValteTix.Pages
             var html = BuildClosingHtml(snap);
             System.IO.File.WriteAllText(Path.Combine(dir, snap.HtmlFileName), html, Encoding.UTF8);
             byte[] pdfBytes;
-            string importError;
-            var pdfOk = TryBuildClosingPdf(snap, out pdfBytes, out importError);
+            string pdfError;
+            var pdfOk = TryBuildClosingPdf(snap, out pdfBytes, out pdfError);
             if (pdfOk)
                 System.IO.File.WriteAllBytes(Path.Combine(dir, snap.PdfFileName), pdfBytes);
             else
@@ -133,7 +133,7 @@ namespace ValteTix.Pages
             WriteSnapshot(paths, snap);
             TempData["ClosingMessage"] = versionsForPeriod == 0 ? snap.Title + " wurde als Momentaufnahme gespeichert." : $"{snap.Title} wurde als neue Version {snap.Version} gespeichert. Vorhandene Abschlüsse bleiben erhalten.";
             if (!pdfOk)
-                TempData["ClosingWarning"] = importError + " Der Abschluss wurde trotzdem als HTML und CSV gespeichert.";
+                TempData["ClosingWarning"] = pdfError + " Der Abschluss wurde trotzdem als HTML und CSV gespeichert.";
             return RedirectToPage("/Closings", new { type = "saved", saved = snap.Id });
         }
 
@@ -185,7 +185,7 @@ namespace ValteTix.Pages
             var from = typeKey == "day" ? day!.Value : typeKey == "month" ? new DateOnly(year, m!.Value, 1) : new DateOnly(year, 1, 1);
             var to = typeKey == "day" ? day!.Value : typeKey == "month" ? from.AddMonths(1).AddDays(-1) : new DateOnly(year, 12, 31);
             var tenant = EvtetecStore.FindTenant(data, tenantId);
-            var small = tenant?.SmallBusinessMode ?? data.Company.SmallBusinessMode;
+            var smallBusinessMode = tenant?.SmallBusinessMode ?? data.Company.SmallBusinessMode;
             var currency = EvtetecStore.CurrencyFor(data, tenantId);
             var kind = typeKey == "day" ? "Tagesabschluss" : typeKey == "month" ? "Monatsabschluss" : "Jahresabschluss";
             var monthName = m is null ? "" : CultureInfo.GetCultureInfo("de-DE").DateTimeFormat.GetMonthName(m.Value);
@@ -194,7 +194,7 @@ namespace ValteTix.Pages
             var cancellations = tenantDocs.Where(EvtetecStore.IsCanceledDocument).Where(x => x.Date >= from && x.Date <= to).Select(x => BuildInvoiceRow(data, x, true)).OrderBy(x => x.Date).ThenBy(x => x.Number).ToList();
             var payments = data.Payments.Select(x => new { Payment = x, Document = data.Documents.FirstOrDefault(d => d.Id == x.DocumentId) }).Where(x => x.Document != null && x.Payment.Date >= from && x.Payment.Date <= to && (!tenantId.HasValue || x.Document!.TenantId == tenantId) && x.Document!.Type.Equals("Rechnung", StringComparison.OrdinalIgnoreCase)).Select(x => BuildPaymentRow(data, x.Payment, x.Document!)).OrderBy(x => x.PaymentDate).ThenBy(x => x.InvoiceNumber).ToList();
             var openItems = tenantDocs.Where(x => !EvtetecStore.IsCanceledDocument(x)).Where(x => x.Date <= to).Select(x => BuildInvoiceRow(data, x, false)).Where(x => x.Open > 0).OrderBy(x => x.DueDate).ThenBy(x => x.Number).ToList();
-            var deliveryHints = data.Documents.Where(x => x.Type.Equals("Lieferschein", StringComparison.OrdinalIgnoreCase) && (!tenantId.HasValue || x.TenantId == tenantId) && x.Date >= from && x.Date <= to && !data.Documents.Any(d => d.SourceDocumentId == x.Id && d.Type.Equals("Rechnung", StringComparison.OrdinalIgnoreCase) && !EvtetecStore.IsCanceledDocument(d))).Count();
+            var deliveryHintCount = data.Documents.Where(x => x.Type.Equals("Lieferschein", StringComparison.OrdinalIgnoreCase) && (!tenantId.HasValue || x.TenantId == tenantId) && x.Date >= from && x.Date <= to && !data.Documents.Any(d => d.SourceDocumentId == x.Id && d.Type.Equals("Rechnung", StringComparison.OrdinalIgnoreCase) && !EvtetecStore.IsCanceledDocument(d))).Count();
             var snap = new ClosingSnapshot
             {
                 Id = Guid.NewGuid(),
@@ -212,9 +212,9 @@ namespace ValteTix.Pages
                 Version = version,
                 Status = status,
                 CurrencySymbol = string.IsNullOrWhiteSpace(currency.Symbol) ? currency.Code : currency.Symbol,
-                SmallBusinessMode = small,
+                SmallBusinessMode = smallBusinessMode,
                 SmallBusinessNote = tenant?.SmallBusinessNote ?? data.Company.SmallBusinessNote,
-                DeliveryHintCount = deliveryHints,
+                DeliveryHintCount = deliveryHintCount,
                 Invoices = invoices,
                 Payments = payments,
                 OpenItems = openItems,

@@ -1,4 +1,4 @@
-// Sign-in stand-in: the first commit has no sign-in page. Users, passwords, roles and employee ids
+// Sign-in stand-in: a plain sign-in page. Users, passwords, roles and employee ids
 // come from the section Auth:Users of appsettings.json; nothing else is checked.
 using System.Security.Claims;
 using Microsoft.AspNetCore.Authentication;

@@ -151,7 +151,7 @@ public partial class ReportsModel : PageModel
         var overdueInvoices = rows.Count(x => x.Open > 0 && x.DueDate < DateOnly.FromDateTime(DateTime.Today));
         // Only invoices with both a payment and a remaining balance are counted here, so fully
         // paid invoices are excluded.
-        var paidInvoices = rows.Count(x => x.Paid > 0 && x.Open > 0);
+        var partlyPaidInvoices = rows.Count(x => x.Paid > 0 && x.Open > 0);
         var reminderCount = data.Documents.Count(x => IsReminder(x.Type) && x.Date >= from && x.Date <= to
             && (!tenantId.HasValue || x.TenantId == tenantId)
             && (!employeeId.HasValue || x.EmployeeId == employeeId));
@@ -181,7 +181,7 @@ public partial class ReportsModel : PageModel
         // revenue and 0 otherwise, which avoids dividing by zero. Example: 1200 now against 1000
         // before gives 0.2.
         var changeRate = compareRevenue == 0 ? (currentRevenue > 0 ? 1m : 0m) : (currentRevenue - compareRevenue) / compareRevenue;
-        return new ReportSnapshot(rows, months, employees, categories, rows.Sum(x => x.Gross), payments.Sum(x => x.Amount), rows.Sum(x => x.Open), rows.Count, payments.Count, overdueInvoices, paidInvoices, reminderCount, changeRate, compareLabel);
+        return new ReportSnapshot(rows, months, employees, categories, rows.Sum(x => x.Gross), payments.Sum(x => x.Amount), rows.Sum(x => x.Open), rows.Count, payments.Count, overdueInvoices, partlyPaidInvoices, reminderCount, changeRate, compareLabel);
     }
 
     private static List<InvoiceReportRow> BuildRows(EvtetecData data, Guid? tenantId, Guid? employeeId)
@@ -210,7 +210,7 @@ public partial class ReportsModel : PageModel
                     EvtetecStore.EmployeeName(data, x.EmployeeId),
                     DocumentCategories(data, x),
                     ReportStatus(x, paid, open),
-                    totals.Item3,
+                    totals.Gross,
                     paid,
                     open);
             })

@@ -263,12 +263,11 @@ public class SettingsModel(IAppRepository repo, ILegalPolicyService legalPolicy,
     public IActionResult OnPostLongTermSimpleProtectionChecked()
     {
         LegalPolicyService.GoldenHourBackupPlan backup = legalPolicy.RunGoldenHourBackupCheck();
-        DateTime now = backup.CheckedAt;
         SettingsData newData = repo.GetSettingsData() with
         {
             SecuritySettings = (repo.GetSettingsData().SecuritySettings ?? new EvtetecSecuritySettings()) with
             {
-                LastLongTermCheckAt = now,
+                LastLongTermCheckAt = backup.CheckedAt,
                 LastLongTermCheckResult = "Langzeit einfacher Datenschutz: Sperrstatus geprüft, Backup-Tunnel gestartet " + backup.BackupDirectory
             }
         };

@@ -107,13 +107,13 @@ public sealed partial class TripLogModel : PageModel
         sb.AppendLine("<table><thead><tr><th>Datum</th><th>Fahrzeug / Fahrer</th><th>Kunde / Projekt</th><th>Zweck</th><th>Status</th><th>Start</th><th>Ankunft</th><th>Ende</th><th class=\"num\">Start-km</th><th class=\"num\">End-km</th><th class=\"num\">km</th><th>Ziel / Notiz</th></tr></thead><tbody>");
         foreach (var trip in rows)
         {
-            var row = data.Vehicles.FirstOrDefault(x => x.Id == trip.VehicleId);
-            var vehicleLabel = row == null ? "" : string.IsNullOrWhiteSpace(row.LicensePlate) ? row.Name : row.LicensePlate + " · " + row.Name;
-            var customer = data.Customers.FirstOrDefault(x => x.Id == trip.CustomerId)?.Name ?? "";
-            var project = data.Projects.FirstOrDefault(x => x.Id == trip.ProjectId)?.Name ?? "";
+            var tripVehicle = data.Vehicles.FirstOrDefault(x => x.Id == trip.VehicleId);
+            var vehicleLabel = tripVehicle == null ? "" : string.IsNullOrWhiteSpace(tripVehicle.LicensePlate) ? tripVehicle.Name : tripVehicle.LicensePlate + " · " + tripVehicle.Name;
+            var customerName = data.Customers.FirstOrDefault(x => x.Id == trip.CustomerId)?.Name ?? "";
+            var projectName = data.Projects.FirstOrDefault(x => x.Id == trip.ProjectId)?.Name ?? "";
             // Parts are HTML-encoded before being joined with "<br>", so only the separators stay
             // raw markup; empty parts are skipped to avoid blank lines.
-            var customerProject = string.Join("<br>", new[] { H(customer), H(project), H(WorkEntryExportLabel(data, trip)) }.Where(x => !string.IsNullOrWhiteSpace(x)));
+            var customerProject = string.Join("<br>", new[] { H(customerName), H(projectName), H(WorkEntryExportLabel(data, trip)) }.Where(x => !string.IsNullOrWhiteSpace(x)));
             sb.AppendLine("<tr>");
             sb.AppendLine($"<td>{H(trip.StartedAt.ToString("dd.MM.yyyy", De))}</td>");
             sb.AppendLine($"<td>{H(vehicleLabel)}<br><span class=\"muted\">{H(EvtetecStore.EmployeeName(data, trip.EmployeeId))}</span></td>");
