@@ -194,7 +194,7 @@ public class TripLogTests
     {
         using var app = new TestApp();
         var (client, _, _) = await OpenTrip(app);
-        app.Seed(data => { data.TripLog[0].EndOdometer = 142.5m; data.TripLog[0].Notes = "Tor \"B\"; hinten"; });
+        app.Seed(data => { data.TripLog[0].EndOdometer = 142.5m; data.TripLog[0].Notes = "Tor \"B\"; hinten"; data.TripLog[0].Purpose = "+49 89 123456 anrufen"; });
         var page = await client.GetStringAsync("/TripLog");
         var link = System.Net.WebUtility.HtmlDecode(System.Text.RegularExpressions.Regex.Match(page, "href=\"([^\"]*handler=Export[^\"]*)\"").Groups[1].Value);
 
@@ -205,6 +205,7 @@ public class TripLogTests
         Assert.Contains("\"Caddy\";\"M-AB 1\";\"Administrator\"", csv);
         Assert.Contains("\"100,0\";\"142,5\";\"42,5\"", csv);
         Assert.Contains("\"Tor \"\"B\"\"; hinten\"", csv);
+        Assert.Contains("\"'+49 89 123456 anrufen\"", csv);
     }
 
     [Fact]

@@ -54,6 +54,7 @@ public partial class DocumentsModel(AppDbContext db) : PageModel
         // Open documents come first, then archived ones, each group newest first. Later filters
         // keep this order.
         AllDocuments = [.. OpenDocuments, .. ArchivedDocuments];
+        LoadDocumentPaymentHistory();
         PaymentedRemainingAmounts = CalculatePaymentedRemainingAmounts(AllDocuments);
         ApplyStatusFilter();
 
@@ -83,7 +84,6 @@ public partial class DocumentsModel(AppDbContext db) : PageModel
         PaymentTypes = AppDbContext.PaymentTypes;
         LoadEmployeeNames();
         LoadCustomerPortalUsers();
-        LoadDocumentPaymentHistory();
         LoadPaymentBankTransactions();
         DocumentActionLogs = db.ReadDocumentActionLog();
         // The FindLatest helpers take the first matching entry in list order. They return the
@@ -380,13 +380,13 @@ public partial class DocumentsModel(AppDbContext db) : PageModel
 
         var already = documentPayments.Sum(p => GetSignedPaymentInfluence(p, paymentMethods));
         // The status fallbacks apply only when the payments net to zero, which includes having
-        // none.
+        // none. A part payment with no record of its amount leaves the gross open.
         if (already == 0m)
         {
             if (progressStatus == "closed" || status is "bezahlt" or "paid" or "geschlossen" or "closed")
                 return 0m;
             if (progressStatus == "partially_paid" || status is "teilbezahlt" or "partial_paid" or "partially_paid")
-                return 10m;
+                return document.Brutto ?? 0m;
         }
 
         var remainingAmount = (document.Brutto ?? 0m) - already;

@@ -183,7 +183,7 @@ namespace ValteTix.Pages
                 WriteLiteral("                    <div class=\"helper-note\">Sobald Dokumente vorliegen, erscheinen hier DATEV-Monatsabschlüsse.</div>\n");
             }
             WriteLiteral("                <div class=\"periods\">\n");
-            foreach (ClosingSnapshot closing in displayedSnapshots)
+            foreach (ClosingSnapshot closing in datevExports)
             {
                 var closingType = "DATEV";
                 var invoices = BuildInvoiceRows(Store, Tenant, closing.From, closing.To, closingType);

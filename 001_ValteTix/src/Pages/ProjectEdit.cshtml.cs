@@ -80,12 +80,12 @@ public partial class ProjectEditModel(AppDb db) : PageModel
         if (project is null)
             return;
 
+        if (!PermissionAuthorization.CanAccessCompanyArea(currentUser, project.TenantId))
+            throw new InvalidOperationException("Für dieses Projekt kann der aktuelle Mandant nicht ausgeführt werden.");
         if (restore)
             project.DeletedAt = null;
         else
         {
-            if (!PermissionAuthorization.CanAccessCompanyArea(currentUser, project.TenantId))
-                throw new InvalidOperationException("Für dieses Projekt kann der aktuelle Mandant nicht ausgeführt werden.");
             projectWorkbenchService.EnsureProjectIsEditable(project, "ProjectEdit.ProjectForm");
             project.Title = Request.Form["title"].ToString();
             project.Status = Request.Form["status"].ToString();

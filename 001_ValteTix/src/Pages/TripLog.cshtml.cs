@@ -145,7 +145,9 @@ public sealed partial class TripLogModel : PageModel
         => $"a4w-fahrtenbuch-{from:yyyyMMdd}-{to:yyyyMMdd}.{extension}";
     private static string H(string? value) => System.Net.WebUtility.HtmlEncode(value ?? "");
     /// <summary>
-    /// Always quotes the value and doubles embedded quotes; null becomes an empty quoted field.
+    /// Always quotes the value and doubles embedded quotes; null becomes an empty quoted field. A
+    /// value that begins with =, +, -, @, tab or carriage return gets a leading ' so that a
+    /// spreadsheet shows it as text instead of running it as a formula.
     /// </summary>
-    private static string Csv(string? value) => "\"" + (value ?? "").Replace("\"", "\"\"") + "\"";
+    private static string Csv(string? value) => "\"" + (value is { Length: > 0 } && "=+-@\t\r".Contains(value[0]) ? "'" + value : value ?? "").Replace("\"", "\"\"") + "\"";
 }
